@@ -696,7 +696,7 @@ public sealed partial class Dienst : IDisposable
                     return false;
                 try
                 {
-                    await using Stream ausgabe = File.Create(ziel);
+                    using Stream ausgabe = File.Create(ziel);
                     await AnhangSchreiben(teil, ausgabe);
                 }
                 catch (UnauthorizedAccessException)
@@ -734,7 +734,7 @@ public sealed partial class Dienst : IDisposable
                     }
                     try
                     {
-                        await using Stream ausgabe = File.Create(ziel);
+                        using Stream ausgabe = File.Create(ziel);
                         await AnhangSchreiben(teil, ausgabe);
                     }
                     catch (UnauthorizedAccessException)
@@ -767,7 +767,7 @@ public sealed partial class Dienst : IDisposable
                 }
                 try
                 {
-                    await using Stream ausgabe = File.Create(ziel);
+                    using Stream ausgabe = File.Create(ziel);
                     await AnhangSchreiben(teil, ausgabe);
                 }
                 catch (UnauthorizedAccessException)
@@ -799,7 +799,7 @@ public sealed partial class Dienst : IDisposable
                 string ordner = Path.Combine(Path.GetTempPath(), "lanvinia-anhaenge", Guid.NewGuid().ToString("N")[..8]);
                 Directory.CreateDirectory(ordner);
                 string ziel = Path.Combine(ordner, Sicherer(name));
-                await using (Stream ausgabe = File.Create(ziel))
+                using (Stream ausgabe = File.Create(ziel))
                     await AnhangSchreiben(teil, ausgabe);
                 host.Oeffnen(ziel);
                 return true;
@@ -917,7 +917,7 @@ public sealed partial class Dienst : IDisposable
                 string ordner = Path.Combine(Path.GetTempPath(), "lanvinia-anhaenge", Guid.NewGuid().ToString("N")[..8]);
                 Directory.CreateDirectory(ordner);
                 string ziel = Path.Combine(ordner, Sicherer(name));
-                await using (Stream ausgabe = File.Create(ziel))
+                using (Stream ausgabe = File.Create(ziel))
                     await AnhangSchreiben(teil, ausgabe);
                 host.Oeffnen(ziel);
                 return true;
@@ -1231,8 +1231,8 @@ public sealed partial class Dienst : IDisposable
             case "erinnerungen":
             {
                 var stand = await ErinnerungenPruefen();
-                return stand?.Offen.Select(e => (object)new { ids = e.Ids, id = e.Id, quelle = e.Quelle, farbe = e.Farbe,
-                    titel = e.Titel, ort = e.Ort, beginn = e.Beginn, ende = e.Ende, ganztags = e.Ganztags }) ?? Enumerable.Empty<object>();
+                return stand?.Offen.Select(e => (object)new { ids = e.Schluessel, id = e.TerminId, quelle = e.Kalender, farbe = e.Farbe,
+                    titel = e.Titel, ort = e.Ort, beginn = e.Beginn, ende = e.Ende, ganztags = e.Ganztag }) ?? Enumerable.Empty<object>();
             }
             case "erinnerungBeenden":
                 await ErinnerungBeenden(((p!["schluessel"] as JsonArray) ?? new JsonArray()).Select(n => (string)n!));

@@ -566,7 +566,7 @@ public sealed partial class Dienst : IDisposable
             id = (long?)anfrage["id"] ?? 0;
             var m = (string?)anfrage["m"] ?? "";
             var p = anfrage["p"] as JsonObject ?? new();
-            var d = await Ausfuehren(m, p);
+            var d = await Auftrag(m, p);
             // Birthdays are rebuilt only after a contact change succeeded.
             if (m is "kontaktSpeichern" or "kontakteLoeschen" or "kontakteImportUebernehmen")
                 Kalender.GeburtstageNeu();       // der Termin folgt der Adresse aus dem Adressbuch

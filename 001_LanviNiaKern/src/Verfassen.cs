@@ -65,7 +65,7 @@ public static class Verfassen
     static void Liste(InternetAddressList l, string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return;
-        foreach (var ziel in text.Split([',',';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var ziel in text.Split([',',';']).Select(s => s.Trim()).Where(s => s != ""))
         {
             // One invalid entry aborts building the whole message.
             if (!MailboxAddress.TryParse(ziel, out var a) || !a.Address.Contains('@')) throw new InvalidOperationException($"„{ziel}“ ist keine gültige Mailadresse.");

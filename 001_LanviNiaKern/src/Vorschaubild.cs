@@ -42,6 +42,6 @@ public static class Vorschaubild
         }
         if (anfang<=0 || laenge<=0 || t+anfang+laenge>ende) return (null,drehung);
         if (!(d[t+anfang]==0xFF && d[t+anfang+1]==0xD8)) return (null,drehung);
-        return (d[(t+anfang)..(t+anfang+laenge)], drehung);
+        return (d.AsSpan(t+anfang, laenge).ToArray(), drehung);
     }
 }

@@ -1,0 +1,32 @@
+using System.Text.Json.Nodes;
+
+namespace LanviNia.Kern;
+
+/// <summary>Die Lizenz: Probezeit oder LANVEDOR-Token, geprüft beim Lizenzserver.</summary>
+public sealed class Lizenz
+{
+    /// <summary>Datei, die statt der Registry die Lizenzdaten hält, wenn das Programm mit eigenem Datenordner läuft.</summary>
+    public static string? RegistryErsatz;
+
+    private readonly string datenOrdner;
+    public Lizenz(string datenOrdner) { this.datenOrdner = datenOrdner; }
+
+    public bool Darf() => throw new NotImplementedException();
+    public Task Nachpruefen() => throw new NotImplementedException();
+    public bool NachpruefenFaellig() => throw new NotImplementedException();
+    public JsonObject Zustand() => throw new NotImplementedException();
+    public Task<(bool, string meldung)> Aktivieren(string token) => throw new NotImplementedException();
+    public void TokenEntfernen() => throw new NotImplementedException();
+    public Task VersionHolen() => throw new NotImplementedException();
+}
+
+/// <summary>Lädt eine neuere Version herunter und startet sie.</summary>
+public sealed class Aktualisierung
+{
+    private readonly Lizenz lizenz;
+    public Aktualisierung(Lizenz lizenz) { this.lizenz = lizenz; }
+
+    public void Aufraeumen() => throw new NotImplementedException();
+    public Task<(bool ok, string meldung, string datei)> Holen(Action<long, long> fortschritt) => throw new NotImplementedException();
+    public (bool, string meldung) Starten(string datei) => throw new NotImplementedException();
+}
