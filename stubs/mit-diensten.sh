@@ -5,6 +5,8 @@
 set -u
 hier=$(cd "$(dirname "$0")" && pwd)
 export LANVINIA_LAUF=$(mktemp -d)
+# Jeder Server nimmt seinen Port als Abstand zu dieser Basis, so laufen zwei Testläufe nebeneinander.
+export LANVINIA_PORTBASIS=${LANVINIA_PORTBASIS:-10000}
 for s in "$hier"/dienste/*.sh; do [ -e "$s" ] && . "$s" start; done
 [ -n "${DISPLAY:-}" ] || set -- xvfb-run -a "$@"
 "$@"; rc=$?
