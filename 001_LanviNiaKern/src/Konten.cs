@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace LanviNia.Kern;
@@ -5,14 +6,38 @@ namespace LanviNia.Kern;
 /// <summary>konten.json im Datenordner.</summary>
 public sealed class Konten
 {
-    private readonly string datenOrdner;
-    public Konten(string datenOrdner) { this.datenOrdner = datenOrdner; }
+    private readonly string datei;
+    public Konten(string datenOrdner) { datei = Path.Combine(datenOrdner, "konten.json"); }
 
-    public List<Konto> Alle() => throw new NotImplementedException();
-    public Konto? Holen(string id) => throw new NotImplementedException();
-    public void Speichern(Konto konto) => throw new NotImplementedException();
-    public void Entfernen(string id) => throw new NotImplementedException();
-    public void Reihenfolge(List<string> ids) => throw new NotImplementedException();
+    /// <summary>Jeder Aufruf liest die Datei neu: so sieht jeder den Stand, den der letzte geschrieben hat.</summary>
+    public List<Konto> Alle()
+    {
+        lock (datei) return File.Exists(datei) ? JsonSerializer.Deserialize<List<Konto>>(File.ReadAllBytes(datei), Dienst.Json) ?? new() : new();
+    }
+
+    public Konto? Holen(string id) => Alle().FirstOrDefault(k => k.Id == id);
+
+    /// <summary>Ersetzt das Konto mit derselben Id an seiner Stelle, ein neues kommt ans Ende.</summary>
+    public void Speichern(Konto konto) => Aendern(l => { var i = l.FindIndex(k => k.Id == konto.Id); if (i < 0) l.Add(konto); else l[i] = konto; });
+
+    public void Entfernen(string id) => Aendern(l => l.RemoveAll(k => k.Id == id));
+
+    /// <summary>Die genannten Konten in dieser Folge vorn, nicht genannte behalten ihre Folge dahinter.</summary>
+    public void Reihenfolge(List<string> ids) => Aendern(l =>
+    {
+        var neu = l.OrderBy(k => ids.IndexOf(k.Id) is var i && i < 0 ? int.MaxValue : i).ToList();
+        l.Clear(); l.AddRange(neu);
+    });
+
+    private void Aendern(Action<List<Konto>> aenderung)
+    {
+        lock (datei)
+        {
+            var l = Alle();
+            aenderung(l);
+            File.WriteAllText(datei, JsonSerializer.Serialize(l, Dienst.Json));
+        }
+    }
 }
 
 public sealed class Konto
@@ -23,7 +48,9 @@ public sealed class Konto
     public string Adresse { get; set; } = "";
     public Server Eingang { get; set; } = new();
     public Server Ausgang { get; set; } = new();
-    [JsonIgnore] public string KennwortKlar => throw new NotImplementedException();
+    /// <summary>Das Kennwort, geschützt mit Kennwort.Schuetzen.</summary>
+    public string KennwortGeschuetzt { get; set; } = "";
+    [JsonIgnore] public string KennwortKlar => Kennwort.Lesen(KennwortGeschuetzt);
 }
 
 public sealed class Server

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace LanviNia.Kern;
 
@@ -6,9 +7,12 @@ namespace LanviNia.Kern;
 public sealed class MailGuard
 {
     private readonly string datenOrdner;
-    public MailGuard(string datenOrdner) { this.datenOrdner = datenOrdner; }
+    /// <summary>Die Verbindung (Adresse und Zugang) liegt im Datenordner.</summary>
+    private readonly string datei;
+    public MailGuard(string datenOrdner) { this.datenOrdner = datenOrdner; datei = Path.Combine(datenOrdner, "mailguard.json"); }
 
-    public string? Adresse => throw new NotImplementedException();
+    /// <summary>Die verbundene Adresse, null ohne Verbindung.</summary>
+    public string? Adresse => File.Exists(datei) ? (string?)JsonNode.Parse(File.ReadAllText(datei))?["adresse"] : null;
     public HashSet<string>? LetzteListe => throw new NotImplementedException();
     public Task<HashSet<string>?> SperrlisteFuerAbruf() => throw new NotImplementedException();
     public Task<HashSet<string>> Sperrliste() => throw new NotImplementedException();
