@@ -49,13 +49,6 @@ public sealed partial class Dienst
     private Task<object> KontoPruefen(JsonObject p) => throw new NotImplementedException();
     private Task<object> KontoSpeichern(JsonObject p) => throw new NotImplementedException();
     private Task<object> SpeicherInfo() => throw new NotImplementedException();
-    private Task<object> AntwortVorlage(long id, string art) => throw new NotImplementedException();
-    private Task<object> WeiterleitenAlsEml(List<long> ids) => throw new NotImplementedException();
-    private Task<object> MailSenden(JsonObject p, bool entwurf) => throw new NotImplementedException();
-    private Task<(string name, MimeEntity teil)> Anhang(long mail, int nr) => throw new NotImplementedException();
-    private Task AnhangSchreiben(MimeEntity teil, Stream ziel) => throw new NotImplementedException();
-    private static string Sicherer(string name) => throw new NotImplementedException();
     private Task<object> SpamCheck() => throw new NotImplementedException();
-    public Task<object> EmlDateienOeffnen(List<string> dateien) => throw new NotImplementedException();
     private object VcfDateienOeffnen(List<string> dateien) => throw new NotImplementedException();
 }
