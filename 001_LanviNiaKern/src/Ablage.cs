@@ -72,6 +72,47 @@ public sealed class Ablage
         Ausfuehren("DELETE FROM ordner WHERE konto=$k", ("$k", konto));
     }
 
-    public Dictionary<string, byte[]> SicherungsDaten() => throw new NotImplementedException();
-    public void SicherungsTabellen(byte[] maildb, bool kontakte, bool kalender) => throw new NotImplementedException();
+    /// <summary>mail.db als stimmige Kopie der offenen Datenbank (SQLite-Backup), dazu einstellungen.json und konten.json.</summary>
+    public Dictionary<string, byte[]> SicherungsDaten()
+    {
+        var kopie = Path.GetTempFileName();
+        try
+        {
+            using (var ziel = new SqliteConnection("Data Source=" + kopie + ";Pooling=False"))
+            {
+                ziel.Open();
+                lock (db) db.BackupDatabase(ziel);
+            }
+            var daten = new Dictionary<string, byte[]> { ["mail.db"] = File.ReadAllBytes(kopie) };
+            foreach (var name in new[] { "einstellungen.json", "konten.json" })
+                if (File.Exists(Path.Combine(Ordner, name))) daten[name] = File.ReadAllBytes(Path.Combine(Ordner, name));
+            return daten;
+        }
+        finally { File.Delete(kopie); }
+    }
+
+    /// <summary>Setzt die Kontakt- oder Kalendertabellen aus einer gesicherten mail.db an die Stelle der jetzigen.</summary>
+    public void SicherungsTabellen(byte[] maildb, bool kontakte, bool kalender)
+    {
+        var datei = Path.GetTempFileName();
+        File.WriteAllBytes(datei, maildb);
+        try
+        {
+            lock (db)
+            {
+                Ausfuehren("ATTACH DATABASE $d AS alt", ("$d", datei));
+                try
+                {
+                    foreach (var t in (kontakte ? KontaktTabellen : []).Concat(kalender ? KalenderTabellen : []))
+                        if (Wert("SELECT COUNT(*) FROM alt.sqlite_master WHERE type='table' AND name=$t", ("$t", t)) is > 0L)
+                        {
+                            Ausfuehren($"DELETE FROM main.{t}");
+                            Ausfuehren($"INSERT INTO main.{t} SELECT * FROM alt.{t}");
+                        }
+                }
+                finally { Ausfuehren("DETACH DATABASE alt"); }
+            }
+        }
+        finally { SqliteConnection.ClearAllPools(); File.Delete(datei); }
+    }
 }
