@@ -33,9 +33,8 @@ public static class GifSuche
 {
     public static async Task<JsonObject> Suchen(Einstellungen einstellungen, string q, int seite, string sprache)
     {
-        string gespeichert = einstellungen.Text("klipySchluessel");
         // Ohne Schlüssel wird nicht gefragt; die Oberfläche zeigt den Hinweis statt der GIFs.
-        if (gespeichert == "" || Kennwort.Lesen(gespeichert) is not { Length: > 0 } schluessel)
+        if (Kennwort.Lesen(einstellungen.Text("klipySchluessel")) is not { Length: > 0 } schluessel)
             return new JsonObject { ["gifs"] = new JsonArray(), ["ohneSchluessel"] = true,
                 ["hinweis"] = "Für die GIF-Suche bitte unter Einstellungen einen KLIPY-Schlüssel eintragen." };
         return await KlipySuchen(schluessel, q, seite, sprache);
@@ -79,7 +78,7 @@ public static class Uebersetzen
     {
         if (schluessel == "") throw new InvalidOperationException("Bitte den DeepL-Schlüssel eintragen.");
         // Schlüssel der kostenlosen Stufe (":fx") gelten nur bei api-free.
-        HttpRequestMessage anfrage = new(HttpMethod.Post, Web.Adresse("LANVINIA_DEEPL", schluessel.EndsWith(":fx") ? "https://api-free.deepl.com" : "https://api.deepl.com") + "/v2/translate")
+        using HttpRequestMessage anfrage = new(HttpMethod.Post, Web.Adresse("LANVINIA_DEEPL", schluessel.EndsWith(":fx") ? "https://api-free.deepl.com" : "https://api.deepl.com") + "/v2/translate")
         { Content = new StringContent(new JsonObject { ["text"] = new JsonArray(text), ["target_lang"] = ziel }.ToJsonString(), Encoding.UTF8, "application/json") };
         anfrage.Headers.TryAddWithoutValidation("Authorization", "DeepL-Auth-Key " + schluessel);
         JsonNode? t = (await Web.Json(await Web.Http.SendAsync(anfrage), "DeepL"))?["translations"]?[0];
