@@ -30,5 +30,4 @@ public sealed partial class Dienst
     private static string Sicherer(string name) => throw new NotImplementedException();
     private Task<object> SpamCheck() => throw new NotImplementedException();
     public Task<object> EmlDateienOeffnen(List<string> dateien) => throw new NotImplementedException();
-    private object VcfDateienOeffnen(List<string> dateien) => throw new NotImplementedException();
 }
