@@ -15,6 +15,8 @@ public sealed class Ablage
         // datei ist relativ zu Ordner, '' solange die Nachricht nicht lokal liegt; datum in Unix-Sekunden.
         "CREATE TABLE IF NOT EXISTS mails(id INTEGER PRIMARY KEY, ordner INTEGER NOT NULL, datei TEXT NOT NULL DEFAULT '', betreff TEXT NOT NULL DEFAULT '', von_name TEXT NOT NULL DEFAULT '', von_adresse TEXT NOT NULL DEFAULT '', datum INTEGER NOT NULL DEFAULT 0, gelesen INTEGER NOT NULL DEFAULT 0, msgid TEXT NOT NULL DEFAULT '')",
         "CREATE TABLE IF NOT EXISTS spam_nichtspam(konto TEXT NOT NULL, nachricht TEXT NOT NULL, UNIQUE(konto, nachricht))",
+        // json: der Kontakt, wie Adressbuch ihn schreibt.
+        "CREATE TABLE IF NOT EXISTS kontakte(id TEXT PRIMARY KEY, json TEXT NOT NULL)",
     };
 
     public Ablage(string datenOrdner)

@@ -165,19 +165,16 @@ public sealed class Adressbuch
             else if (c != '\r') f.Append(c);
         }
         z.Add(f.ToString()); zeilen.Add(z);
-        return zeilen.Skip(1).Select(r => Karte(r.Zip(zeilen[0], (v, h) => (h, Art(h), v))));
+        return zeilen.Skip(1).Select(r => Karte(r.Zip(zeilen[0], (v, h) => (h, h, v))));
     }
 
     /// LDIF (RFC 2849): Sätze durch Leerzeilen getrennt, gefaltete Zeilen, base64-Werte nach „::“.
     private static IEnumerable<Kontakt> Ldif(string text) =>
         Regex.Split(Regex.Replace(text.Replace("\r", ""), @"\n ", ""), @"\n\s*\n").Select(satz => Karte(satz.Split('\n')
-            .Select(z => Regex.Match(z, @"^([\w;-]+)(::?)\s*(.*)$")).Where(m => m.Success).Select(m => (m.Groups[1].Value, Art(m.Groups[1].Value),
+            .Select(z => Regex.Match(z, @"^([\w;-]+)(::?)\s*(.*)$")).Where(m => m.Success).Select(m => (m.Groups[1].Value, m.Groups[1].Value,
                 m.Groups[2].Value == "::" ? Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[3].Value)) : m.Groups[3].Value))));
 
-    // Spaltenköpfe wie „E-Mail-Adresse“ nennen keine Art: privat statt sonst.
-    private static string Art(string kopf) => Kontakt.Art(kopf, true) == "sonst" ? "" : kopf;
-
-    /// Ordnet Felder (Spaltenkopf, Attribut oder vCard-Eigenschaft; Art; Wert) dem Kontakt zu, in dieser Reihenfolge.
+    /// Ordnet Felder (Spaltenkopf, Attribut oder vCard-Eigenschaft; Art, bei CSV und LDIF der Kopf selbst; Wert) dem Kontakt zu, in dieser Reihenfolge.
     private static Kontakt Karte(IEnumerable<(string feld, string art, string wert)> felder)
     {
         var k = new Kontakt();
@@ -185,6 +182,8 @@ public sealed class Adressbuch
         {
             string f = feld.ToLowerInvariant();
             bool F(string muster) => Regex.IsMatch(f, muster);
+            // Ein Kopf wie „E-Mail-Adresse“ nennt keine Art: privat statt sonst.
+            string art2 = art == feld && Kontakt.Art(art, true) == "sonst" ? "" : art;
             // Felder derselben Art (privat, arbeit) bilden eine Anschrift.
             Kontakt.Anschrift A()
             {
@@ -193,12 +192,12 @@ public sealed class Adressbuch
                 return a;
             }
             if (F("type|label|display.+mail|mail.+display")) { }
-            else if (F("mail")) k.Emails.Add(new() { Adresse = v, Art = art });
-            else if (F("phone|tel|mobil|handy|fax|pager")) k.Telefone.Add(new() { Nummer = v, Art = art });
-            else if (F("street|stra(ss|ß)e|adres|address")) { var a = A(); a.Strasse = a.Strasse == "" ? v : a.Strasse + ", " + v; }
+            else if (F("mail")) k.Emails.Add(new() { Adresse = v, Art = art2 });
+            else if (F("phone|tel|mobil|handy|fax|pager")) k.Telefone.Add(new() { Nummer = v, Art = art2 });
             else if (F(@"city|\bort\b|stadt|locality|^l$")) A().Ort = v;
-            else if (F("zip|postal|plz|postleitzahl")) A().Plz = v;
+            else if (F("zip|postal ?code|plz|postleitzahl")) A().Plz = v;
             else if (F(@"country|(?<!bundes)land\b|^c$")) A().Land = v;
+            else if (F("street|stra(ss|ß)e|adres|address( 2)?$")) { var a = A(); a.Strasse = a.Strasse == "" ? v : a.Strasse + ", " + v; }
             else if (F("first|given|vorname")) k.Vorname = v;
             else if (F("last|family|surname|nachname|^sn$")) k.Nachname = v;
             else if (F("^(fn|cn|name|display ?name|anzeigename|full ?name)$")) k.Anzeige = v;
