@@ -15,6 +15,8 @@ public sealed class Ablage
         // datei ist relativ zu Ordner, '' solange die Nachricht nicht lokal liegt; datum in Unix-Sekunden.
         "CREATE TABLE IF NOT EXISTS mails(id INTEGER PRIMARY KEY, ordner INTEGER NOT NULL, datei TEXT NOT NULL DEFAULT '', betreff TEXT NOT NULL DEFAULT '', von_name TEXT NOT NULL DEFAULT '', von_adresse TEXT NOT NULL DEFAULT '', datum INTEGER NOT NULL DEFAULT 0, gelesen INTEGER NOT NULL DEFAULT 0, msgid TEXT NOT NULL DEFAULT '')",
         "CREATE TABLE IF NOT EXISTS spam_nichtspam(konto TEXT NOT NULL, nachricht TEXT NOT NULL, UNIQUE(konto, nachricht))",
+        // json: der Kontakt, wie Adressbuch ihn schreibt.
+        "CREATE TABLE IF NOT EXISTS kontakte(id TEXT PRIMARY KEY, json TEXT NOT NULL)",
         // Kalender: quelle 'lokal', 'abo' (url: die ICS-Adresse), 'caldav' (zugang, url: die Sammlung) oder 'geburtstage'; erinnerung in Minuten vorher.
         "CREATE TABLE IF NOT EXISTS kalender(id TEXT PRIMARY KEY, name TEXT NOT NULL DEFAULT '', farbe TEXT NOT NULL DEFAULT '', quelle TEXT NOT NULL DEFAULT 'lokal', zugang TEXT NOT NULL DEFAULT '', url TEXT NOT NULL DEFAULT '', sichtbar INTEGER NOT NULL DEFAULT 1, ton TEXT NOT NULL DEFAULT '', erinnerung INTEGER)",
         // ics: der VEVENT-Block; href und etag auf dem CalDAV-Server; melden: die eigene Erinnerung als JSON.
