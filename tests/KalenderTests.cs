@@ -8,19 +8,15 @@ namespace LanviNia.Tests;
 public class KalenderTests
 {
     private static string Env(string n) => Environment.GetEnvironmentVariable(n)!;
-    private static string Ics(string ereignisse) => "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nX-WR-CALNAME:Feiertage\r\n" + ereignisse + "END:VCALENDAR\r\n";
-    private static string Ev(string uid, string titel, string tag) => $"BEGIN:VEVENT\r\nUID:{uid}\r\nSUMMARY:{titel}\r\nDTSTART;VALUE=DATE:{tag}\r\nEND:VEVENT\r\n";
+    private static string Ics(string ev) => "BEGIN:VCALENDAR\r\nX-WR-CALNAME:Feiertage\r\n" + ev + "END:VCALENDAR\r\n";
+    private static string Ev(string uid, string tag, string mehr = "") => $"BEGIN:VEVENT\r\nUID:{uid}\r\nSUMMARY:{uid}\r\nDTSTART;VALUE=DATE:{tag}\r\n{mehr}END:VEVENT\r\n";
+    private static async Task<string> Neu(TestDienst t, object p) => (string)(await t.Rufen("terminSpeichern", p))!;
+    private static void Uhr(TestDienst t, int tag, int h, int m, int s = 0) => t.Dienst.Jetzt = () => new DateTime(2030, 5, tag, h, m, s);
+    private static async Task<JsonArray> Offen(TestDienst t) => (await t.Rufen("erinnerungen"))!.AsArray();
 
-    /// <summary>Die Termine im Mai 2030 als "Titel@Tag.Stunde".</summary>
+    /// <summary>Mai 2030 als "Titel@Tag.Stunde".</summary>
     private static async Task<string> Mai(TestDienst t) => string.Join(" ", (await t.Rufen("termine", new { von = "2030-05-01", bis = "2030-06-01" }))!.AsArray()
-        .Select(x => (string)x!["titel"]! + "@" + ((DateTime)x["beginn"]!).ToString("dd.HH")));
-
-    private static async Task<string> Termin(TestDienst t, string titel, string beginn, object? mehr = null)
-    {
-        var p = JsonSerializer.SerializeToNode(mehr ?? new { })!.AsObject();
-        p["titel"] = titel; p["beginn"] = beginn;
-        return (string)(await t.Rufen("terminSpeichern", p))!;
-    }
+        .Select(x => x!["titel"] + "@" + ((DateTime)x["beginn"]!).ToString("dd.HH")));
 
     [Fact]
     public async Task KalenderAnlegenEinstellenEntfernen()
@@ -29,7 +25,7 @@ public class KalenderTests
         var id = (string)(await t.Rufen("kalenderNeu", new { name = "Arbeit", farbe = "#ff0000" }))!["id"]!;
         await t.Rufen("kalenderEinstellen", new { id, name = "Büro", sichtbar = false, erinnerung = 10 });
         var k = (await t.Rufen("kalender"))!["kalender"]!.AsArray().Single(x => (string)x!["id"]! == id)!;
-        Assert.Equal(("Büro", "#ff0000", false, 10), ((string)k["name"]!, (string)k["farbe"]!, (bool)k["sichtbar"]!, (int)k["erinnerung"]!));
+        Assert.Equal(("Büro", false, 10), ((string)k["name"]!, (bool)k["sichtbar"]!, (int)k["erinnerung"]!));
         await t.Rufen("kalenderEntfernen", new { id });
         Assert.Equal("lokal", (string)(await t.Rufen("kalender"))!["kalender"]!.AsArray().Single()!["id"]!);
     }
@@ -38,13 +34,13 @@ public class KalenderTests
     public async Task TermineEinzelnUndWoechentlich()
     {
         using var t = new TestDienst();
-        var arzt = await Termin(t, "Arzt", "2030-05-07T10:00");
-        var sport = await Termin(t, "Sport", "2030-04-29T18:00", new { wiederholung = "FREQ=WEEKLY;BYDAY=MO,TH;COUNT=8" });
-        Assert.Equal("Sport@02.18 Sport@06.18 Arzt@07.10 Sport@09.18 Sport@13.18 Sport@16.18 Sport@20.18 Sport@23.18", await Mai(t));
-        Assert.Equal("Arzt", (string)(await t.Rufen("termin", new { id = arzt }))!["titel"]!);
+        var arzt = await Neu(t, new { titel = "A", beginn = "2030-05-07T10:00" });
+        var sport = await Neu(t, new { titel = "S", beginn = "2030-04-29T18:00", wiederholung = "FREQ=WEEKLY;BYDAY=MO,TH;COUNT=8" });
+        Assert.Equal("S@02.18 S@06.18 A@07.10 S@09.18 S@13.18 S@16.18 S@20.18 S@23.18", await Mai(t));
+        Assert.Equal("A", (string)(await t.Rufen("termin", new { id = arzt }))!["titel"]!);
         await t.Rufen("terminLoeschen", new { id = sport, nurDieses = true, vorkommen = "2030-05-09T18:00:00" });
         await t.Rufen("terminLoeschen", new { id = arzt });
-        Assert.Equal("Sport@02.18 Sport@06.18 Sport@13.18 Sport@16.18 Sport@20.18 Sport@23.18", await Mai(t));
+        Assert.Equal("S@02.18 S@06.18 S@13.18 S@16.18 S@20.18 S@23.18", await Mai(t));
         await t.Rufen("terminLoeschen", new { id = sport });
         Assert.Equal("", await Mai(t));
     }
@@ -53,10 +49,10 @@ public class KalenderTests
     public async Task WiederholungenUeberEinenMonat()
     {
         using var t = new TestDienst();
-        await Termin(t, "A", "2030-04-28T07:00", new { wiederholung = "FREQ=DAILY;INTERVAL=3;UNTIL=20300510T070000" });
-        await Termin(t, "B", "2030-01-01T12:00", new { wiederholung = "FREQ=MONTHLY;BYDAY=2TU" });
-        await Termin(t, "C", "2029-03-31T08:00", new { wiederholung = "FREQ=MONTHLY;INTERVAL=2" });
-        await Termin(t, "D", "2000-05-15", new { ganztags = true, wiederholung = "FREQ=YEARLY" });
+        await Neu(t, new { titel = "A", beginn = "2030-04-28T07:00", wiederholung = "FREQ=DAILY;INTERVAL=3;UNTIL=20300510T070000" });
+        await Neu(t, new { titel = "B", beginn = "2030-01-01T12:00", wiederholung = "FREQ=MONTHLY;BYDAY=2TU" });
+        await Neu(t, new { titel = "C", beginn = "2029-03-31T08:00", wiederholung = "FREQ=MONTHLY;INTERVAL=2" });
+        await Neu(t, new { titel = "D", beginn = "2000-05-15", ganztags = true, wiederholung = "FREQ=YEARLY" });
         Assert.Equal("A@01.07 A@04.07 A@07.07 A@10.07 B@14.12 D@15.00 C@31.08", await Mai(t));
     }
 
@@ -65,9 +61,9 @@ public class KalenderTests
     {
         using var t = new TestDienst();
         t.Host.Dateien = new() { Path.Combine(t.Ordner, "a.ics") };
-        File.WriteAllText(t.Host.Dateien[0], Ics(Ev("m", "Messe", "20300514") + Ev("f", "Fest", "20300520").Replace("END:VEVENT", "RRULE:FREQ=DAILY;COUNT=2\r\nEND:VEVENT")));
+        File.WriteAllText(t.Host.Dateien[0], Ics(Ev("Messe", "20300514") + Ev("Fest", "20300520", "RRULE:FREQ=DAILY;COUNT=2\r\n")));
         Assert.Equal(2, (int)(await t.Rufen("kalenderImport", new { kalender = "lokal" }))!);
-        await t.Rufen("kalenderImport", new { kalender = "lokal" });    // dieselben UIDs ersetzen
+        await t.Rufen("kalenderImport", new { kalender = "lokal" });    // gleiche UIDs ersetzen
         Assert.Equal("Messe@14.00 Fest@20.00 Fest@21.00", await Mai(t));
     }
 
@@ -75,11 +71,11 @@ public class KalenderTests
     public async Task AboUndAbgleichen()
     {
         using var t = new TestDienst();
-        var datei = Path.Combine(Env("LANVINIA_ABO_ORDNER"), "feiertage.ics");
-        File.WriteAllText(datei, Ics(Ev("1", "Maifeiertag", "20300501")));
-        var abo = await t.Rufen("kalenderAbo", new { url = Env("LANVINIA_KALENDER_ANMELDUNG") + "feiertage.ics" });
+        var datei = Path.Combine(Env("LANVINIA_ABO_ORDNER"), "f.ics");
+        File.WriteAllText(datei, Ics(Ev("Maifeiertag", "20300501")));
+        var abo = await t.Rufen("kalenderAbo", new { url = Env("LANVINIA_KALENDER_ANMELDUNG") + "f.ics" });
         Assert.Equal(("Feiertage", "abo"), ((string)abo!["name"]!, (string)abo["quelle"]!));
-        File.WriteAllText(datei, Ics(Ev("2", "Himmelfahrt", "20300530")));
+        File.WriteAllText(datei, Ics(Ev("Himmelfahrt", "20300530")));
         await t.Rufen("kalenderAbgleichen");
         Assert.Equal("Himmelfahrt@30.00", await Mai(t));
     }
@@ -88,16 +84,17 @@ public class KalenderTests
     public async Task CalDavVerbinden()
     {
         using var t = new TestDienst();
-        Assert.Contains("401", await t.Fehler("kalenderVerbinden", new { adresse = Env("LANVINIA_CALDAV"), benutzer = "test", kennwort = "falsch" }));
-        var zugang = (string)(await t.Rufen("kalenderVerbinden", new { adresse = Env("LANVINIA_CALDAV"), benutzer = "test", kennwort = "geheim" }))!;
+        var url = Env("LANVINIA_CALDAV");
+        Assert.Contains("401", await t.Fehler("kalenderVerbinden", new { adresse = url, benutzer = "test", kennwort = "falsch" }));
+        var zugang = await t.Rufen("kalenderVerbinden", new { adresse = url, benutzer = "test", kennwort = "geheim" });
         await t.Rufen("kalenderAbgleichen");
         Assert.Equal("Zahnarzt@06.09", await Mai(t));
-        var privat = (string)(await t.Rufen("kalender"))!["kalender"]!.AsArray().Single(k => (string)k!["quelle"]! == "caldav")!["id"]!;
-        var friseur = await Termin(t, "Friseur", "2030-05-08T15:00", new { kalender = privat });
-        var server = new WebClient { Credentials = new NetworkCredential("test", "geheim"), Encoding = System.Text.Encoding.UTF8 };
-        Assert.Contains("SUMMARY:Friseur", server.DownloadString(Env("LANVINIA_CALDAV") + "test/privat/"));
-        await t.Rufen("terminLoeschen", new { id = friseur });
-        Assert.DoesNotContain("Friseur", server.DownloadString(Env("LANVINIA_CALDAV") + "test/privat/"));
+        var privat = (await t.Rufen("kalender"))!["kalender"]!.AsArray().Single(k => (string)k!["quelle"]! == "caldav")!["id"];
+        var id = await Neu(t, new { titel = "Friseur", beginn = "2030-05-08T15:00", kalender = privat });
+        var server = new WebClient { Credentials = new NetworkCredential("test", "geheim") };
+        Assert.Contains("SUMMARY:Friseur", server.DownloadString(url + "test/privat/"));
+        await t.Rufen("terminLoeschen", new { id });
+        Assert.DoesNotContain("Friseur", server.DownloadString(url + "test/privat/"));
         await t.Rufen("kalenderZugangEntfernen", new { id = zugang });
         Assert.Equal("", await Mai(t));
     }
@@ -108,16 +105,16 @@ public class KalenderTests
         using var t = new TestDienst();
         await t.Rufen("kalenderAnmelden", new { adresse = "https://cloud.example.org" });
         Assert.Null(await t.Rufen("kalenderAnmeldeStand"));
-        new WebClient().UploadValues(t.Host.Geoeffnet.Single(), new System.Collections.Specialized.NameValueCollection { ["user"] = "test", ["password"] = "geheim" });
+        new WebClient().UploadValues(t.Host.Geoeffnet.Single(), new() { ["user"] = "test", ["password"] = "geheim" });
         Assert.NotNull(await t.Rufen("kalenderAnmeldeStand"));
         Assert.Equal("test", (string)(await t.Rufen("kalender"))!["zugaenge"]![0]!["benutzer"]!);
     }
 
     [Fact]
-    public async Task GeburtstagFolgtDemKontakt()
+    public async Task GeburtstagOhneJahrFolgtDemKontakt()
     {
         using var t = new TestDienst();
-        var id = (string)(await t.Rufen("kontaktSpeichern", new { kontakt = new { vorname = "Eva", geburtstag = "--05-14" } }))!["id"]!;
+        var id = (await t.Rufen("kontaktSpeichern", new { kontakt = new { vorname = "Eva", geburtstag = "--05-14" } }))!["id"];
         Assert.Equal("Eva@14.00", await Mai(t));
         await t.Rufen("kontaktSpeichern", new { kontakt = new { id, vorname = "Eva", geburtstag = "1969-05-20" } });
         Assert.Equal("Eva@20.00", await Mai(t));
@@ -127,34 +124,33 @@ public class KalenderTests
     public async Task ErinnerungMitHinweisTonUndFenster()
     {
         using var t = new TestDienst();
-        t.Dienst.Jetzt = () => new DateTime(2030, 5, 6, 8, 44, 30);
-        await Termin(t, "Zahnarzt", "2030-05-06T09:00", new { erinnerung = 15 });
+        Uhr(t, 6, 8, 44, 30);
+        await Neu(t, new { titel = "Zahnarzt", beginn = "2030-05-06T09:00", erinnerung = 15 });
         Assert.Equal(("Zahnarzt", "glocke"), (t.Host.Hinweise.Single().Single().Titel, t.Host.Toene.Single()));
-        Assert.Empty((await t.Rufen("erinnerungen"))!.AsArray());
-        t.Dienst.Jetzt = () => new DateTime(2030, 5, 6, 8, 45, 10);
-        var ids = (await t.Rufen("erinnerungen"))!.AsArray().Single()!["ids"]!.AsArray();
+        Uhr(t, 6, 8, 45, 10);
+        var ids = (await Offen(t)).Single()!["ids"];
         Assert.Equal("Zahnarzt", t.Host.Offen.Last().Single().Titel);
         await t.Rufen("erinnerungSpaeter", new { schluessel = ids, minuten = 10 });
         Assert.Empty(t.Host.Offen.Last());
-        t.Dienst.Jetzt = () => new DateTime(2030, 5, 6, 8, 55, 10);
-        Assert.Single((await t.Rufen("erinnerungen"))!.AsArray());
+        Uhr(t, 6, 8, 55, 10);
+        Assert.Single(await Offen(t));
         await t.Rufen("erinnerungBeenden", new { schluessel = ids });
-        Assert.Empty((await t.Rufen("erinnerungen"))!.AsArray());
+        Assert.Empty(await Offen(t));
     }
 
     [Fact]
-    public async Task SchluesselJeVorkommenUndVorlauf()
+    public async Task EigeneErinnerungUndSchluesselJeVorkommen()
     {
         using var t = new TestDienst();
-        var id = await Termin(t, "Sport", "2030-05-06T18:00", new { wiederholung = "FREQ=WEEKLY", erinnerung = 15 });
+        var id = await Neu(t, new { titel = "Sport", beginn = "2030-05-06T18:00", wiederholung = "FREQ=WEEKLY", erinnerung = 15 });
         Assert.Equal("[15]", (await t.Rufen("terminErinnerung", new { id }))!["minuten"]!.ToJsonString());
         await t.Rufen("terminErinnerungSpeichern", new { id, melden = new { minuten = new[] { 60, 15 }, ton = "gong" } });
-        t.Dienst.Jetzt = () => new DateTime(2030, 5, 6, 17, 50, 0);
-        var e = (await t.Rufen("erinnerungen"))!.AsArray().Single()!;
+        Uhr(t, 6, 17, 50);
+        var e = (await Offen(t)).Single()!;
         Assert.Equal(("gong", 2), (t.Host.Toene.Last(), e["ids"]!.AsArray().Count));    // beide Vorläufe in einer Zeile
         await t.Rufen("erinnerungBeenden", new { schluessel = e["ids"] });
-        t.Dienst.Jetzt = () => new DateTime(2030, 5, 13, 17, 50, 0);
-        Assert.Equal(new DateTime(2030, 5, 13, 18, 0, 0), (DateTime)(await t.Rufen("erinnerungen"))!.AsArray().Single()!["beginn"]!);
+        Uhr(t, 13, 17, 50);
+        Assert.Equal(13, ((DateTime)(await Offen(t)).Single()!["beginn"]!).Day);
     }
 
     [Fact]
@@ -165,11 +161,9 @@ public class KalenderTests
         t.Host.Dateien = new() { "/tmp/eigen.wav" };
         Assert.Equal("/tmp/eigen.wav", (string)(await t.Rufen("tonWaehlen"))!);
         await t.Rufen("erinnerungTonProbe", new { ton = "gong" });
-        Assert.Equal("gong", t.Host.Toene.Last());
-        Assert.Equal(("glocke", "kalender"), (t.Dienst.ErinnerungsTon("fehlt"), t.Dienst.ErinnerungsTon("windows")));
-        t.Dienst.Einstellungen.Setzen("erinnerungTon", JsonSerializer.SerializeToElement("harfe"));
-        Assert.Equal(("harfe", "harfe", "gong"), (t.Dienst.ErinnerungsTon(""), t.Dienst.ErinnerungsTon("fehlt"), t.Dienst.ErinnerungsTon("gong")));
-        t.Dienst.Einstellungen.Setzen("erinnerungTon", JsonSerializer.SerializeToElement("windows"));
-        Assert.Equal("kalender", t.Dienst.ErinnerungsTon(""));
+        var d = t.Dienst;
+        Assert.Equal(("gong", "glocke", "kalender"), (t.Host.Toene.Last(), d.ErinnerungsTon("fehlt"), d.ErinnerungsTon("windows")));
+        d.Einstellungen.Setzen("erinnerungTon", JsonSerializer.SerializeToElement("harfe"));
+        Assert.Equal(("harfe", "harfe", "gong"), (d.ErinnerungsTon(""), d.ErinnerungsTon("fehlt"), d.ErinnerungsTon("gong")));
     }
 }

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 
@@ -13,6 +14,7 @@ public sealed class Kalender
     private readonly Ablage ablage;
     private readonly Adressbuch adressbuch;
     private static readonly HttpClient http = new();
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static readonly XNamespace D = "DAV:", C = "urn:ietf:params:xml:ns:caldav", A = "http://apple.com/ns/ical/";
     /// <summary>Die zuletzt offenen Schlüssel: kommt einer dazu, holt das Erinnerungsfenster sich nach vorn.</summary>
     private HashSet<string> zuletztOffen = new();
@@ -31,7 +33,7 @@ public sealed class Kalender
 
     /// <summary>Vergessen, was zu Vorkommen von vor zwei Wochen beendet oder verschoben wurde.</summary>
     public void Aufraeumen(DateTime jetzt) => ablage.Ausfuehren("DELETE FROM erinnerungen WHERE beginn < $g AND (bis IS NULL OR bis < $t)",
-        ("$g", jetzt.AddDays(-14).ToString("yyyyMMdd'T'HHmm", CultureInfo.InvariantCulture)), ("$t", jetzt.Ticks));
+        ("$g", jetzt.AddDays(-14).ToString("yyyyMMdd'T'HHmm", Inv)), ("$t", jetzt.Ticks));
 
     public List<KalenderZugang> Zugaenge() => ablage.Abfrage("SELECT id, art, adresse, benutzer, fehler FROM kalender_zugaenge")
         .Select(z => new KalenderZugang { Id = (string)z["id"]!, Art = (string)z["art"]!, Adresse = (string)z["adresse"]!, Benutzer = (string)z["benutzer"]!, Fehler = (string)z["fehler"]! }).ToList();
@@ -74,18 +76,18 @@ public sealed class Kalender
         {
             var (minuten, eigenerTon) = Melden(z, k, v);
             List<string> o = new(), n = new();
-            var faellig = DateTime.MaxValue;
+            var faellig = DateTime.MaxValue;     // die früheste Zeit der Zeile
             foreach (var m in minuten.Distinct())
             {
-                var s = z["id"] + "|" + beginn.ToString("yyyyMMdd'T'HHmm", CultureInfo.InvariantCulture) + "|" + m;
+                var s = z["id"] + "|" + beginn.ToString("yyyyMMdd'T'HHmm", Inv) + "|" + m;
                 zustand.TryGetValue(s, out var st);
                 var f = st?["bis"] is long t ? new DateTime(t) : beginn.AddMinutes(-m);
                 if (st?["aus"] is 1L || f > jetzt.AddMinutes(1) || st == null && beginn + (v.Ende - v.Beginn) <= jetzt) continue;
+                if (f < faellig) faellig = f;
                 if (st?["gemeldet"] as long? != f.Ticks) { n.Add(s); Zustand(s, "gemeldet", f.Ticks); }
-                if (f <= jetzt) { o.Add(s); if (f < faellig) faellig = f; }
+                if (f <= jetzt) o.Add(s);
             }
-            Erinnerung E(List<string> l) => new(l, (string)z["id"]!, k.Name, k.Farbe, v.Titel, v.Ort, v.Notiz, beginn, beginn + (v.Ende - v.Beginn), v.Ganztag,
-                faellig == DateTime.MaxValue ? beginn.AddMinutes(-minuten.Max()) : faellig);
+            Erinnerung E(List<string> l) => new(l, (string)z["id"]!, k.Name, k.Farbe, v.Titel, v.Ort, v.Notiz, beginn, beginn + (v.Ende - v.Beginn), v.Ganztag, faellig);
             if (o.Count > 0) offen.Add(E(o));
             if (n.Count > 0) { neu.Add(E(n)); ton ??= eigenerTon; }
         }
@@ -115,11 +117,12 @@ public sealed class Kalender
     /// <summary>Ein Jahrestermin je Kontakt mit Geburtstag; ohne Jahr ("--03-14") beginnt die Reihe im Jahr 2000.</summary>
     public void GeburtstageNeu()
     {
-        var termine = adressbuch.Alle().Select(k => (k, g: k.Geburtstag.Replace("-", ""))).Where(x => x.g.Length is 4 or 8)
-            .Select(x => (x.k, ok: DateTime.TryParseExact(x.g.Length == 4 ? "2000" + x.g : x.g, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d), d))
-            .Where(x => x.ok).Select(x => (new Vevent { Uid = "geburtstag-" + x.k.Id, Titel = x.k.Name, Beginn = x.d, Ende = x.d.AddDays(1), Ganztag = true, Regel = "FREQ=YEARLY" }, "", "")).ToList();
+        var termine = new List<(Vevent, string, string)>();
+        foreach (var k in adressbuch.Alle())
+            if (DateTime.TryParseExact(k.Geburtstag.StartsWith("--") ? "2000-" + k.Geburtstag.Substring(2) : k.Geburtstag, "yyyy-MM-dd", Inv, DateTimeStyles.None, out var d))
+                termine.Add((new Vevent { Uid = "geburtstag-" + k.Id, Titel = k.Name, Beginn = d, Ende = d.AddDays(1), Ganztag = true, Regel = "FREQ=YEARLY" }, "", ""));
         if (termine.Count > 0) ablage.Ausfuehren("INSERT OR IGNORE INTO kalender(id, name, farbe, quelle) VALUES('geburtstage', 'Geburtstage', '#d04f8f', 'geburtstage')");
-        Ersetzen("geburtstage", termine.Select(t => (t.Item1, t.Item2, t.Item3)));
+        Ersetzen("geburtstage", termine);
     }
 
     /// <summary>Die Vorkommen sichtbarer Kalender von bis ausschließlich bis.</summary>
@@ -236,8 +239,8 @@ public sealed class Kalender
             if (p.TryGetPropertyValue(f, out var w))
                 ablage.Ausfuehren($"UPDATE kalender SET {f}=$w WHERE id=$i", ("$i", id), ("$w", w?.GetValueKind() switch
                 {
-                    System.Text.Json.JsonValueKind.True => 1L, System.Text.Json.JsonValueKind.False => 0L,
-                    System.Text.Json.JsonValueKind.Number => (long)w, _ => (string?)w
+                    JsonValueKind.True => 1L, JsonValueKind.False => 0L,
+                    JsonValueKind.Number => (long)w, _ => (string?)w
                 }));
         return Kal(id);
     }
@@ -339,7 +342,7 @@ public sealed class Kalender
 
     private static string Abruf(string url) => url.StartsWith("webcal:", StringComparison.OrdinalIgnoreCase) ? "https:" + url.Substring(7) : url;
 
-    private static DateTime Zeit(string s) => DateTime.Parse(s, CultureInfo.InvariantCulture);
+    private static DateTime Zeit(string s) => DateTime.Parse(s, Inv);
 
     private (string, string) Anmeldung(string zugang)
     {
