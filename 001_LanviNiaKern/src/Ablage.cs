@@ -19,8 +19,8 @@ public sealed class Ablage
         "CREATE TABLE IF NOT EXISTS kontakte(id TEXT PRIMARY KEY, json TEXT NOT NULL)",
         // Kalender: quelle 'lokal', 'abo' (url: die ICS-Adresse), 'caldav' (zugang, url: die Sammlung) oder 'geburtstage'; erinnerung in Minuten vorher.
         "CREATE TABLE IF NOT EXISTS kalender(id TEXT PRIMARY KEY, name TEXT NOT NULL DEFAULT '', farbe TEXT NOT NULL DEFAULT '', quelle TEXT NOT NULL DEFAULT 'lokal', zugang TEXT NOT NULL DEFAULT '', url TEXT NOT NULL DEFAULT '', sichtbar INTEGER NOT NULL DEFAULT 1, ton TEXT NOT NULL DEFAULT '', erinnerung INTEGER)",
-        // ics: der VEVENT-Block; href und etag auf dem CalDAV-Server; melden: die eigene Erinnerung als JSON.
-        "CREATE TABLE IF NOT EXISTS termine(id TEXT PRIMARY KEY, kalender TEXT NOT NULL, uid TEXT NOT NULL, ics TEXT NOT NULL, href TEXT NOT NULL DEFAULT '', etag TEXT NOT NULL DEFAULT '', melden TEXT)",
+        // ics: der VEVENT-Block; href: seine Adresse auf dem CalDAV-Server; melden: die eigene Erinnerung als JSON.
+        "CREATE TABLE IF NOT EXISTS termine(id TEXT PRIMARY KEY, kalender TEXT NOT NULL, uid TEXT NOT NULL, ics TEXT NOT NULL, href TEXT NOT NULL DEFAULT '', melden TEXT)",
         // Zustand je Erinnerung: beendet, verschoben bis (Ticks), gemeldet für (Ticks); beginn des Vorkommens zum Aufräumen.
         "CREATE TABLE IF NOT EXISTS erinnerungen(schluessel TEXT PRIMARY KEY, beginn TEXT NOT NULL DEFAULT '', aus INTEGER NOT NULL DEFAULT 0, bis INTEGER, gemeldet INTEGER)",
         "CREATE TABLE IF NOT EXISTS kalender_zugaenge(id TEXT PRIMARY KEY, art TEXT NOT NULL, adresse TEXT NOT NULL, benutzer TEXT NOT NULL, kennwort TEXT NOT NULL, fehler TEXT NOT NULL DEFAULT '')",

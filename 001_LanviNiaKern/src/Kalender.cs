@@ -35,14 +35,11 @@ public sealed class Kalender
     public void Aufraeumen(DateTime jetzt) => ablage.Ausfuehren("DELETE FROM erinnerungen WHERE beginn < $g AND (bis IS NULL OR bis < $t)",
         ("$g", jetzt.AddDays(-14).ToString("yyyyMMdd'T'HHmm", Inv)), ("$t", jetzt.Ticks));
 
-    public List<KalenderZugang> Zugaenge() => ablage.Abfrage("SELECT id, art, adresse, benutzer, fehler FROM kalender_zugaenge")
-        .Select(z => new KalenderZugang { Id = (string)z["id"]!, Art = (string)z["art"]!, Adresse = (string)z["adresse"]!, Benutzer = (string)z["benutzer"]!, Fehler = (string)z["fehler"]! }).ToList();
+    public List<KalenderZugang> Zugaenge() => ablage.Abfrage("SELECT * FROM kalender_zugaenge")
+        .Select(z => new KalenderZugang((string)z["id"]!, (string)z["art"]!, (string)z["adresse"]!, (string)z["benutzer"]!, (string)z["fehler"]!)).ToList();
 
-    public List<Eintrag> Alle() => ablage.Abfrage("SELECT * FROM kalender ORDER BY quelle<>'lokal', name").Select(z => new Eintrag
-    {
-        Id = (string)z["id"]!, Name = (string)z["name"]!, Farbe = (string)z["farbe"]!, Quelle = (string)z["quelle"]!, Zugang = (string)z["zugang"]!,
-        Url = (string)z["url"]!, Sichtbar = (long)z["sichtbar"]! != 0, Ton = (string)z["ton"]!, Erinnerung = z["erinnerung"] is long e ? (int)e : null
-    }).ToList();
+    public List<Eintrag> Alle() => ablage.Abfrage("SELECT * FROM kalender ORDER BY quelle<>'lokal', name").Select(z => new Eintrag((string)z["id"]!, (string)z["name"]!,
+        (string)z["farbe"]!, (string)z["quelle"]!, (string)z["zugang"]!, (string)z["url"]!, (long)z["sichtbar"]! != 0, (string)z["ton"]!, z["erinnerung"] is long e ? (int)e : null)).ToList();
 
     private Eintrag Kal(string id) => Alle().FirstOrDefault(k => k.Id == id) ?? throw new InvalidOperationException("Diesen Kalender gibt es nicht mehr.");
 
@@ -53,12 +50,12 @@ public sealed class Kalender
         foreach (var k in Alle().Where(k => k.Quelle is "abo" or "caldav"))
             try
             {
-                if (k.Quelle == "abo") { Ersetzen(k.Id, Vevent.Lesen(await http.GetStringAsync(Abruf(k.Url))).Select(v => (v, "", ""))); continue; }
+                if (k.Quelle == "abo") { Ersetzen(k.Id, Vevent.Lesen(await http.GetStringAsync(Abruf(k.Url))).Select(v => (v, ""))); continue; }
                 var an = Anmeldung(k.Zugang);
-                var antworten = await Antworten(await Dav("REPORT", k.Url, an, "<c:calendar-query " + Ns + "><d:prop><d:getetag/><c:calendar-data/></d:prop>"
+                var antworten = await Antworten(await Dav("REPORT", k.Url, an, "<c:calendar-query " + Ns + "><d:prop><c:calendar-data/></d:prop>"
                     + "<c:filter><c:comp-filter name=\"VCALENDAR\"><c:comp-filter name=\"VEVENT\"/></c:comp-filter></c:filter></c:calendar-query>", "1"));
                 Ersetzen(k.Id, antworten.SelectMany(r => Vevent.Lesen(Text(r, C + "calendar-data"))
-                    .Select(v => (v, new Uri(new Uri(k.Url), Text(r, D + "href")).ToString(), Text(r, D + "getetag")))));
+                    .Select(v => (v, new Uri(new Uri(k.Url), Text(r, D + "href")).ToString()))));
             }
             catch (Exception ex) { ablage.Ausfuehren("UPDATE kalender_zugaenge SET fehler=$f WHERE id=$i", ("$f", Fehler.Text(ex)), ("$i", k.Zugang)); }
     }
@@ -117,10 +114,10 @@ public sealed class Kalender
     /// <summary>Ein Jahrestermin je Kontakt mit Geburtstag; ohne Jahr ("--03-14") beginnt die Reihe im Jahr 2000.</summary>
     public void GeburtstageNeu()
     {
-        var termine = new List<(Vevent, string, string)>();
+        var termine = new List<(Vevent, string)>();
         foreach (var k in adressbuch.Alle())
             if (DateTime.TryParseExact(k.Geburtstag.StartsWith("--") ? "2000-" + k.Geburtstag.Substring(2) : k.Geburtstag, "yyyy-MM-dd", Inv, DateTimeStyles.None, out var d))
-                termine.Add((new Vevent { Uid = "geburtstag-" + k.Id, Titel = k.Name, Beginn = d, Ende = d.AddDays(1), Ganztag = true, Regel = "FREQ=YEARLY" }, "", ""));
+                termine.Add((new Vevent { Uid = "geburtstag-" + k.Id, Titel = k.Name, Beginn = d, Ende = d.AddDays(1), Ganztag = true, Regel = "FREQ=YEARLY" }, ""));
         if (termine.Count > 0) ablage.Ausfuehren("INSERT OR IGNORE INTO kalender(id, name, farbe, quelle) VALUES('geburtstage', 'Geburtstage', '#d04f8f', 'geburtstage')");
         Ersetzen("geburtstage", termine);
     }
@@ -139,11 +136,9 @@ public sealed class Kalender
                     foreach (var b in v.Vorkommen(von, bis)) yield return (z, k, v, b);
     }
 
-    private Dictionary<string, object?>? Zeile(string id) => ablage.Abfrage("SELECT * FROM termine WHERE id=$i", ("$i", id)).FirstOrDefault();
-
     private (Dictionary<string, object?> z, Vevent v) Lesen(string id)
     {
-        var z = Zeile(id) ?? throw new InvalidOperationException("Diesen Termin gibt es nicht mehr.");
+        var z = ablage.Abfrage("SELECT * FROM termine WHERE id=$i", ("$i", id)).FirstOrDefault() ?? throw new InvalidOperationException("Diesen Termin gibt es nicht mehr.");
         return (z, Vevent.Lesen((string)z["ics"]!)[0]);
     }
 
@@ -186,29 +181,27 @@ public sealed class Kalender
     private async Task<string> Speichern(string kal, string uid, string ics, string href)
     {
         var k = Kal(kal);
-        var etag = "";
         if (k.Quelle == "caldav")
         {
             if (href == "") href = k.Url.TrimEnd('/') + "/" + Uri.EscapeDataString(uid) + ".ics";
             var a = await Dav("PUT", href, Anmeldung(k.Zugang), "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//LanviNia//DE\r\n" + ics + "END:VCALENDAR\r\n", typ: "text/calendar");
             a.EnsureSuccessStatusCode();
-            etag = a.Headers.ETag?.Tag ?? "";
         }
-        return Ablegen(kal, uid, ics, href, etag);
+        return Ablegen(kal, uid, ics, href);
     }
 
-    private string Ablegen(string kal, string uid, string ics, string href, string etag)
+    private string Ablegen(string kal, string uid, string ics, string href)
     {
         var id = ablage.Wert("SELECT id FROM termine WHERE kalender=$k AND uid=$u", ("$k", kal), ("$u", uid)) as string ?? Guid.NewGuid().ToString("N");
-        ablage.Ausfuehren("INSERT INTO termine(id, kalender, uid, ics, href, etag) VALUES($i, $k, $u, $t, $h, $e) ON CONFLICT(id) DO UPDATE SET ics=$t, href=$h, etag=$e",
-            ("$i", id), ("$k", kal), ("$u", uid), ("$t", ics), ("$h", href), ("$e", etag));
+        ablage.Ausfuehren("INSERT INTO termine(id, kalender, uid, ics, href) VALUES($i, $k, $u, $t, $h) ON CONFLICT(id) DO UPDATE SET ics=$t, href=$h",
+            ("$i", id), ("$k", kal), ("$u", uid), ("$t", ics), ("$h", href));
         return id;
     }
 
     /// <summary>Der Kalender hält genau diese Termine; was fehlt, fällt weg, eigene Erinnerungen der übrigen bleiben.</summary>
-    private void Ersetzen(string kal, IEnumerable<(Vevent v, string href, string etag)> termine)
+    private void Ersetzen(string kal, IEnumerable<(Vevent v, string href)> termine)
     {
-        var bleiben = new HashSet<string>(termine.Select(t => Ablegen(kal, t.v.Uid, t.v.Roh != "" ? t.v.Roh : t.v.Schreiben(), t.href, t.etag)));
+        var bleiben = new HashSet<string>(termine.Select(t => Ablegen(kal, t.v.Uid, t.v.Roh != "" ? t.v.Roh : t.v.Schreiben(), t.href)));
         foreach (var z in ablage.Abfrage("SELECT id FROM termine WHERE kalender=$k", ("$k", kal)))
             if (!bleiben.Contains((string)z["id"]!)) ablage.Ausfuehren("DELETE FROM termine WHERE id=$i", ("$i", z["id"]));
     }
@@ -327,7 +320,7 @@ public sealed class Kalender
         if (name == "") name = System.Text.RegularExpressions.Regex.Match(ics, @"X-WR-CALNAME:(.*?)\r?\n").Groups[1].Value is { Length: > 0 } n ? n : new Uri(Abruf(url)).Host;
         var id = Guid.NewGuid().ToString("N");
         ablage.Ausfuehren("INSERT INTO kalender(id, name, farbe, quelle, url) VALUES($i, $n, $f, 'abo', $u)", ("$i", id), ("$n", name), ("$f", farbe), ("$u", url));
-        Ersetzen(id, Vevent.Lesen(ics).Select(v => (v, "", "")));
+        Ersetzen(id, Vevent.Lesen(ics).Select(v => (v, "")));
         return Kal(id);
     }
 
@@ -377,34 +370,15 @@ public sealed class Kalender
     private static string Text(XElement? r, XName name, XName? unter = null) =>
         (unter == null ? r?.Descendants(name) : r?.Descendants(unter).Elements(name))?.FirstOrDefault()?.Value ?? "";
 
-    public sealed class Eintrag
-    {
-        public string Id { get; set; } = "";
-        public string Name { get; set; } = "";
-        public string Farbe { get; set; } = "";
-        /// <summary>"lokal", "abo", "caldav" oder "geburtstage".</summary>
-        public string Quelle { get; set; } = "";
-        public string Zugang { get; set; } = "";
-        public string Url { get; set; } = "";
-        public bool Sichtbar { get; set; } = true;
-        public string Ton { get; set; } = "";
-        /// <summary>Vorgabe für Termine ohne Erinnerung: Minuten vorher.</summary>
-        public int? Erinnerung { get; set; }
-    }
+    /// <summary>Ein Kalender; Quelle "lokal", "abo", "caldav" oder "geburtstage", Erinnerung: Minuten vorher für Termine ohne eigene.</summary>
+    public sealed record Eintrag(string Id, string Name, string Farbe, string Quelle, string Zugang, string Url, bool Sichtbar, string Ton, int? Erinnerung);
 
     public sealed record Stand(string? Ton, List<Erinnerung> Neu, List<Erinnerung> Offen, bool Vorholen);
 }
 
-public sealed class KalenderZugang
-{
-    public string Id { get; set; } = "";
-    public string Art { get; set; } = "";
-    public string Adresse { get; set; } = "";
-    public string Benutzer { get; set; } = "";
-    public string Fehler { get; set; } = "";
-}
+public sealed record KalenderZugang(string Id, string Art, string Adresse, string Benutzer, string Fehler);
 
-/// <summary>Die mitgelieferten Töne: Toene/&lt;Id&gt;.wav neben dem Programm.</summary>
+/// <summary>Die mitgelieferten Töne: toene/&lt;Id&gt;.wav neben dem Programm (stille Platzhalter).</summary>
 public static class LanvedorToene
 {
     public sealed record Ton(string Id, string De, string En);
