@@ -11,9 +11,16 @@ public sealed class Ablage
     /// <summary>Beim Öffnen angelegt, was fehlt. Rollen der Ordner: 'posteingang', 'papierkorb', 'spam', 'archiv' und die übrigen.</summary>
     private static readonly string[] Schema =
     {
-        "CREATE TABLE IF NOT EXISTS ordner(id INTEGER PRIMARY KEY, konto TEXT NOT NULL, pfad TEXT NOT NULL, rolle TEXT NOT NULL DEFAULT '', sichtbar INTEGER NOT NULL DEFAULT 1, UNIQUE(konto, pfad))",
+        "CREATE TABLE IF NOT EXISTS ordner(id INTEGER PRIMARY KEY, konto TEXT NOT NULL, pfad TEXT NOT NULL, rolle TEXT NOT NULL DEFAULT '', sichtbar INTEGER NOT NULL DEFAULT 1, " +
+            // UIDVALIDITY des Servers beim letzten Abgleich: ändert sie sich, gelten die gespeicherten UIDs nicht mehr.
+            "uidvalidity INTEGER NOT NULL DEFAULT 0, " +
+            "UNIQUE(konto, pfad))",
         // datei ist relativ zu Ordner, '' solange die Nachricht nicht lokal liegt; datum in Unix-Sekunden.
-        "CREATE TABLE IF NOT EXISTS mails(id INTEGER PRIMARY KEY, ordner INTEGER NOT NULL, datei TEXT NOT NULL DEFAULT '', betreff TEXT NOT NULL DEFAULT '', von_name TEXT NOT NULL DEFAULT '', von_adresse TEXT NOT NULL DEFAULT '', datum INTEGER NOT NULL DEFAULT 0, gelesen INTEGER NOT NULL DEFAULT 0, msgid TEXT NOT NULL DEFAULT '')",
+        // AUTOINCREMENT: eine neue Mail bekommt nie die id einer gelöschten, NeueMelden zählt auf steigende ids.
+        "CREATE TABLE IF NOT EXISTS mails(id INTEGER PRIMARY KEY AUTOINCREMENT, ordner INTEGER NOT NULL, datei TEXT NOT NULL DEFAULT '', betreff TEXT NOT NULL DEFAULT '', von_name TEXT NOT NULL DEFAULT '', von_adresse TEXT NOT NULL DEFAULT '', datum INTEGER NOT NULL DEFAULT 0, gelesen INTEGER NOT NULL DEFAULT 0, msgid TEXT NOT NULL DEFAULT '', " +
+            // UID der Nachricht in ihrem Ordner auf dem Server; markiert ist \Flagged.
+            "uid INTEGER NOT NULL DEFAULT 0, " +
+            "markiert INTEGER NOT NULL DEFAULT 0)",
         "CREATE TABLE IF NOT EXISTS spam_nichtspam(konto TEXT NOT NULL, nachricht TEXT NOT NULL, UNIQUE(konto, nachricht))",
     };
 

@@ -43,12 +43,6 @@ public sealed partial class Dienst
         return new { status = (string?)z["status"], probeTage = (int?)z["probeTage"], darf = (bool?)z["darf"], token = (string?)z["token"] != "" };
     }
     private object UpdateInfo() => throw new NotImplementedException();
-    private object Liste(JsonObject p) => throw new NotImplementedException();
-    private Task<object> MailInfo(long id) => throw new NotImplementedException();
-    private Task<object> KontoSuchen(JsonObject p) => throw new NotImplementedException();
-    private Task<object> KontoPruefen(JsonObject p) => throw new NotImplementedException();
-    private Task<object> KontoSpeichern(JsonObject p) => throw new NotImplementedException();
-    private Task<object> SpeicherInfo() => throw new NotImplementedException();
     private Task<object> AntwortVorlage(long id, string art) => throw new NotImplementedException();
     private Task<object> WeiterleitenAlsEml(List<long> ids) => throw new NotImplementedException();
     private Task<object> MailSenden(JsonObject p, bool entwurf) => throw new NotImplementedException();

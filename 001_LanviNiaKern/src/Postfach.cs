@@ -1,14 +1,22 @@
 using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Search;
 using MailKit.Security;
 using MimeKit;
 
 namespace LanviNia.Kern;
 
-/// <summary>Ein Konto auf dem IMAP-Server, abgelegt in der Ablage.</summary>
+/// <summary>
+/// Ein Konto auf dem IMAP-Server, abgelegt in der Ablage. Alle Aufträge teilen eine Verbindung und laufen unter
+/// einer Sperre nacheinander; das Warten auf neue Mail (IDLE) hält eine zweite.
+/// </summary>
 public sealed class Postfach : IDisposable
 {
     private Konto konto;
     private readonly Ablage ablage;
+    private readonly SemaphoreSlim sperre = new(1, 1);
+    private ImapClient? imap;
+    private CancellationTokenSource? warten;
 
     public event Action<string, int, int>? SicherungsFortschritt;
     public event Action<string, long>? Geaendert;
@@ -16,26 +24,363 @@ public sealed class Postfach : IDisposable
 
     public Postfach(Konto konto, Ablage ablage) { this.konto = konto; this.ablage = ablage; }
 
-    public static SecureSocketOptions Art(string sicher) => throw new NotImplementedException();
-    public Task OrdnerAbgleichen() => throw new NotImplementedException();
-    public Task<int> Abgleichen(long ordner) => throw new NotImplementedException();
-    public void WartenStarten() => throw new NotImplementedException();
-    public Task Laden(long mail) => throw new NotImplementedException();
-    public Task<int> Anhaengen(long ordner, List<(MimeMessage, MessageFlags, DateTimeOffset)> nachrichten) => throw new NotImplementedException();
-    public Task<List<(MimeMessage nachricht, MessageFlags flags, DateTimeOffset datum)>> Holen(List<long> ids) => throw new NotImplementedException();
-    public Task Kennzeichen(List<long> ids, string art, bool an) => throw new NotImplementedException();
-    public Task<int> Verschieben(List<long> ids, long ziel) => throw new NotImplementedException();
-    public Task Endgueltig(List<long> ids) => throw new NotImplementedException();
-    public Task<int> Loeschen(List<long> ids) => throw new NotImplementedException();
-    public Task<object> OrdnerAbos() => throw new NotImplementedException();
-    public Task AbosSetzen(HashSet<string> pfade) => throw new NotImplementedException();
-    public Task<int> OrdnerLeeren(long ordner, long? papierkorb) => throw new NotImplementedException();
-    public Task OrdnerLoeschen(long ordner) => throw new NotImplementedException();
-    public Task<object> OrdnerAnlegen(string name) => throw new NotImplementedException();
+    /// <summary>Die Einstellung "Sicher" eines Servers: "ssl" (gleich verschlüsselt), "starttls", "keine"; sonst wählt MailKit nach dem Port.</summary>
+    public static SecureSocketOptions Art(string sicher) => sicher.ToLowerInvariant() switch
+    {
+        "ssl" => SecureSocketOptions.SslOnConnect,
+        "starttls" => SecureSocketOptions.StartTls,
+        "keine" => SecureSocketOptions.None,
+        _ => SecureSocketOptions.Auto,
+    };
+
+    /// <summary>Eine angemeldete Verbindung zum Posteingangsserver des Kontos.</summary>
+    internal static async Task<ImapClient> Verbinden(Konto k, CancellationToken ct = default)
+    {
+        var c = new ImapClient { Timeout = 60_000 };
+        try
+        {
+            await c.ConnectAsync(k.Eingang.Host, k.Eingang.Port, Art(k.Eingang.Sicher), ct);
+            await c.AuthenticateAsync(k.Eingang.Benutzer, k.KennwortKlar, ct);
+            return c;
+        }
+        catch { c.Dispose(); throw; }
+    }
+
+    /// <summary>Führt einen Auftrag auf der gemeinsamen Verbindung aus; eine abgerissene wird beim nächsten neu aufgebaut.</summary>
+    private async Task<T> Mit<T>(Func<ImapClient, Task<T>> auftrag)
+    {
+        await sperre.WaitAsync();
+        try
+        {
+            if (imap is not { IsConnected: true, IsAuthenticated: true }) { imap?.Dispose(); imap = null; imap = await Verbinden(konto); }
+            return await auftrag(imap);
+        }
+        catch (Exception ex) when (ex is IOException or ImapProtocolException or ServiceNotConnectedException) { imap?.Dispose(); imap = null; throw; }
+        finally { sperre.Release(); }
+    }
+
+    private Task Mit(Func<ImapClient, Task> auftrag) => Mit(async c => { await auftrag(c); return true; });
+
+    private string Pfad(long ordner) => ablage.Wert("SELECT pfad FROM ordner WHERE id=$o AND konto=$k", ("$o", ordner), ("$k", konto.Id)) as string
+        ?? throw new InvalidOperationException("Der Ordner fehlt.");
+
+    private async Task<IMailFolder> Oeffnen(ImapClient c, long ordner, FolderAccess zugriff)
+    {
+        var f = await c.GetFolderAsync(Pfad(ordner));
+        await f.OpenAsync(zugriff);
+        return f;
+    }
+
+    /// <summary>Die Mails je Ordner mit ihren UIDs; was nicht mehr gespeichert ist, fällt weg.</summary>
+    private List<(long ordner, List<(long id, UniqueId uid)> mails)> NachOrdner(IEnumerable<long> ids) => ids
+        .SelectMany(id => ablage.Abfrage("SELECT id, ordner, uid FROM mails WHERE id=$i", ("$i", id)))
+        .GroupBy(z => (long)z["ordner"]!)
+        .Select(g => (g.Key, g.Select(z => ((long)z["id"]!, new UniqueId((uint)(long)z["uid"]!))).ToList())).ToList();
+
+    /// <summary>Löscht Mails samt ihrer lokalen Datei; bedingung ist fester Text mit dem Wert $w.</summary>
+    private void Entfernen(string bedingung, long wert)
+    {
+        foreach (var m in ablage.Abfrage("SELECT datei FROM mails WHERE datei<>'' AND " + bedingung, ("$w", wert)))
+            try { File.Delete(Path.Combine(ablage.Ordner, (string)m["datei"]!)); } catch { }
+        ablage.Ausfuehren("DELETE FROM mails WHERE " + bedingung, ("$w", wert));
+    }
+
+    private static async Task<(List<IMailFolder> alle, HashSet<string> abos)> Ordnerliste(ImapClient c)
+    {
+        var ns = c.PersonalNamespaces[0];
+        var alle = (await c.GetFoldersAsync(ns)).Where(f => (f.Attributes & (FolderAttributes.NoSelect | FolderAttributes.NonExistent)) == 0).ToList();
+        return (alle, (await c.GetFoldersAsync(ns, true)).Select(f => f.FullName).ToHashSet());
+    }
+
+    private static string Rolle(IMailFolder f) =>
+        f.FullName.Equals("INBOX", StringComparison.OrdinalIgnoreCase) ? "posteingang"
+        : f.Attributes.HasFlag(FolderAttributes.Trash) ? "papierkorb"
+        : f.Attributes.HasFlag(FolderAttributes.Junk) ? "spam"
+        : f.Attributes.HasFlag(FolderAttributes.Archive) ? "archiv"
+        : f.Attributes.HasFlag(FolderAttributes.Sent) ? "gesendet"
+        : f.Attributes.HasFlag(FolderAttributes.Drafts) ? "entwuerfe" : "";
+
+    /// <summary>Die Rolle nach dem Namen, für Server ohne Special-Use-Kennzeichen.</summary>
+    private static string NamensRolle(string name) => name.ToLowerInvariant() switch
+    {
+        "trash" or "deleted items" or "deleted messages" or "papierkorb" or "gelöschte elemente" or "gelöschte objekte" => "papierkorb",
+        "junk" or "spam" or "junk e-mail" or "junk-e-mail" => "spam",
+        "archive" or "archiv" => "archiv",
+        "sent" or "sent items" or "sent messages" or "gesendet" or "gesendete elemente" or "gesendete objekte" => "gesendet",
+        "drafts" or "entwürfe" => "entwuerfe",
+        _ => "",
+    };
+
+    /// <summary>
+    /// Übernimmt die Ordner des Servers mit ihrer Rolle, jede Rolle höchstens einmal: Special-Use vor dem Namen.
+    /// Sichtbar sind abonnierte Ordner und immer der Posteingang. Ordner, die der Server nicht mehr hat, gehen mit ihren Mails.
+    /// </summary>
+    public Task OrdnerAbgleichen() => Mit(async c =>
+    {
+        var (alle, abos) = await Ordnerliste(c);
+        var rollen = alle.ToDictionary(f => f.FullName, Rolle);
+        foreach (var f in alle)
+            if (rollen[f.FullName] == "" && NamensRolle(f.Name) is { Length: > 0 } r && !rollen.ContainsValue(r)) rollen[f.FullName] = r;
+        foreach (var f in alle)
+            ablage.Ausfuehren("INSERT INTO ordner(konto, pfad, rolle, sichtbar) VALUES($k, $p, $r, $s) ON CONFLICT(konto, pfad) DO UPDATE SET rolle=$r, sichtbar=$s",
+                ("$k", konto.Id), ("$p", f.FullName), ("$r", rollen[f.FullName]), ("$s", abos.Contains(f.FullName) || rollen[f.FullName] == "posteingang" ? 1 : 0));
+        foreach (var o in ablage.Abfrage("SELECT id, pfad FROM ordner WHERE konto=$k", ("$k", konto.Id)))
+            if (!rollen.ContainsKey((string)o["pfad"]!)) OrdnerWeg((long)o["id"]!);
+    });
+
+    private void OrdnerWeg(long ordner)
+    {
+        Entfernen("ordner=$w", ordner);
+        ablage.Ausfuehren("DELETE FROM ordner WHERE id=$o", ("$o", ordner));
+    }
+
+    /// <summary>
+    /// Holt die Köpfe neuer Mails eines Ordners, übernimmt geänderte Kennzeichen und entfernt, was der Server nicht mehr
+    /// hat. Liefert die Zahl der neuen.
+    /// </summary>
+    public Task<int> Abgleichen(long ordner) => Mit(async c =>
+    {
+        var f = await Oeffnen(c, ordner, FolderAccess.ReadOnly);
+        if (ablage.Wert("SELECT uidvalidity FROM ordner WHERE id=$o", ("$o", ordner)) is long v && v != f.UidValidity)
+        {
+            Entfernen("ordner=$w", ordner);
+            ablage.Ausfuehren("UPDATE ordner SET uidvalidity=$v WHERE id=$o", ("$v", (long)f.UidValidity), ("$o", ordner));
+        }
+        var stand = f.Count == 0 ? new List<IMessageSummary>() : await f.FetchAsync(0, -1, MessageSummaryItems.UniqueId | MessageSummaryItems.Flags);
+        var lokal = ablage.Abfrage("SELECT id, uid, gelesen, markiert FROM mails WHERE ordner=$o", ("$o", ordner)).ToDictionary(z => (uint)(long)z["uid"]!);
+        var da = stand.Select(s => s.UniqueId.Id).ToHashSet();
+        foreach (var z in lokal.Where(z => !da.Contains(z.Key))) Entfernen("id=$w", (long)z.Value["id"]!);
+        foreach (var s in stand)
+            if (lokal.TryGetValue(s.UniqueId.Id, out var z) && ((long)z["gelesen"]! != Kennung(s.Flags, MessageFlags.Seen) || (long)z["markiert"]! != Kennung(s.Flags, MessageFlags.Flagged)))
+                ablage.Ausfuehren("UPDATE mails SET gelesen=$g, markiert=$m WHERE id=$i",
+                    ("$g", Kennung(s.Flags, MessageFlags.Seen)), ("$m", Kennung(s.Flags, MessageFlags.Flagged)), ("$i", z["id"]));
+        var neu = stand.Where(s => !lokal.ContainsKey(s.UniqueId.Id)).Select(s => s.UniqueId).ToList();
+        if (neu.Count == 0) return 0;
+        var koepfe = await f.FetchAsync(neu, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.Flags | MessageSummaryItems.InternalDate);
+        foreach (var s in koepfe.OrderBy(s => s.UniqueId.Id))
+        {
+            var von = s.Envelope.From.Mailboxes.FirstOrDefault();
+            ablage.Ausfuehren("INSERT INTO mails(ordner, uid, betreff, von_name, von_adresse, datum, gelesen, markiert, msgid) VALUES($o, $u, $b, $n, $a, $d, $g, $m, $i)",
+                ("$o", ordner), ("$u", (long)s.UniqueId.Id), ("$b", s.Envelope.Subject ?? ""), ("$n", von?.Name ?? ""), ("$a", von?.Address ?? ""),
+                ("$d", (s.Envelope.Date ?? s.InternalDate ?? DateTimeOffset.Now).ToUnixTimeSeconds()),
+                ("$g", Kennung(s.Flags, MessageFlags.Seen)), ("$m", Kennung(s.Flags, MessageFlags.Flagged)), ("$i", s.Envelope.MessageId ?? ""));
+        }
+        return koepfe.Count;
+    });
+
+    private static long Kennung(MessageFlags? flags, MessageFlags flag) => (flags ?? MessageFlags.None).HasFlag(flag) ? 1 : 0;
+
+    /// <summary>
+    /// Wartet auf der zweiten Verbindung auf neue Mail im Posteingang (IDLE, sonst alle zwei Minuten NOOP), holt sie
+    /// und meldet Geaendert. Nach einem Fehler geht es nach einer Minute neu los.
+    /// </summary>
+    public void WartenStarten()
+    {
+        lock (sperre)
+        {
+            if (warten != null) return;
+            warten = new CancellationTokenSource();
+            var ct = warten.Token;
+            _ = Task.Run(() => Warten(ct));
+        }
+    }
+
+    private async Task Warten(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+            try
+            {
+                using var c = await Verbinden(konto, ct);
+                var eingang = c.Inbox;
+                await eingang.OpenAsync(FolderAccess.ReadOnly, ct);
+                while (true)
+                {
+                    var vorher = eingang.Count;
+                    using (var fertig = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                    {
+                        // Vor den 30 Minuten, nach denen Server ein IDLE beenden dürfen, neu ansetzen.
+                        fertig.CancelAfter(TimeSpan.FromMinutes(9));
+                        EventHandler<EventArgs> neu = (_, _) => fertig.Cancel();
+                        eingang.CountChanged += neu;
+                        try
+                        {
+                            if (c.Capabilities.HasFlag(ImapCapabilities.Idle)) await c.IdleAsync(fertig.Token, ct);
+                            else { await Task.Delay(TimeSpan.FromMinutes(2), fertig.Token).ContinueWith(_ => { }); await c.NoOpAsync(ct); }
+                        }
+                        finally { eingang.CountChanged -= neu; }
+                    }
+                    if (eingang.Count <= vorher || ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND rolle='posteingang'", ("$k", konto.Id)) is not long ordner) continue;
+                    if (VorAutomatischemAbruf != null) await VorAutomatischemAbruf(ct);
+                    await Abgleichen(ordner);
+                    Geaendert?.Invoke(konto.Id, ordner);
+                }
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+            catch { await Task.Delay(TimeSpan.FromMinutes(1), ct).ContinueWith(_ => { }); }
+    }
+
+    /// <summary>Lädt die ganze Nachricht in eine Datei unter mails/&lt;konto&gt;/ im Datenordner.</summary>
+    public Task Laden(long mail) => Mit(async c =>
+    {
+        var (ordner, mails) = NachOrdner(new[] { mail }).Single();
+        var f = await Oeffnen(c, ordner, FolderAccess.ReadOnly);
+        using var nachricht = await f.GetMessageAsync(mails[0].uid);
+        var datei = Path.Combine("mails", konto.Id, mail + ".eml");
+        Directory.CreateDirectory(Path.Combine(ablage.Ordner, "mails", konto.Id));
+        await nachricht.WriteToAsync(Path.Combine(ablage.Ordner, datei));
+        ablage.Ausfuehren("UPDATE mails SET datei=$d WHERE id=$i", ("$d", datei), ("$i", mail));
+    });
+
+    /// <summary>Legt Nachrichten mit Kennzeichen und Eingangszeit in einem Ordner ab; die Zeilen bringt der nächste Abgleich.</summary>
+    public Task<int> Anhaengen(long ordner, List<(MimeMessage, MessageFlags, DateTimeOffset)> nachrichten) => Mit(async c =>
+    {
+        var f = await c.GetFolderAsync(Pfad(ordner));
+        foreach (var (nachricht, flags, datum) in nachrichten) await f.AppendAsync(nachricht, flags & ~MessageFlags.Recent, datum);
+        return nachrichten.Count;
+    });
+
+    /// <summary>Die Nachrichten vom Server, mit Kennzeichen und Eingangszeit, zum Kopieren in einen anderen Ordner.</summary>
+    public Task<List<(MimeMessage nachricht, MessageFlags flags, DateTimeOffset datum)>> Holen(List<long> ids) => Mit(async c =>
+    {
+        var liste = new List<(MimeMessage, MessageFlags, DateTimeOffset)>();
+        foreach (var (ordner, mails) in NachOrdner(ids))
+        {
+            var f = await Oeffnen(c, ordner, FolderAccess.ReadOnly);
+            foreach (var s in await f.FetchAsync(mails.Select(m => m.uid).ToList(), MessageSummaryItems.UniqueId | MessageSummaryItems.Flags | MessageSummaryItems.InternalDate))
+                liste.Add((await f.GetMessageAsync(s.UniqueId), (s.Flags ?? MessageFlags.None) & ~MessageFlags.Recent, s.InternalDate ?? DateTimeOffset.Now));
+        }
+        return liste;
+    });
+
+    /// <summary>Setzt oder löscht "gelesen" (\Seen) oder "markiert" (\Flagged) auf dem Server und in der Ablage.</summary>
+    public Task Kennzeichen(List<long> ids, string art, bool an) => Mit(async c =>
+    {
+        var (flag, spalte) = art switch
+        {
+            "gelesen" => (MessageFlags.Seen, "gelesen"),
+            "markiert" => (MessageFlags.Flagged, "markiert"),
+            _ => throw new InvalidOperationException("Unbekanntes Kennzeichen."),
+        };
+        foreach (var (ordner, mails) in NachOrdner(ids))
+        {
+            var f = await Oeffnen(c, ordner, FolderAccess.ReadWrite);
+            var uids = mails.Select(m => m.uid).ToList();
+            if (an) await f.AddFlagsAsync(uids, flag, true); else await f.RemoveFlagsAsync(uids, flag, true);
+            foreach (var (id, _) in mails) ablage.Ausfuehren("UPDATE mails SET " + spalte + "=$w WHERE id=$i", ("$w", an ? 1 : 0), ("$i", id));
+        }
+    });
+
+    /// <summary>Verschiebt innerhalb des Kontos; die Zeilen wandern mit ihrer id und Datei mit, wo der Server die neue UID nennt.</summary>
+    public Task<int> Verschieben(List<long> ids, long ziel) => Mit(async c =>
+    {
+        var zf = await c.GetFolderAsync(Pfad(ziel));
+        var zahl = 0;
+        foreach (var (ordner, mails) in NachOrdner(ids).Where(g => g.ordner != ziel))
+        {
+            var f = await Oeffnen(c, ordner, FolderAccess.ReadWrite);
+            var karte = await f.MoveToAsync(mails.Select(m => m.uid).ToList(), zf);
+            foreach (var (id, uid) in mails)
+                if (karte.TryGetValue(uid, out var neu)) ablage.Ausfuehren("UPDATE mails SET ordner=$z, uid=$u WHERE id=$i", ("$z", ziel), ("$u", (long)neu.Id), ("$i", id));
+                else Entfernen("id=$w", id);
+            zahl += mails.Count;
+        }
+        return zahl;
+    });
+
+    /// <summary>Löscht auf dem Server für immer (\Deleted und Expunge) und in der Ablage.</summary>
+    public Task Endgueltig(List<long> ids) => Mit(async c =>
+    {
+        foreach (var (ordner, mails) in NachOrdner(ids))
+        {
+            var f = await Oeffnen(c, ordner, FolderAccess.ReadWrite);
+            var uids = mails.Select(m => m.uid).ToList();
+            await f.AddFlagsAsync(uids, MessageFlags.Deleted, true);
+            if (c.Capabilities.HasFlag(ImapCapabilities.UidPlus)) await f.ExpungeAsync(uids); else await f.ExpungeAsync();
+            foreach (var (id, _) in mails) Entfernen("id=$w", id);
+        }
+    });
+
+    /// <summary>In den Papierkorb; was schon darin liegt oder wo das Konto keinen hat, für immer.</summary>
+    public async Task<int> Loeschen(List<long> ids)
+    {
+        var korb = ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND rolle='papierkorb'", ("$k", konto.Id)) as long?;
+        var weg = ids.Where(id => korb == null || ablage.Wert("SELECT ordner FROM mails WHERE id=$i", ("$i", id)) as long? == korb).ToList();
+        if (weg.Count > 0) await Endgueltig(weg);
+        return weg.Count + (korb is long k ? await Verschieben(ids.Except(weg).ToList(), k) : 0);
+    }
+
+    /// <summary>Alle Ordner des Kontos mit ihrem Abo, zum Auswählen, welche die Liste zeigt.</summary>
+    public Task<object> OrdnerAbos() => Mit<object>(async c =>
+    {
+        var (alle, abos) = await Ordnerliste(c);
+        return alle.Select(f => new { pfad = f.FullName, name = f.Name, abo = abos.Contains(f.FullName) }).ToList();
+    });
+
+    /// <summary>Abonniert genau die genannten Ordner.</summary>
+    public Task AbosSetzen(HashSet<string> pfade) => Mit(async c =>
+    {
+        var (alle, abos) = await Ordnerliste(c);
+        foreach (var f in alle)
+            if (pfade.Contains(f.FullName) && !abos.Contains(f.FullName)) await f.SubscribeAsync();
+            else if (!pfade.Contains(f.FullName) && abos.Contains(f.FullName)) await f.UnsubscribeAsync();
+    });
+
+    /// <summary>Leert einen Ordner auf dem Server: in den Papierkorb, und der Papierkorb selbst (oder ohne einen) für immer.</summary>
+    public Task<int> OrdnerLeeren(long ordner, long? papierkorb) => Mit(async c =>
+    {
+        var f = await Oeffnen(c, ordner, FolderAccess.ReadWrite);
+        var uids = await f.SearchAsync(SearchQuery.All);
+        if (uids.Count == 0) return 0;
+        if (papierkorb is long korb && korb != ordner) await f.MoveToAsync(uids, await c.GetFolderAsync(Pfad(korb)));
+        else { await f.AddFlagsAsync(uids, MessageFlags.Deleted, true); await f.ExpungeAsync(); }
+        Entfernen("ordner=$w", ordner);
+        return uids.Count;
+    });
+
+    public async Task OrdnerLoeschen(long ordner)
+    {
+        await Mit(async c => await (await c.GetFolderAsync(Pfad(ordner))).DeleteAsync());
+        OrdnerWeg(ordner);
+    }
+
+    /// <summary>Legt einen abonnierten Ordner auf oberster Ebene an und liefert seine id und seinen Pfad.</summary>
+    public async Task<object> OrdnerAnlegen(string name)
+    {
+        var pfad = await Mit(async c =>
+        {
+            var f = await c.GetFolder(c.PersonalNamespaces[0]).CreateAsync(name, true);
+            await f.SubscribeAsync();
+            return f.FullName;
+        });
+        await OrdnerAbgleichen();
+        return new { id = ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND pfad=$p", ("$k", konto.Id), ("$p", pfad)), pfad };
+    }
+
     public Task<long> WiederherstellungsOrdner(string pfad) => throw new NotImplementedException();
     public Task<long> AnhangEntfernen(long mail, int nr) => throw new NotImplementedException();
-    public void KontoNeu(Konto neu) => throw new NotImplementedException();
+
+    /// <summary>Neue Kontodaten: die nächste Verbindung meldet sich damit an, ein laufendes Warten beginnt neu.</summary>
+    public void KontoNeu(Konto neu)
+    {
+        konto = neu;
+        sperre.Wait();
+        try { imap?.Dispose(); imap = null; } finally { sperre.Release(); }
+        if (warten == null) return;
+        Stoppen();
+        WartenStarten();
+    }
+
+    private void Stoppen()
+    {
+        lock (sperre) { warten?.Cancel(); warten = null; }
+    }
+
     public Task GuardAktualisieren(HashSet<string> sperrliste, CancellationToken ct) => throw new NotImplementedException();
     public void GuardTrennen() => throw new NotImplementedException();
-    public void Dispose() => throw new NotImplementedException();
+
+    public void Dispose()
+    {
+        Stoppen();
+        imap?.Dispose();
+    }
 }
