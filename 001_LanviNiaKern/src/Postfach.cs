@@ -46,16 +46,27 @@ public sealed class Postfach : IDisposable
         catch { c.Dispose(); throw; }
     }
 
-    /// <summary>Führt einen Auftrag auf der gemeinsamen Verbindung aus; eine abgerissene wird beim nächsten neu aufgebaut.</summary>
+    /// <summary>
+    /// Führt einen Auftrag auf der gemeinsamen Verbindung aus. Reißt eine schon offene ab (etwa weil ein anderes Programm
+    /// den gewählten Ordner löschte), läuft er einmal auf einer neuen.
+    /// </summary>
     private async Task<T> Mit<T>(Func<ImapClient, Task<T>> auftrag)
     {
         await sperre.WaitAsync();
         try
         {
-            if (imap is not { IsConnected: true, IsAuthenticated: true }) { imap?.Dispose(); imap = null; imap = await Verbinden(konto); }
-            return await auftrag(imap);
+            while (true)
+            {
+                var neu = imap is not { IsConnected: true, IsAuthenticated: true };
+                if (neu) { imap?.Dispose(); imap = null; imap = await Verbinden(konto); }
+                try { return await auftrag(imap!); }
+                catch (Exception ex) when (ex is IOException or ImapProtocolException or ServiceNotConnectedException)
+                {
+                    imap?.Dispose(); imap = null;
+                    if (neu) throw;
+                }
+            }
         }
-        catch (Exception ex) when (ex is IOException or ImapProtocolException or ServiceNotConnectedException) { imap?.Dispose(); imap = null; throw; }
         finally { sperre.Release(); }
     }
 
@@ -339,7 +350,13 @@ public sealed class Postfach : IDisposable
 
     public async Task OrdnerLoeschen(long ordner)
     {
-        await Mit(async c => await (await c.GetFolderAsync(Pfad(ordner))).DeleteAsync());
+        await Mit(async c =>
+        {
+            var f = await c.GetFolderAsync(Pfad(ordner));
+            // Dovecot trennt, wer den eigenen gewählten Ordner löscht.
+            if (f.IsOpen) await f.CloseAsync();
+            await f.DeleteAsync();
+        });
         OrdnerWeg(ordner);
     }
 
