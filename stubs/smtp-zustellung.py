@@ -4,7 +4,7 @@ import subprocess, sys, threading
 from aiosmtpd.controller import Controller
 
 port, konfig, liste = int(sys.argv[1]), sys.argv[2], sys.argv[3]
-bekannt = {z.split(':')[0].lower() for z in open(liste) if ':' in z}
+bekannt = {z.split(':')[0].lower() for z in open(liste) if not z.startswith('#')}
 
 class Zustellen:
     async def handle_RCPT(self, server, session, envelope, adresse, optionen):
