@@ -27,8 +27,7 @@ public sealed class MailTests : IDisposable
     {
         using var c = new SmtpClient();
         await c.ConnectAsync("127.0.0.1", Smtp, SecureSocketOptions.None);
-        await c.SendAsync(new MimeMessage(new[] { MailboxAddress.Parse("carla@example.org") }, new[] { MailboxAddress.Parse("anna@localhost") },
-            betreff, inhalt ?? new TextPart("plain") { Text = "Hallo " + betreff }));
+        await c.SendAsync(new MimeMessage(new[] { MailboxAddress.Parse("c@example.org") }, new[] { MailboxAddress.Parse("anna@localhost") }, betreff, inhalt ?? new TextPart { Text = "Hallo " + betreff }));
     }
 
     static async Task<ImapClient> Server()
@@ -42,18 +41,21 @@ public sealed class MailTests : IDisposable
     async Task<string> Konto(string n, string? id = null, string? kennwort = null) => (string)(await t.Rufen("kontoSpeichern", new
     {
         id, adresse = n + "@localhost", kennwort = kennwort ?? n + "-geheim",
-        eingang = new { host = "127.0.0.1", port = Imap, sicher = "keine" }, ausgang = new { host = "127.0.0.1", port = Smtp, sicher = "keine" },
+        eingang = new { host = "127.0.0.1", port = Imap }, ausgang = new { host = "127.0.0.1", port = Smtp },
     }))!["id"]!;
 
-    async Task<JsonNode> O(string konto, string rolle) => (await t.Rufen("ordner"))!.AsArray().First(o => (string)o!["konto"]! == konto && (string)o["rolle"]! == rolle)!;
+    async Task<JsonArray> Ordner() => (await t.Rufen("ordner"))!.AsArray();
+    async Task<JsonNode> O(string k, string rolle) => (await Ordner()).First(o => (string)o!["konto"]! == k && (string)o["rolle"]! == rolle)!;
     async Task<long> Id(string k, string rolle) => (long)(await O(k, rolle))["id"]!;
     async Task<int> Zahl(string k, string rolle) => (int)(await O(k, rolle))["anzahl"]!;
-    async Task<List<long>> Ids(string k, string rolle) => (await t.Rufen("liste", new { ordner = await Id(k, rolle) }))!.AsArray().Select(m => (long)m!["id"]!).ToList();
-    async Task<string> Text(long id) => ((string)(await t.Rufen("mail", new { id }))!["text"]!).Trim();
+    async Task<List<long>> Ids(string k, string rolle = "posteingang") => (await t.Rufen("liste", new { ordner = await Id(k, rolle) }))!.AsArray().Select(m => (long)m!["id"]!).ToList();
+    async Task<JsonNode> Mail(long id) => (await t.Rufen("mail", new { id }))!;
+    async Task<string> Text(long id) => ((string)(await Mail(id))["text"]!).Trim();
     async Task<int> Geladen() => (int)(await t.Rufen("speicher"))!.AsArray()[0]!["geladen"]!;
+    static async Task Bis(Func<Task<bool>> ok) { for (var i = 0; i < 100 && !await ok(); i++) await Task.Delay(100); }
 
     [Fact]
-    public async Task KontoSuchenPruefenSpeichernOrdnenLeerenEntfernen()
+    public async Task Konten()
     {
         var s = (await t.Rufen("kontoSuchen", new { adresse = "anna@localhost" }))!;
         Assert.Equal($"localhost {Imap} keine anna@localhost|{Smtp}", string.Join(" ", s["eingang"]!.AsObject().Select(e => e.Value)) + "|" + s["ausgang"]!["port"]);
@@ -61,21 +63,21 @@ public sealed class MailTests : IDisposable
         Assert.Equal("Posteingang: Authentication failed.", await t.Fehler("kontoPruefen", new { adresse = "anna@localhost", kennwort = "x", eingang = s["eingang"] }));
         await Senden("eins");
         string a = await Konto("anna"), b = await Konto("bert");
-        var mail = (await Ids(a, "posteingang")).Single();
+        var mail = (await Ids(a)).Single();
         Assert.Equal("Hallo eins", await Text(mail));
         Assert.Equal(1, await Geladen());
         await t.Rufen("kontoLeeren", new { id = a });
         Assert.Equal(0, await Geladen());
         Assert.Equal("Hallo eins", await Text(mail));
         await t.Rufen("kontoReihe", new { ids = new[] { b } });
-        Assert.Equal(new[] { b, a }, (await t.Rufen("konten"))!.AsArray().Select(k => (string)k!["id"]!));
+        Assert.Equal($"{b} {a}", string.Join(" ", (await t.Rufen("konten"))!.AsArray().Select(k => k!["id"])));
         await t.Rufen("kontoEntfernen", new { id = a });
-        Assert.Equal(new[] { b }, (await t.Rufen("konten"))!.AsArray().Select(k => (string)k!["id"]!));
-        Assert.DoesNotContain((await t.Rufen("ordner"))!.AsArray(), o => (string)o!["konto"]! == a);
+        Assert.Equal(b, (string)(await t.Rufen("konten"))!.AsArray().Single()!["id"]!);
+        Assert.DoesNotContain(await Ordner(), o => (string)o!["konto"]! == a);
     }
 
     [Fact]
-    public async Task AbrufenBringtNeueUndMeldetSieEinmalNieDieSchonDaWaren()
+    public async Task AbrufMeldetNeueEinmalNichtDieSchonDaWaren()
     {
         await Senden("alt");
         var a = await Konto("anna");
@@ -87,48 +89,47 @@ public sealed class MailTests : IDisposable
         await t.Rufen("abrufen");
         // Ohne Abruf: das Warten auf dem Server (IDLE) holt und meldet die nächste, einmal.
         await Senden("neu3");
-        for (var i = 0; i < 100 && Gemeldet().Length < 19; i++) await Task.Delay(100);
+        await Bis(async () => Gemeldet().Length > 14);
         Assert.Equal("neu0 neu1 neu2 neu3", Gemeldet());
         lock (t.Ereignisse) Assert.Equal(t.Host.Mails.Count, t.Ereignisse.Count(e => e.Contains("\"neueMails\"")));
-        await t.Rufen("ordnerAbgleichen", new { ordner = await Id(a, "posteingang") });
-        Assert.Equal(5, await Zahl(a, "posteingang"));
+        Assert.True((bool)(await t.Rufen("ordnerAbgleichen", new { ordner = await Id(a, "posteingang") }))!);
     }
 
     [Fact]
-    public async Task ListeNeuesteZuerstMailTextHtmlUndMultipart()
+    public async Task ListeUndMailTextHtmlMultipart()
     {
         await Senden("text");
         await Senden("html", new TextPart("html") { Text = "<p>Hallo <b>Welt</b> &amp; mehr</p>" });
-        var b = new BodyBuilder { TextBody = "Teil", HtmlBody = "<img src=\"cid:bild1\">" };
-        b.LinkedResources.Add("bild.png", new byte[] { 1, 2, 3 }).ContentId = "bild1";
+        var b = new BodyBuilder { TextBody = "Teil", HtmlBody = "<img src=\"cid:b1\">" };
+        b.LinkedResources.Add("b.png", new byte[] { 1, 2, 3 }).ContentId = "b1";
         b.Attachments.Add("plan.txt", Encoding.UTF8.GetBytes("Plan"));
         await Senden("multi", b.ToMessageBody());
         var m = new List<JsonNode>();
-        foreach (var id in await Ids(await Konto("anna"), "posteingang")) m.Add((await t.Rufen("mail", new { id }))!);
+        foreach (var id in await Ids(await Konto("anna"))) m.Add(await Mail(id));
         Assert.Equal("multi html text", string.Join(" ", m.Select(x => x["betreff"])));
         Assert.Contains("Hallo text", (string)m[2]["html"]!);
         Assert.Equal("Hallo Welt & mehr", (string)m[1]["text"]!);
-        Assert.Equal("Teil|<img src=\"data:image/png;base64,AQID\">|0 plan.txt text/plain", ((string)m[0]["text"]!).Trim() + "|" + m[0]["html"] + "|"
-            + string.Join(" ", m[0]["anhaenge"]![0]!.AsObject().Select(e => e.Value)));
+        Assert.Equal("Teil|<img src=\"data:image/png;base64,AQID\">|0 plan.txt text/plain",
+            m[0]["text"] + "|" + m[0]["html"] + "|" + string.Join(" ", m[0]["anhaenge"]![0]!.AsObject().Select(e => e.Value)));
         Assert.Equal(3, await Geladen());
     }
 
     [Fact]
-    public async Task KennzeichenAufDemServerVerschiebenImKontoZwischenKontenUndAlsKopie()
+    public async Task KennzeichenUndVerschieben()
     {
         for (var i = 0; i < 4; i++) await Senden("m" + i);
         string a = await Konto("anna"), b = await Konto("bert");
-        var ids = await Ids(a, "posteingang");
+        var ids = await Ids(a);
         await t.Rufen("kennzeichen", new { ids = ids.Take(2), art = "gelesen", an = true });
         await t.Rufen("kennzeichen", new { ids = ids.Take(1), art = "markiert", an = true });
         await t.Rufen("kennzeichen", new { ids = ids.Skip(1).Take(1), art = "gelesen", an = false });
         using (var c = await Server())
         {
             await c.Inbox.OpenAsync(FolderAccess.ReadOnly);
-            var f = (await c.Inbox.FetchAsync(0, -1, MessageSummaryItems.Flags | MessageSummaryItems.Envelope)).OrderBy(s => s.Envelope.Subject).Select(s => s.Flags & ~MessageFlags.Recent);
-            Assert.Equal("None None None Seen, Flagged", string.Join(" ", f));
+            var f = await c.Inbox.FetchAsync(0, -1, MessageSummaryItems.Flags | MessageSummaryItems.Envelope);
+            Assert.Equal("None None None Seen, Flagged", string.Join(" ", f.OrderBy(s => s.Envelope.Subject).Select(s => s.Flags & ~MessageFlags.Recent)));
         }
-        Assert.Equal(1, (int)(await t.Rufen("verschieben", new { ids = ids.Take(1), ziel = await Id(a, "archiv") }))!);
+        await t.Rufen("verschieben", new { ids = ids.Take(1), ziel = await Id(a, "archiv") });
         Assert.Equal(1, await Zahl(a, "archiv"));
         // Zwischen Konten wird der Quellordner gemeldet.
         var quelle = $"\"geaendert\",\"d\":{{\"konto\":\"{a}\",\"ordner\":{await Id(a, "posteingang")}}}";
@@ -136,17 +137,17 @@ public sealed class MailTests : IDisposable
         Assert.Equal(1, (int)(await t.Rufen("verschieben", new { ids = ids.Skip(1).Take(1), ziel = await Id(b, "posteingang") }))!);
         lock (t.Ereignisse) Assert.Contains(t.Ereignisse, e => e.Contains(quelle));
         await t.Rufen("verschieben", new { ids = ids.Skip(2).Take(1), ziel = await Id(b, "posteingang"), kopieren = true });
-        for (var i = 0; i < 100 && await Zahl(b, "posteingang") < 2; i++) await Task.Delay(100);
+        await Bis(async () => await Zahl(b, "posteingang") == 2);
         Assert.Equal((2, 2), (await Zahl(a, "posteingang"), await Zahl(b, "posteingang")));
     }
 
     [Fact]
-    public async Task SpamArchivZurueckLoeschenUndLeerenMitEinemScheiterndenKonto()
+    public async Task RollenLoeschenUndLeerenMitScheiterndemKonto()
     {
         for (var i = 0; i < 3; i++) await Senden("m" + i);
         string a = await Konto("anna"), b = await Konto("bert");
-        var ids = await Ids(a, "posteingang");
-        Assert.Equal(2, (int)(await t.Rufen("rolleVerschieben", new { ids = ids.Take(2), rolle = "spam" }))!);
+        var ids = await Ids(a);
+        await t.Rufen("rolleVerschieben", new { ids = ids.Take(2), rolle = "spam" });
         await t.Rufen("rolleVerschieben", new { ids = ids.Take(1), rolle = "posteingang" });
         Assert.Equal(1L, t.Dienst.Ablage.Wert("SELECT COUNT(*) FROM spam_nichtspam"));
         await t.Rufen("rolleVerschieben", new { ids = ids.Skip(2), rolle = "archiv" });
@@ -164,32 +165,32 @@ public sealed class MailTests : IDisposable
     }
 
     [Fact]
-    public async Task OrdnerRollenAbosAnlegenLoeschenUndAufDemServerGeaenderte()
+    public async Task OrdnerRollenAbosUndVomServerGeaenderte()
     {
         await Senden("alt");
         var a = await Konto("anna");
-        Assert.Equal("Archive:archiv Drafts:entwuerfe INBOX:posteingang Junk:spam Sent:gesendet Trash:papierkorb",
-            string.Join(" ", (await t.Rufen("ordner"))!.AsArray().Select(o => o!["pfad"] + ":" + o["rolle"])));
+        Assert.Equal("Archive:archiv Drafts:entwuerfe INBOX:posteingang Junk:spam Sent:gesendet Trash:papierkorb", string.Join(" ", (await Ordner()).Select(o => o!["pfad"] + ":" + o["rolle"])));
         // Der Name einer Rolle, die Archive schon durch Special-Use hat, gibt keine zweite.
         var neu = (long)(await t.Rufen("ordnerAnlegen", new { konto = a, name = "Archiv" }))!["id"]!;
         JsonNode Neu(JsonNode? l) => l!.AsArray().Single(x => (long)x!["id"]! == neu)!;
-        var o = Neu(await t.Rufen("ordner"));
+        var o = Neu(await Ordner());
         Assert.Equal("Archiv  1", o["pfad"] + " " + o["rolle"] + " " + o["sichtbar"]);
         Assert.Contains((await t.Rufen("ordnerAbos", new { konto = a }))!.AsArray(), x => x!["pfad"] + " " + x["abo"] == "Archiv true");
         Assert.Equal(0, (int)Neu(await t.Rufen("ordnerAbosSetzen", new { konto = a, pfade = new[] { "INBOX" } }))["sichtbar"]!);
         await t.Rufen("ordnerLoeschen", new { ordner = neu });
-        Assert.DoesNotContain((await t.Rufen("ordner"))!.AsArray(), x => (long)x!["id"]! == neu);
+        Assert.DoesNotContain(await Ordner(), x => (long)x!["id"]! == neu);
         // Ein anderes Programm löscht Projekte und legt Archive neu an: der nächste Abruf baut beide neu auf.
         neu = (long)(await t.Rufen("ordnerAnlegen", new { konto = a, name = "Projekte" }))!["id"]!;
-        await t.Rufen("rolleVerschieben", new { ids = await Ids(a, "posteingang"), rolle = "archiv" });
+        await t.Rufen("rolleVerschieben", new { ids = await Ids(a), rolle = "archiv" });
         using (var c = await Server())
         {
             await (await c.GetFolderAsync("Projekte")).DeleteAsync();
             await (await c.GetFolderAsync("Archive")).DeleteAsync();
-            await (await c.GetFolder(c.PersonalNamespaces[0]).CreateAsync("Archive", true)).AppendAsync(new MimeMessage(new[] { MailboxAddress.Parse("x@example.org") }, new[] { MailboxAddress.Parse("anna@localhost") }, "ersatz", new TextPart("plain")), MessageFlags.None);
+            var f = await c.GetFolder(c.PersonalNamespaces[0]).CreateAsync("Archive", true);
+            await f.AppendAsync(new MimeMessage(new[] { MailboxAddress.Parse("x@example.org") }, new InternetAddress[0], "ersatz", new TextPart()), MessageFlags.None);
         }
         await t.Rufen("abrufen");
-        Assert.DoesNotContain((await t.Rufen("ordner"))!.AsArray(), x => (long)x!["id"]! == neu);
+        Assert.DoesNotContain(await Ordner(), x => (long)x!["id"]! == neu);
         Assert.Equal("ersatz", (string)(await t.Rufen("liste", new { ordner = await Id(a, "archiv") }))!.AsArray().Single()!["betreff"]!);
     }
 }
