@@ -103,23 +103,14 @@ public sealed class Postfach : IDisposable
         return (alle, (await c.GetFoldersAsync(ns, true)).Select(f => f.FullName).ToHashSet());
     }
 
-    private static string Rolle(IMailFolder f) =>
-        f.FullName.Equals("INBOX", StringComparison.OrdinalIgnoreCase) ? "posteingang"
-        : f.Attributes.HasFlag(FolderAttributes.Trash) ? "papierkorb"
-        : f.Attributes.HasFlag(FolderAttributes.Junk) ? "spam"
-        : f.Attributes.HasFlag(FolderAttributes.Archive) ? "archiv"
-        : f.Attributes.HasFlag(FolderAttributes.Sent) ? "gesendet"
-        : f.Attributes.HasFlag(FolderAttributes.Drafts) ? "entwuerfe" : "";
-
-    /// <summary>Die Rolle nach dem Namen, für Server ohne Special-Use-Kennzeichen.</summary>
-    private static string NamensRolle(string name) => name.ToLowerInvariant() switch
+    /// <summary>Die Rollen mit ihrem Special-Use-Kennzeichen und den Namen, an denen sie ein Server ohne Kennzeichen erkennen lässt.</summary>
+    private static readonly (FolderAttributes art, string rolle, string namen)[] Rollen =
     {
-        "trash" or "deleted items" or "deleted messages" or "papierkorb" or "gelöschte elemente" or "gelöschte objekte" => "papierkorb",
-        "junk" or "spam" or "junk e-mail" or "junk-e-mail" => "spam",
-        "archive" or "archiv" => "archiv",
-        "sent" or "sent items" or "sent messages" or "gesendet" or "gesendete elemente" or "gesendete objekte" => "gesendet",
-        "drafts" or "entwürfe" => "entwuerfe",
-        _ => "",
+        (FolderAttributes.Trash, "papierkorb", "|trash|deleted items|deleted messages|papierkorb|gelöschte elemente|gelöschte objekte|"),
+        (FolderAttributes.Junk, "spam", "|junk|spam|junk e-mail|junk-e-mail|"),
+        (FolderAttributes.Archive, "archiv", "|archive|archiv|"),
+        (FolderAttributes.Sent, "gesendet", "|sent|sent items|sent messages|gesendet|gesendete elemente|gesendete objekte|"),
+        (FolderAttributes.Drafts, "entwuerfe", "|drafts|entwürfe|"),
     };
 
     /// <summary>
@@ -129,9 +120,11 @@ public sealed class Postfach : IDisposable
     public Task OrdnerAbgleichen() => Mit(async c =>
     {
         var (alle, abos) = await Ordnerliste(c);
-        var rollen = alle.ToDictionary(f => f.FullName, Rolle);
+        var rollen = alle.ToDictionary(f => f.FullName, f => f.FullName.Equals("INBOX", StringComparison.OrdinalIgnoreCase) ? "posteingang"
+            : Rollen.FirstOrDefault(r => f.Attributes.HasFlag(r.art)).rolle ?? "");
         foreach (var f in alle)
-            if (rollen[f.FullName] == "" && NamensRolle(f.Name) is { Length: > 0 } r && !rollen.ContainsValue(r)) rollen[f.FullName] = r;
+            if (rollen[f.FullName] == "" && Rollen.FirstOrDefault(x => x.namen.Contains("|" + f.Name.ToLowerInvariant() + "|")).rolle is { } r && !rollen.ContainsValue(r))
+                rollen[f.FullName] = r;
         foreach (var f in alle)
             ablage.Ausfuehren("INSERT INTO ordner(konto, pfad, rolle, sichtbar) VALUES($k, $p, $r, $s) ON CONFLICT(konto, pfad) DO UPDATE SET rolle=$r, sichtbar=$s",
                 ("$k", konto.Id), ("$p", f.FullName), ("$r", rollen[f.FullName]), ("$s", abos.Contains(f.FullName) || rollen[f.FullName] == "posteingang" ? 1 : 0));
