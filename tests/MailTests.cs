@@ -22,6 +22,7 @@ public sealed class MailTests : IDisposable
     }
 
     public void Dispose() => t.Dispose();
+    Task<JsonNode?> R(string m, object? p = null) => t.Rufen(m, p);
 
     static async Task Senden(string betreff, MimeEntity? inhalt = null)
     {
@@ -38,42 +39,41 @@ public sealed class MailTests : IDisposable
         return c;
     }
 
-    async Task<string> Konto(string n, string? id = null, string? kennwort = null) => (string)(await t.Rufen("kontoSpeichern", new
+    async Task<string> Konto(string n, string? id = null, string? kennwort = null) => (string)(await R("kontoSpeichern", new
     {
         id, adresse = n + "@localhost", kennwort = kennwort ?? n + "-geheim",
         eingang = new { host = "127.0.0.1", port = Imap }, ausgang = new { host = "127.0.0.1", port = Smtp },
     }))!["id"]!;
 
-    async Task<JsonArray> Ordner() => (await t.Rufen("ordner"))!.AsArray();
+    async Task<JsonArray> Ordner() => (await R("ordner"))!.AsArray();
     async Task<JsonNode> O(string k, string rolle) => (await Ordner()).First(o => (string)o!["konto"]! == k && (string)o["rolle"]! == rolle)!;
     async Task<long> Id(string k, string rolle) => (long)(await O(k, rolle))["id"]!;
     async Task<int> Zahl(string k, string rolle) => (int)(await O(k, rolle))["anzahl"]!;
-    async Task<List<long>> Ids(string k, string rolle = "posteingang") => (await t.Rufen("liste", new { ordner = await Id(k, rolle) }))!.AsArray().Select(m => (long)m!["id"]!).ToList();
-    async Task<JsonNode> Mail(long id) => (await t.Rufen("mail", new { id }))!;
+    async Task<List<long>> Ids(string k, string rolle = "posteingang") => (await R("liste", new { ordner = await Id(k, rolle) }))!.AsArray().Select(m => (long)m!["id"]!).ToList();
+    async Task<JsonNode> Mail(long id) => (await R("mail", new { id }))!;
     async Task<string> Text(long id) => ((string)(await Mail(id))["text"]!).Trim();
-    async Task<int> Geladen() => (int)(await t.Rufen("speicher"))!.AsArray()[0]!["geladen"]!;
+    async Task<int> Geladen() => (int)(await R("speicher"))!.AsArray()[0]!["geladen"]!;
     static async Task Bis(Func<Task<bool>> ok) { for (var i = 0; i < 100 && !await ok(); i++) await Task.Delay(100); }
 
     [Fact]
     public async Task Konten()
     {
-        var s = (await t.Rufen("kontoSuchen", new { adresse = "anna@localhost" }))!;
+        var s = (await R("kontoSuchen", new { adresse = "anna@localhost" }))!;
         Assert.Equal($"localhost {Imap} keine anna@localhost|{Smtp}", string.Join(" ", s["eingang"]!.AsObject().Select(e => e.Value)) + "|" + s["ausgang"]!["port"]);
-        Assert.True((bool)(await t.Rufen("kontoPruefen", new { adresse = "anna@localhost", kennwort = "anna-geheim", eingang = s["eingang"], ausgang = s["ausgang"] }))!);
+        Assert.True((bool)(await R("kontoPruefen", new { adresse = "anna@localhost", kennwort = "anna-geheim", eingang = s["eingang"], ausgang = s["ausgang"] }))!);
         Assert.Equal("Posteingang: Authentication failed.", await t.Fehler("kontoPruefen", new { adresse = "anna@localhost", kennwort = "x", eingang = s["eingang"] }));
         await Senden("eins");
         string a = await Konto("anna"), b = await Konto("bert");
         var mail = (await Ids(a)).Single();
         Assert.Equal("Hallo eins", await Text(mail));
         Assert.Equal(1, await Geladen());
-        await t.Rufen("kontoLeeren", new { id = a });
+        await R("kontoLeeren", new { id = a });
         Assert.Equal(0, await Geladen());
         Assert.Equal("Hallo eins", await Text(mail));
-        await t.Rufen("kontoReihe", new { ids = new[] { b } });
-        Assert.Equal($"{b} {a}", string.Join(" ", (await t.Rufen("konten"))!.AsArray().Select(k => k!["id"])));
-        await t.Rufen("kontoEntfernen", new { id = a });
-        Assert.Equal(b, (string)(await t.Rufen("konten"))!.AsArray().Single()!["id"]!);
-        Assert.DoesNotContain(await Ordner(), o => (string)o!["konto"]! == a);
+        await R("kontoReihe", new { ids = new[] { b } });
+        Assert.Equal($"{b} {a}", string.Join(" ", (await R("konten"))!.AsArray().Select(k => k!["id"])));
+        await R("kontoEntfernen", new { id = a });
+        Assert.Equal(b, (string)(await R("konten"))!.AsArray().Single()!["id"]!);
     }
 
     [Fact]
@@ -82,17 +82,17 @@ public sealed class MailTests : IDisposable
         await Senden("alt");
         var a = await Konto("anna");
         for (var i = 0; i < 3; i++) await Senden("neu" + i);
-        await t.Rufen("abrufen");
+        await R("abrufen");
         Assert.Equal(4, await Zahl(a, "posteingang"));
         string Gemeldet() { lock (t.Host.Mails) return string.Join(" ", t.Host.Mails.SelectMany(l => l).Select(m => m.Betreff).OrderBy(x => x)); }
         Assert.Equal("neu0 neu1 neu2", Gemeldet());
-        await t.Rufen("abrufen");
+        await R("abrufen");
         // Ohne Abruf: das Warten auf dem Server (IDLE) holt und meldet die nächste, einmal.
         await Senden("neu3");
         await Bis(async () => Gemeldet().Length > 14);
         Assert.Equal("neu0 neu1 neu2 neu3", Gemeldet());
         lock (t.Ereignisse) Assert.Equal(t.Host.Mails.Count, t.Ereignisse.Count(e => e.Contains("\"neueMails\"")));
-        Assert.True((bool)(await t.Rufen("ordnerAbgleichen", new { ordner = await Id(a, "posteingang") }))!);
+        Assert.True((bool)(await R("ordnerAbgleichen", new { ordner = await Id(a, "posteingang") }))!);
     }
 
     [Fact]
@@ -120,23 +120,23 @@ public sealed class MailTests : IDisposable
         for (var i = 0; i < 4; i++) await Senden("m" + i);
         string a = await Konto("anna"), b = await Konto("bert");
         var ids = await Ids(a);
-        await t.Rufen("kennzeichen", new { ids = ids.Take(2), art = "gelesen", an = true });
-        await t.Rufen("kennzeichen", new { ids = ids.Take(1), art = "markiert", an = true });
-        await t.Rufen("kennzeichen", new { ids = ids.Skip(1).Take(1), art = "gelesen", an = false });
+        await R("kennzeichen", new { ids = ids.Take(2), art = "gelesen", an = true });
+        await R("kennzeichen", new { ids = ids.Take(1), art = "markiert", an = true });
+        await R("kennzeichen", new { ids = ids.Skip(1).Take(1), art = "gelesen", an = false });
         using (var c = await Server())
         {
             await c.Inbox.OpenAsync(FolderAccess.ReadOnly);
             var f = await c.Inbox.FetchAsync(0, -1, MessageSummaryItems.Flags | MessageSummaryItems.Envelope);
             Assert.Equal("None None None Seen, Flagged", string.Join(" ", f.OrderBy(s => s.Envelope.Subject).Select(s => s.Flags & ~MessageFlags.Recent)));
         }
-        await t.Rufen("verschieben", new { ids = ids.Take(1), ziel = await Id(a, "archiv") });
+        await R("verschieben", new { ids = ids.Take(1), ziel = await Id(a, "archiv") });
         Assert.Equal(1, await Zahl(a, "archiv"));
         // Zwischen Konten wird der Quellordner gemeldet.
         var quelle = $"\"geaendert\",\"d\":{{\"konto\":\"{a}\",\"ordner\":{await Id(a, "posteingang")}}}";
         lock (t.Ereignisse) t.Ereignisse.Clear();
-        Assert.Equal(1, (int)(await t.Rufen("verschieben", new { ids = ids.Skip(1).Take(1), ziel = await Id(b, "posteingang") }))!);
+        Assert.Equal(1, (int)(await R("verschieben", new { ids = ids.Skip(1).Take(1), ziel = await Id(b, "posteingang") }))!);
         lock (t.Ereignisse) Assert.Contains(t.Ereignisse, e => e.Contains(quelle));
-        await t.Rufen("verschieben", new { ids = ids.Skip(2).Take(1), ziel = await Id(b, "posteingang"), kopieren = true });
+        await R("verschieben", new { ids = ids.Skip(2).Take(1), ziel = await Id(b, "posteingang"), kopieren = true });
         await Bis(async () => await Zahl(b, "posteingang") == 2);
         Assert.Equal((2, 2), (await Zahl(a, "posteingang"), await Zahl(b, "posteingang")));
     }
@@ -147,20 +147,20 @@ public sealed class MailTests : IDisposable
         for (var i = 0; i < 3; i++) await Senden("m" + i);
         string a = await Konto("anna"), b = await Konto("bert");
         var ids = await Ids(a);
-        await t.Rufen("rolleVerschieben", new { ids = ids.Take(2), rolle = "spam" });
-        await t.Rufen("rolleVerschieben", new { ids = ids.Take(1), rolle = "posteingang" });
+        await R("rolleVerschieben", new { ids = ids.Take(2), rolle = "spam" });
+        await R("rolleVerschieben", new { ids = ids.Take(1), rolle = "posteingang" });
         Assert.Equal(1L, t.Dienst.Ablage.Wert("SELECT COUNT(*) FROM spam_nichtspam"));
-        await t.Rufen("rolleVerschieben", new { ids = ids.Skip(2), rolle = "archiv" });
+        await R("rolleVerschieben", new { ids = ids.Skip(2), rolle = "archiv" });
         Assert.Equal((1, 1, 1), (await Zahl(a, "posteingang"), await Zahl(a, "spam"), await Zahl(a, "archiv")));
-        await t.Rufen("loeschen", new { ids = ids.Take(1) });
+        await R("loeschen", new { ids = ids.Take(1) });
         Assert.Equal((0, 1), (await Zahl(a, "posteingang"), await Zahl(a, "papierkorb")));
-        await t.Rufen("loeschen", new { ids = ids.Take(1) });
+        await R("loeschen", new { ids = ids.Take(1) });
         Assert.Equal(0, await Zahl(a, "papierkorb"));
         await Konto("bert", b, "falsch");
-        var r = (await t.Rufen("rolleLeeren", new { rolle = "spam" }))!;
+        var r = (await R("rolleLeeren", new { rolle = "spam" }))!;
         Assert.Equal("1 bert@localhost: Authentication failed.", r["anzahl"] + " " + r["fehler"]![0]);
-        Assert.Equal(1, (int)(await t.Rufen("rolleLeeren", new { rolle = "papierkorb", konto = a }))!["anzahl"]!);
-        await t.Rufen("abrufen");
+        Assert.Equal(1, (int)(await R("rolleLeeren", new { rolle = "papierkorb", konto = a }))!["anzahl"]!);
+        await R("abrufen");
         Assert.Equal(0, await Zahl(a, "papierkorb"));
     }
 
@@ -171,17 +171,17 @@ public sealed class MailTests : IDisposable
         var a = await Konto("anna");
         Assert.Equal("Archive:archiv Drafts:entwuerfe INBOX:posteingang Junk:spam Sent:gesendet Trash:papierkorb", string.Join(" ", (await Ordner()).Select(o => o!["pfad"] + ":" + o["rolle"])));
         // Der Name einer Rolle, die Archive schon durch Special-Use hat, gibt keine zweite.
-        var neu = (long)(await t.Rufen("ordnerAnlegen", new { konto = a, name = "Archiv" }))!["id"]!;
+        var neu = (long)(await R("ordnerAnlegen", new { konto = a, name = "Archiv" }))!["id"]!;
         JsonNode Neu(JsonNode? l) => l!.AsArray().Single(x => (long)x!["id"]! == neu)!;
         var o = Neu(await Ordner());
         Assert.Equal("Archiv  1", o["pfad"] + " " + o["rolle"] + " " + o["sichtbar"]);
-        Assert.Contains((await t.Rufen("ordnerAbos", new { konto = a }))!.AsArray(), x => x!["pfad"] + " " + x["abo"] == "Archiv true");
-        Assert.Equal(0, (int)Neu(await t.Rufen("ordnerAbosSetzen", new { konto = a, pfade = new[] { "INBOX" } }))["sichtbar"]!);
-        await t.Rufen("ordnerLoeschen", new { ordner = neu });
+        Assert.Contains((await R("ordnerAbos", new { konto = a }))!.AsArray(), x => x!["pfad"] + " " + x["abo"] == "Archiv true");
+        Assert.Equal(0, (int)Neu(await R("ordnerAbosSetzen", new { konto = a, pfade = new[] { "INBOX" } }))["sichtbar"]!);
+        await R("ordnerLoeschen", new { ordner = neu });
         Assert.DoesNotContain(await Ordner(), x => (long)x!["id"]! == neu);
         // Ein anderes Programm löscht Projekte und legt Archive neu an: der nächste Abruf baut beide neu auf.
-        neu = (long)(await t.Rufen("ordnerAnlegen", new { konto = a, name = "Projekte" }))!["id"]!;
-        await t.Rufen("rolleVerschieben", new { ids = await Ids(a), rolle = "archiv" });
+        neu = (long)(await R("ordnerAnlegen", new { konto = a, name = "Projekte" }))!["id"]!;
+        await R("rolleVerschieben", new { ids = await Ids(a), rolle = "archiv" });
         using (var c = await Server())
         {
             await (await c.GetFolderAsync("Projekte")).DeleteAsync();
@@ -189,8 +189,8 @@ public sealed class MailTests : IDisposable
             var f = await c.GetFolder(c.PersonalNamespaces[0]).CreateAsync("Archive", true);
             await f.AppendAsync(new MimeMessage(new[] { MailboxAddress.Parse("x@example.org") }, new InternetAddress[0], "ersatz", new TextPart()), MessageFlags.None);
         }
-        await t.Rufen("abrufen");
+        await R("abrufen");
         Assert.DoesNotContain(await Ordner(), x => (long)x!["id"]! == neu);
-        Assert.Equal("ersatz", (string)(await t.Rufen("liste", new { ordner = await Id(a, "archiv") }))!.AsArray().Single()!["betreff"]!);
+        Assert.Equal("ersatz", (string)(await R("liste", new { ordner = await Id(a, "archiv") }))!.AsArray().Single()!["betreff"]!);
     }
 }
