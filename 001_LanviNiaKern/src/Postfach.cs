@@ -366,7 +366,57 @@ public sealed class Postfach : IDisposable
         return new { id = ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND pfad=$p", ("$k", konto.Id), ("$p", pfad)), pfad };
     }
 
-    public Task<long> WiederherstellungsOrdner(string pfad) => throw new NotImplementedException();
+    public string KontoId => konto.Id;
+
+    /// <summary>
+    /// Liest für eine Sicherung jeden Ordner des Servers (auch leere) und jede Nachricht darin, wie sie auf dem Server
+    /// liegt. Eine Nachricht, die der Server nicht ganz herausgibt, bleibt als Kopf mit dem Grund erhalten.
+    /// </summary>
+    internal Task SicherungLesen(Action<string> ordner, Action<string, SicherungsNachricht> nachricht, CancellationToken ct) => Mit(async c =>
+    {
+        var (alle, _) = await Ordnerliste(c);
+        for (var i = 0; i < alle.Count; i++)
+        {
+            var f = alle[i];
+            ordner(f.FullName);
+            await f.OpenAsync(FolderAccess.ReadOnly, ct);
+            foreach (var s in f.Count == 0 ? [] : await f.FetchAsync(0, -1, MessageSummaryItems.UniqueId | MessageSummaryItems.Flags | MessageSummaryItems.InternalDate | MessageSummaryItems.Envelope, ct))
+            {
+                var (betreff, von, flags, datum) = (s.Envelope?.Subject ?? "", s.Envelope?.From.ToString() ?? "", (s.Flags ?? MessageFlags.None) & ~MessageFlags.Recent, s.InternalDate ?? DateTimeOffset.Now);
+                using var roh = new MemoryStream();
+                var grund = "";
+                try { using var m = await f.GetMessageAsync(s.UniqueId, ct); await m.WriteToAsync(roh, ct); }
+                catch (Exception ex) when (ex is ImapCommandException or ParseException or FormatException)
+                {
+                    grund = Fehler.Text(ex);
+                    roh.SetLength(0);
+                    using var kopf = new MimeMessage { Subject = betreff, Date = s.Envelope?.Date ?? datum, Body = new TextPart("plain") { Text = "Nicht vollständig gesichert: " + grund } };
+                    if (s.Envelope != null) kopf.From.AddRange(s.Envelope.From);
+                    await kopf.WriteToAsync(roh, ct);
+                }
+                nachricht(f.FullName, new SicherungsNachricht(roh.ToArray(), betreff, von, flags, datum, grund));
+            }
+            SicherungsFortschritt?.Invoke(f.FullName, i + 1, alle.Count);
+        }
+        return true;
+    });
+
+    /// <summary>Der Ordner, in den eine gesicherte Nachricht zurückgeht: der vorhandene mit diesem Pfad, sonst neu angelegt und abonniert.</summary>
+    public async Task<long> WiederherstellungsOrdner(string pfad)
+    {
+        long? Id() => ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND pfad=$p", ("$k", konto.Id), ("$p", pfad)) as long?;
+        if (Id() is long id) return id;
+        await Mit(async c =>
+        {
+            var ns = c.PersonalNamespaces[0];
+            var f = c.GetFolder(ns);
+            foreach (var teil in pfad.Split(ns.DirectorySeparator))
+                f = (await f.GetSubfoldersAsync()).FirstOrDefault(u => u.Name == teil) ?? await f.CreateAsync(teil, true);
+            await f.SubscribeAsync();
+        });
+        await OrdnerAbgleichen();
+        return Id() ?? throw new InvalidOperationException("Der Ordner fehlt.");
+    }
     public Task<long> AnhangEntfernen(long mail, int nr) => throw new NotImplementedException();
 
     /// <summary>Neue Kontodaten: die nächste Verbindung meldet sich damit an, ein laufendes Warten beginnt neu.</summary>
