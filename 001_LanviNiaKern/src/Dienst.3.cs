@@ -43,12 +43,5 @@ public sealed partial class Dienst
         return new { status = (string?)z["status"], probeTage = (int?)z["probeTage"], darf = (bool?)z["darf"], token = (string?)z["token"] != "" };
     }
     private object UpdateInfo() => throw new NotImplementedException();
-    private object Liste(JsonObject p) => throw new NotImplementedException();
-    private Task<object> MailInfo(long id) => throw new NotImplementedException();
-    private Task<object> KontoSuchen(JsonObject p) => throw new NotImplementedException();
-    private Task<object> KontoPruefen(JsonObject p) => throw new NotImplementedException();
-    private Task<object> KontoSpeichern(JsonObject p) => throw new NotImplementedException();
-    private Task<object> SpeicherInfo() => throw new NotImplementedException();
     private Task<object> SpamCheck() => throw new NotImplementedException();
-    private object VcfDateienOeffnen(List<string> dateien) => throw new NotImplementedException();
 }
