@@ -417,7 +417,23 @@ public sealed class Postfach : IDisposable
         await OrdnerAbgleichen();
         return Id() ?? throw new InvalidOperationException("Der Ordner fehlt.");
     }
-    public Task<long> AnhangEntfernen(long mail, int nr) => throw new NotImplementedException();
+    /// <summary>
+    /// Legt die Mail ohne Anhang nr (gezählt wie MimeMessage.Attachments) neu im Ordner ab und löscht erst dann die alte;
+    /// liefert die id der neuen.
+    /// </summary>
+    public async Task<long> AnhangEntfernen(long mail, int nr)
+    {
+        var ordner = NachOrdner(new[] { mail }).Single().ordner;
+        var (n, flags, datum) = (await Holen(new() { mail })).Single();
+        var alle = Dienst.Anhaenge(n);
+        if (nr < 0 || nr >= alle.Count) throw new InvalidOperationException("Diesen Anhang gibt es nicht mehr.");
+        // BodyParts zählt den äußersten Teil nicht mit.
+        foreach (var mp in n.BodyParts.Prepend(n.Body).OfType<Multipart>().ToList()) mp.Remove(alle[nr]);
+        await Anhaengen(ordner, new() { (n, flags, datum) });
+        await Endgueltig(new() { mail });
+        await Abgleichen(ordner);
+        return ablage.Wert("SELECT id FROM mails WHERE ordner=$o AND msgid=$m ORDER BY id DESC LIMIT 1", ("$o", ordner), ("$m", n.MessageId ?? "")) as long? ?? 0;
+    }
 
     /// <summary>Neue Kontodaten: die nächste Verbindung meldet sich damit an, ein laufendes Warten beginnt neu.</summary>
     public void KontoNeu(Konto neu)
