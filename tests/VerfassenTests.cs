@@ -61,6 +61,11 @@ public class VerfassenTests
         var e1 = (await t.Rufen("entwurfSpeichern", new { konto = "anna", betreff = "E1" }))!["id"];
         var e2 = (long)(await t.Rufen("entwurfSpeichern", new { konto = "anna", betreff = "E2", entwurfId = e1 }))!["id"]!;
         Assert.Equal(new[] { e2 }, Ids(t, "anna", "entwuerfe", "E2").Concat(Ids(t, "anna", "entwuerfe", "E1")));
+        // Nach der Probezeit sendet nichts mehr, wie beim Abrufen.
+        var l = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Lizenz.RegistryErsatz!))!;
+        l["probeStart"] = DateTime.UtcNow.AddDays(-31).ToString("O");
+        File.WriteAllText(Lizenz.RegistryErsatz!, l.ToJsonString());
+        Assert.StartsWith("Die Probezeit ist abgelaufen.", await t.Fehler("senden", new { konto = "anna", an = "bert@localhost" }));
     }
 
     [Fact]
