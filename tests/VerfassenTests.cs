@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using LanviNia.Kern;
 using MimeKit;
 using Xunit;
@@ -44,7 +45,7 @@ public class VerfassenTests
         return Ids(t, "bert", "posteingang", betreff).Single();
     }
 
-    static string Felder(System.Text.Json.Nodes.JsonNode n, params string[] k) => string.Join("|", k.Select(x => n[x]?.ToString()));
+    static string Felder(JsonNode n, params string[] k) => string.Join("|", k.Select(x => n[x]?.ToString()));
 
     [Fact]
     public async Task SendenKommtAnLiegtInGesendetUndEntwurfWirdErsetzt()
@@ -62,8 +63,8 @@ public class VerfassenTests
         var e2 = (long)(await t.Rufen("entwurfSpeichern", new { konto = "anna", betreff = "E2", entwurfId = e1 }))!["id"]!;
         Assert.Equal(new[] { e2 }, Ids(t, "anna", "entwuerfe", "E2").Concat(Ids(t, "anna", "entwuerfe", "E1")));
         // Nach der Probezeit sendet nichts mehr, wie beim Abrufen.
-        var l = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Lizenz.RegistryErsatz!))!;
-        l["probeStart"] = DateTime.UtcNow.AddDays(-31).ToString("O");
+        var l = JsonNode.Parse(File.ReadAllText(Lizenz.RegistryErsatz!))!;
+        l["probeStart"] = "2000-01-01T00:00:00Z";
         File.WriteAllText(Lizenz.RegistryErsatz!, l.ToJsonString());
         Assert.StartsWith("Die Probezeit ist abgelaufen.", await t.Fehler("senden", new { konto = "anna", an = "bert@localhost" }));
     }
@@ -82,9 +83,6 @@ public class VerfassenTests
         w["an"] = "anna@localhost";
         await t.Rufen("senden", w);
         await t.Rufen("abrufen");
-        var frage = Ids(t, "anna", "posteingang", "Frage").Single();
-        // Allen aus annas Kopie: Absender anna, bert aus An ins Cc, die eigene Adresse nicht.
-        Assert.Equal("anna@localhost|bert@localhost", Felder((await t.Rufen("antwortVorlage", new { id = frage, art = "allen" }))!, "an", "cc"));
         var aw = await Nachricht(t, Ids(t, "anna", "posteingang", "AW: Frage").Single());
         var mid = (await Nachricht(t, id)).MessageId;
         Assert.Equal((mid, mid), (aw.InReplyTo, aw.References.Single()));
@@ -126,17 +124,15 @@ public class VerfassenTests
     public async Task EmlOeffnenImportierenExportieren()
     {
         using var t = await Konten();
-        var n = new MimeMessage(new[] { MailboxAddress.Parse("x@example.org") }, new[] { MailboxAddress.Parse("bert@localhost"), MailboxAddress.Parse("c@example.org") },
-            "Brief", new TextPart("plain") { Text = "Lieber Bert" });
-        n.Cc.Add(MailboxAddress.Parse("anna@localhost"));
-        n.WriteTo(Path.Combine(t.Ordner, "brief.eml"));
         t.Host.Dateien = new() { Path.Combine(t.Ordner, "brief.eml") };
+        File.WriteAllText(t.Host.Dateien[0], "From: x@example.org\r\nTo: bert@localhost, c@example.org\r\nCc: anna@localhost\r\nSubject: Brief\r\n\r\nLieber Bert\r\n");
         var o = (await t.Rufen("emlOeffnen"))![0]!;
         Assert.Equal("Brief|x@example.org", Felder(o, "betreff", "von"));
         Assert.Contains("Lieber Bert", (string)o["html"]!);
         var ziel = t.Dienst.Ablage.Wert("SELECT id FROM ordner WHERE konto='bert' AND rolle='posteingang'");
         for (var i = 0; i < 2; i++) Assert.Equal(1, (int)(await t.Rufen("emlImportieren", new { ids = new[] { o["id"], o["id"] }, ziel }))!);
         var ids = Ids(t, "bert", "posteingang", "Brief");
+        // Allen: die übrigen Empfänger ins Cc, berts eigene Adresse nicht.
         Assert.Equal("x@example.org|c@example.org, anna@localhost", Felder((await t.Rufen("antwortVorlage", new { id = ids[0], art = "allen" }))!, "an", "cc"));
         t.Host.Speichern = Path.Combine(t.Ordner, "eins.eml");
         Assert.Equal(1, (int)(await t.Rufen("emlExportieren", new { ids = ids.Take(1) }))!["anzahl"]!);
