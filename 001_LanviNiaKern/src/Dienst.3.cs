@@ -43,12 +43,5 @@ public sealed partial class Dienst
         return new { status = (string?)z["status"], probeTage = (int?)z["probeTage"], darf = (bool?)z["darf"], token = (string?)z["token"] != "" };
     }
     private object UpdateInfo() => throw new NotImplementedException();
-    private Task<object> AntwortVorlage(long id, string art) => throw new NotImplementedException();
-    private Task<object> WeiterleitenAlsEml(List<long> ids) => throw new NotImplementedException();
-    private Task<object> MailSenden(JsonObject p, bool entwurf) => throw new NotImplementedException();
-    private Task<(string name, MimeEntity teil)> Anhang(long mail, int nr) => throw new NotImplementedException();
-    private Task AnhangSchreiben(MimeEntity teil, Stream ziel) => throw new NotImplementedException();
-    private static string Sicherer(string name) => throw new NotImplementedException();
     private Task<object> SpamCheck() => throw new NotImplementedException();
-    public Task<object> EmlDateienOeffnen(List<string> dateien) => throw new NotImplementedException();
 }
