@@ -1,6 +1,10 @@
+global using System.Text.Json.Nodes;
+global using LanviNia.Kern;
+global using Xunit;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using LanviNia.Kern;
+using MailKit.Net.Smtp;
+using MailKit.Security;
+using MimeKit;
 
 // Die Tests teilen Datenordner-Einstellungen und Server: nacheinander, nicht nebeneinander.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -80,9 +84,56 @@ internal sealed class TestDienst : IDisposable
         return (string)a["fehler"]!;
     }
 
+    /// <summary>Ändert ein Feld der gespeicherten Lizenzdaten (Probebeginn, Token).</summary>
+    public void Lizenzdaten(string feld, string wert)
+    {
+        var l = JsonNode.Parse(File.ReadAllText(Lizenz.RegistryErsatz!))!;
+        l[feld] = wert;
+        File.WriteAllText(Lizenz.RegistryErsatz!, l.ToJsonString());
+    }
+
     public void Dispose()
     {
         try { Dienst.Dispose(); } catch { }
         try { Directory.Delete(Ordner, true); } catch { }
     }
+}
+
+
+/// <summary>Dovecot und aiosmtpd aus stubs/dienste/mail.sh mit den Postfächern von anna und bert (Kennwort: Name + "-geheim").</summary>
+internal static class Post
+{
+    public static readonly int Imap = Port("IMAP"), Smtp = Port("SMTP");
+    static int Port(string n) => int.Parse(Environment.GetEnvironmentVariable("LANVINIA_TEST_" + n)!);
+
+    /// <summary>Ein TestDienst auf leeren Postfächern.</summary>
+    public static TestDienst Leer()
+    {
+        foreach (var n in new[] { "anna", "bert" })
+            try { Directory.Delete(Path.Combine(Environment.GetEnvironmentVariable("LANVINIA_LAUF")!, "mail", n + "@localhost"), true); } catch (DirectoryNotFoundException) { }
+        return new TestDienst();
+    }
+
+    public static async Task Senden(string betreff, MimeEntity? inhalt = null, string an = "anna")
+    {
+        using var c = new SmtpClient();
+        await c.ConnectAsync("127.0.0.1", Smtp, SecureSocketOptions.None);
+        await c.SendAsync(new MimeMessage(new[] { MailboxAddress.Parse("c@example.org") }, new[] { MailboxAddress.Parse(an + "@localhost") }, betreff, inhalt ?? new TextPart { Text = "Hallo " + betreff }));
+    }
+
+    /// <summary>Speichert das Konto n@localhost unter der id n.</summary>
+    public static Task<JsonNode?> Konto(this TestDienst t, string n, string? kennwort = null) => t.Rufen("kontoSpeichern", new
+    {
+        id = n, adresse = n + "@localhost", kennwort = kennwort ?? n + "-geheim",
+        eingang = new { host = "127.0.0.1", port = Imap }, ausgang = new { host = "127.0.0.1", port = Smtp },
+    });
+
+    public static async Task Konten(this TestDienst t) { await t.Konto("anna"); await t.Konto("bert"); }
+
+    public static async Task<long> OrdnerId(this TestDienst t, string k, string rolle) =>
+        (long)(await t.Rufen("ordner"))!.AsArray().First(o => (string)o!["konto"]! == k && (string)o["rolle"]! == rolle)!["id"]!;
+
+    /// <summary>Die Mails eines Ordners, neueste zuerst, wahlweise nur die mit diesem Betreff.</summary>
+    public static async Task<List<long>> Ids(this TestDienst t, string k, string rolle = "posteingang", string? betreff = null) =>
+        (await t.Rufen("liste", new { ordner = await t.OrdnerId(k, rolle) }))!.AsArray().Where(m => betreff == null || (string)m!["betreff"]! == betreff).Select(m => (long)m!["id"]!).ToList();
 }

@@ -1,35 +1,22 @@
-using System.Text;
-using System.Text.Json.Nodes;
 using MailKit;
 using MailKit.Net.Imap;
-using MailKit.Net.Smtp;
 using MailKit.Security;
 using MimeKit;
-using Xunit;
+using static LanviNia.Tests.Post;
 
 namespace LanviNia.Tests;
 
-/// <summary>Gegen Dovecot und aiosmtpd aus stubs/dienste/mail.sh; jeder Test beginnt mit leeren Postfächern von anna und bert.</summary>
+/// <summary>Gegen Dovecot und aiosmtpd (Post); jeder Test beginnt mit leeren Postfächern von anna und bert.</summary>
 public sealed class MailTests : IDisposable
 {
-    static readonly int Imap = int.Parse(Environment.GetEnvironmentVariable("LANVINIA_TEST_IMAP")!), Smtp = int.Parse(Environment.GetEnvironmentVariable("LANVINIA_TEST_SMTP")!);
-    readonly TestDienst t = new();
-
-    public MailTests()
-    {
-        foreach (var n in new[] { "anna", "bert" })
-            if (Path.Combine(Environment.GetEnvironmentVariable("LANVINIA_LAUF")!, "mail", n + "@localhost") is var d && Directory.Exists(d)) Directory.Delete(d, true);
-    }
-
+    readonly TestDienst t = Leer();
     public void Dispose() => t.Dispose();
     Task<JsonNode?> R(string m, object? p = null) => t.Rufen(m, p);
-
-    static async Task Senden(string betreff, MimeEntity? inhalt = null)
-    {
-        using var c = new SmtpClient();
-        await c.ConnectAsync("127.0.0.1", Smtp, SecureSocketOptions.None);
-        await c.SendAsync(new MimeMessage(new[] { MailboxAddress.Parse("c@example.org") }, new[] { MailboxAddress.Parse("anna@localhost") }, betreff, inhalt ?? new TextPart { Text = "Hallo " + betreff }));
-    }
+    async Task<int> Zahl(string k, string rolle = "posteingang") => (await t.Ids(k, rolle)).Count;
+    async Task<JsonNode> Mail(long id) => (await R("mail", new { id }))!;
+    async Task<string> Text(long id) => ((string)(await Mail(id))["text"]!).Trim();
+    async Task<int> Geladen() => (int)(await R("speicher"))!.AsArray()[0]!["geladen"]!;
+    static async Task Bis(Func<Task<bool>> ok) { for (var i = 0; i < 100 && !await ok(); i++) await Task.Delay(100); }
 
     static async Task<ImapClient> Server()
     {
@@ -39,22 +26,6 @@ public sealed class MailTests : IDisposable
         return c;
     }
 
-    async Task<string> Konto(string n, string? id = null, string? kennwort = null) => (string)(await R("kontoSpeichern", new
-    {
-        id, adresse = n + "@localhost", kennwort = kennwort ?? n + "-geheim",
-        eingang = new { host = "127.0.0.1", port = Imap }, ausgang = new { host = "127.0.0.1", port = Smtp },
-    }))!["id"]!;
-
-    async Task<JsonArray> Ordner() => (await R("ordner"))!.AsArray();
-    async Task<JsonNode> O(string k, string rolle) => (await Ordner()).First(o => (string)o!["konto"]! == k && (string)o["rolle"]! == rolle)!;
-    async Task<long> Id(string k, string rolle) => (long)(await O(k, rolle))["id"]!;
-    async Task<int> Zahl(string k, string rolle) => (int)(await O(k, rolle))["anzahl"]!;
-    async Task<List<long>> Ids(string k, string rolle = "posteingang") => (await R("liste", new { ordner = await Id(k, rolle) }))!.AsArray().Select(m => (long)m!["id"]!).ToList();
-    async Task<JsonNode> Mail(long id) => (await R("mail", new { id }))!;
-    async Task<string> Text(long id) => ((string)(await Mail(id))["text"]!).Trim();
-    async Task<int> Geladen() => (int)(await R("speicher"))!.AsArray()[0]!["geladen"]!;
-    static async Task Bis(Func<Task<bool>> ok) { for (var i = 0; i < 100 && !await ok(); i++) await Task.Delay(100); }
-
     [Fact]
     public async Task Konten()
     {
@@ -63,27 +34,26 @@ public sealed class MailTests : IDisposable
         Assert.True((bool)(await R("kontoPruefen", new { adresse = "anna@localhost", kennwort = "anna-geheim", eingang = s["eingang"], ausgang = s["ausgang"] }))!);
         Assert.Equal("Posteingang: Authentication failed.", await t.Fehler("kontoPruefen", new { adresse = "anna@localhost", kennwort = "x", eingang = s["eingang"] }));
         await Senden("eins");
-        string a = await Konto("anna"), b = await Konto("bert");
-        var mail = (await Ids(a)).Single();
-        Assert.Equal("Hallo eins", await Text(mail));
-        Assert.Equal(1, await Geladen());
-        await R("kontoLeeren", new { id = a });
+        await t.Konten();
+        var m = (await t.Ids("anna")).Single();
+        Assert.Equal(("Hallo eins", 1), (await Text(m), await Geladen()));
+        await R("kontoLeeren", new { id = "anna" });
         Assert.Equal(0, await Geladen());
-        Assert.Equal("Hallo eins", await Text(mail));
-        await R("kontoReihe", new { ids = new[] { b } });
-        Assert.Equal($"{b} {a}", string.Join(" ", (await R("konten"))!.AsArray().Select(k => k!["id"])));
-        await R("kontoEntfernen", new { id = a });
-        Assert.Equal(b, (string)(await R("konten"))!.AsArray().Single()!["id"]!);
+        Assert.Equal("Hallo eins", await Text(m));
+        await R("kontoReihe", new { ids = new[] { "bert" } });
+        Assert.Equal("bert anna", string.Join(" ", (await R("konten"))!.AsArray().Select(k => k!["id"])));
+        await R("kontoEntfernen", new { id = "anna" });
+        Assert.Equal("bert", (string)(await R("konten"))!.AsArray().Single()!["id"]!);
     }
 
     [Fact]
     public async Task AbrufMeldetNeueEinmalNichtDieSchonDaWaren()
     {
         await Senden("alt");
-        var a = await Konto("anna");
+        await t.Konto("anna");
         for (var i = 0; i < 3; i++) await Senden("neu" + i);
         await R("abrufen");
-        Assert.Equal(4, await Zahl(a, "posteingang"));
+        Assert.Equal(4, await Zahl("anna"));
         string Gemeldet() { lock (t.Host.Mails) return string.Join(" ", t.Host.Mails.SelectMany(l => l).Select(m => m.Betreff).OrderBy(x => x)); }
         Assert.Equal("neu0 neu1 neu2", Gemeldet());
         await R("abrufen");
@@ -92,7 +62,7 @@ public sealed class MailTests : IDisposable
         await Bis(async () => Gemeldet().Length > 14);
         Assert.Equal("neu0 neu1 neu2 neu3", Gemeldet());
         lock (t.Ereignisse) Assert.Equal(t.Host.Mails.Count, t.Ereignisse.Count(e => e.Contains("\"neueMails\"")));
-        Assert.True((bool)(await R("ordnerAbgleichen", new { ordner = await Id(a, "posteingang") }))!);
+        Assert.True((bool)(await R("ordnerAbgleichen", new { ordner = await t.OrdnerId("anna", "posteingang") }))!);
     }
 
     [Fact]
@@ -102,10 +72,11 @@ public sealed class MailTests : IDisposable
         await Senden("html", new TextPart("html") { Text = "<p>Hallo <b>Welt</b> &amp; mehr</p>" });
         var b = new BodyBuilder { TextBody = "Teil", HtmlBody = "<img src=\"cid:b1\">" };
         b.LinkedResources.Add("b.png", new byte[] { 1, 2, 3 }).ContentId = "b1";
-        b.Attachments.Add("plan.txt", Encoding.UTF8.GetBytes("Plan"));
+        b.Attachments.Add("plan.txt", new byte[] { 80 });
         await Senden("multi", b.ToMessageBody());
+        await t.Konto("anna");
         var m = new List<JsonNode>();
-        foreach (var id in await Ids(await Konto("anna"))) m.Add(await Mail(id));
+        foreach (var id in await t.Ids("anna")) m.Add(await Mail(id));
         Assert.Equal("multi html text", string.Join(" ", m.Select(x => x["betreff"])));
         Assert.Contains("Hallo text", (string)m[2]["html"]!);
         Assert.Equal("Hallo Welt & mehr", (string)m[1]["text"]!);
@@ -118,8 +89,8 @@ public sealed class MailTests : IDisposable
     public async Task KennzeichenUndVerschieben()
     {
         for (var i = 0; i < 4; i++) await Senden("m" + i);
-        string a = await Konto("anna"), b = await Konto("bert");
-        var ids = await Ids(a);
+        await t.Konten();
+        var ids = await t.Ids("anna");
         await R("kennzeichen", new { ids = ids.Take(2), art = "gelesen", an = true });
         await R("kennzeichen", new { ids = ids.Take(1), art = "markiert", an = true });
         await R("kennzeichen", new { ids = ids.Skip(1).Take(1), art = "gelesen", an = false });
@@ -129,59 +100,61 @@ public sealed class MailTests : IDisposable
             var f = await c.Inbox.FetchAsync(0, -1, MessageSummaryItems.Flags | MessageSummaryItems.Envelope);
             Assert.Equal("None None None Seen, Flagged", string.Join(" ", f.OrderBy(s => s.Envelope.Subject).Select(s => s.Flags & ~MessageFlags.Recent)));
         }
-        await R("verschieben", new { ids = ids.Take(1), ziel = await Id(a, "archiv") });
-        Assert.Equal(1, await Zahl(a, "archiv"));
+        await R("verschieben", new { ids = ids.Take(1), ziel = await t.OrdnerId("anna", "archiv") });
+        Assert.Equal(1, await Zahl("anna", "archiv"));
         // Zwischen Konten wird der Quellordner gemeldet.
-        var quelle = $"\"geaendert\",\"d\":{{\"konto\":\"{a}\",\"ordner\":{await Id(a, "posteingang")}}}";
+        var quelle = $"\"geaendert\",\"d\":{{\"konto\":\"anna\",\"ordner\":{await t.OrdnerId("anna", "posteingang")}}}";
+        var ziel = await t.OrdnerId("bert", "posteingang");
         lock (t.Ereignisse) t.Ereignisse.Clear();
-        Assert.Equal(1, (int)(await R("verschieben", new { ids = ids.Skip(1).Take(1), ziel = await Id(b, "posteingang") }))!);
+        Assert.Equal(1, (int)(await R("verschieben", new { ids = ids.Skip(1).Take(1), ziel }))!);
         lock (t.Ereignisse) Assert.Contains(t.Ereignisse, e => e.Contains(quelle));
-        await R("verschieben", new { ids = ids.Skip(2).Take(1), ziel = await Id(b, "posteingang"), kopieren = true });
-        await Bis(async () => await Zahl(b, "posteingang") == 2);
-        Assert.Equal((2, 2), (await Zahl(a, "posteingang"), await Zahl(b, "posteingang")));
+        await R("verschieben", new { ids = ids.Skip(2).Take(1), ziel, kopieren = true });
+        await Bis(async () => await Zahl("bert") == 2);
+        Assert.Equal((2, 2), (await Zahl("anna"), await Zahl("bert")));
     }
 
     [Fact]
     public async Task RollenLoeschenUndLeerenMitScheiterndemKonto()
     {
         for (var i = 0; i < 3; i++) await Senden("m" + i);
-        string a = await Konto("anna"), b = await Konto("bert");
-        var ids = await Ids(a);
+        await t.Konten();
+        var ids = await t.Ids("anna");
         await R("rolleVerschieben", new { ids = ids.Take(2), rolle = "spam" });
         await R("rolleVerschieben", new { ids = ids.Take(1), rolle = "posteingang" });
         Assert.Equal(1L, t.Dienst.Ablage.Wert("SELECT COUNT(*) FROM spam_nichtspam"));
         await R("rolleVerschieben", new { ids = ids.Skip(2), rolle = "archiv" });
-        Assert.Equal((1, 1, 1), (await Zahl(a, "posteingang"), await Zahl(a, "spam"), await Zahl(a, "archiv")));
+        Assert.Equal((1, 1, 1), (await Zahl("anna"), await Zahl("anna", "spam"), await Zahl("anna", "archiv")));
         await R("loeschen", new { ids = ids.Take(1) });
-        Assert.Equal((0, 1), (await Zahl(a, "posteingang"), await Zahl(a, "papierkorb")));
+        Assert.Equal((0, 1), (await Zahl("anna"), await Zahl("anna", "papierkorb")));
         await R("loeschen", new { ids = ids.Take(1) });
-        Assert.Equal(0, await Zahl(a, "papierkorb"));
-        await Konto("bert", b, "falsch");
+        Assert.Equal(0, await Zahl("anna", "papierkorb"));
+        await t.Konto("bert", "falsch");
         var r = (await R("rolleLeeren", new { rolle = "spam" }))!;
         Assert.Equal("1 bert@localhost: Authentication failed.", r["anzahl"] + " " + r["fehler"]![0]);
-        Assert.Equal(1, (int)(await R("rolleLeeren", new { rolle = "papierkorb", konto = a }))!["anzahl"]!);
+        Assert.Equal(1, (int)(await R("rolleLeeren", new { rolle = "papierkorb", konto = "anna" }))!["anzahl"]!);
         await R("abrufen");
-        Assert.Equal(0, await Zahl(a, "papierkorb"));
+        Assert.Equal(0, await Zahl("anna", "papierkorb"));
     }
 
     [Fact]
     public async Task OrdnerRollenAbosUndVomServerGeaenderte()
     {
         await Senden("alt");
-        var a = await Konto("anna");
+        await t.Konto("anna");
+        async Task<JsonArray> Ordner() => (await R("ordner"))!.AsArray();
         Assert.Equal("Archive:archiv Drafts:entwuerfe INBOX:posteingang Junk:spam Sent:gesendet Trash:papierkorb", string.Join(" ", (await Ordner()).Select(o => o!["pfad"] + ":" + o["rolle"])));
         // Der Name einer Rolle, die Archive schon durch Special-Use hat, gibt keine zweite.
-        var neu = (long)(await R("ordnerAnlegen", new { konto = a, name = "Archiv" }))!["id"]!;
+        var neu = (long)(await R("ordnerAnlegen", new { konto = "anna", name = "Archiv" }))!["id"]!;
         JsonNode Neu(JsonNode? l) => l!.AsArray().Single(x => (long)x!["id"]! == neu)!;
         var o = Neu(await Ordner());
         Assert.Equal("Archiv  1", o["pfad"] + " " + o["rolle"] + " " + o["sichtbar"]);
-        Assert.Contains((await R("ordnerAbos", new { konto = a }))!.AsArray(), x => x!["pfad"] + " " + x["abo"] == "Archiv true");
-        Assert.Equal(0, (int)Neu(await R("ordnerAbosSetzen", new { konto = a, pfade = new[] { "INBOX" } }))["sichtbar"]!);
+        Assert.Contains((await R("ordnerAbos", new { konto = "anna" }))!.AsArray(), x => x!["pfad"] + " " + x["abo"] == "Archiv true");
+        Assert.Equal(0, (int)Neu(await R("ordnerAbosSetzen", new { konto = "anna", pfade = new[] { "INBOX" } }))["sichtbar"]!);
         await R("ordnerLoeschen", new { ordner = neu });
         Assert.DoesNotContain(await Ordner(), x => (long)x!["id"]! == neu);
         // Ein anderes Programm löscht Projekte und legt Archive neu an: der nächste Abruf baut beide neu auf.
-        neu = (long)(await R("ordnerAnlegen", new { konto = a, name = "Projekte" }))!["id"]!;
-        await R("rolleVerschieben", new { ids = await Ids(a), rolle = "archiv" });
+        neu = (long)(await R("ordnerAnlegen", new { konto = "anna", name = "Projekte" }))!["id"]!;
+        await R("rolleVerschieben", new { ids = await t.Ids("anna"), rolle = "archiv" });
         using (var c = await Server())
         {
             await (await c.GetFolderAsync("Projekte")).DeleteAsync();
@@ -191,6 +164,6 @@ public sealed class MailTests : IDisposable
         }
         await R("abrufen");
         Assert.DoesNotContain(await Ordner(), x => (long)x!["id"]! == neu);
-        Assert.Equal("ersatz", (string)(await R("liste", new { ordner = await Id(a, "archiv") }))!.AsArray().Single()!["betreff"]!);
+        Assert.Equal("ersatz", (string)(await R("liste", new { ordner = await t.OrdnerId("anna", "archiv") }))!.AsArray().Single()!["betreff"]!);
     }
 }
