@@ -1,9 +1,6 @@
 using System.Drawing;
-using System.Text.Json.Nodes;
 using System.Windows.Forms;
-using LanviNia.Kern;
 using Microsoft.Win32;
-using Xunit;
 
 namespace LanviNia.Tests;
 
@@ -29,7 +26,7 @@ public class FensterTests
                     f.Abschicken();
                     string? a;
                     while ((a = f.Protokoll.Lines.Skip(vorher).FirstOrDefault(l => l.StartsWith("{\"id\""))) == null && Environment.TickCount < bis) { Application.DoEvents(); Thread.Sleep(10); }
-                    antworten.Add(JsonNode.Parse(a ?? "{}")!.AsObject());
+                    antworten.Add(JsonNode.Parse(a ?? "{}").AsObject());
                 }
                 f.Beenden();
             }
@@ -46,10 +43,10 @@ public class FensterTests
     {
         var a = Tippen("{'id':3,'m':'start'}", "kein JSON", "{'m':'gibtsNicht'}", "{'m':'einstellung','p':{'s':'ton','w':'aus'}}");
         Assert.Equal(3, (int?)a[0]["id"]);
-        Assert.Equal("probezeit", (string?)a[0]["d"]!["lizenz"]!["status"]);
-        Assert.False((bool)a[1]["ok"]!);
+        Assert.Equal("probezeit", (string?)a[0]["d"]["lizenz"]["status"]);
+        Assert.False((bool)a[1]["ok"]);
         Assert.Equal("Unbekannter Aufruf: gibtsNicht", (string?)a[2]["fehler"]);
-        Assert.True((bool)a[3]["d"]!);   // nach den Fehlern geht es weiter
+        Assert.True((bool)a[3]["d"]);   // nach den Fehlern geht es weiter
     }
 
     [Fact]
@@ -77,7 +74,7 @@ public class FensterTests
             var a = Tippen("{'m':'autostart','p':{'an':true}}", "{'m':'autostart'}", "{'m':'autostart','p':{'an':false}}",
                 "{'m':'mailStandard'}", "{'m':'mailStandardFestlegen'}", "{'m':'mailStandard'}", "{'m':'explorerMenue','p':{'an':true}}");
             Assert.Equal(new bool?[] { true, true, false, false, true, true, true }, a.Select(x => (bool?)x["d"]));
-            using (var k = Registry.CurrentUser.OpenSubKey(menue + @"\command")) Assert.EndsWith(" \"%1\"", (string)k!.GetValue("")!);
+            using (var k = Registry.CurrentUser.OpenSubKey(menue + @"\command")) Assert.EndsWith(" \"%1\"", (string)k.GetValue(""));
             Tippen("{'m':'explorerMenue','p':{'an':false}}");
             Assert.Null(Registry.CurrentUser.OpenSubKey(menue));
         }

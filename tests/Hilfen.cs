@@ -66,7 +66,7 @@ internal sealed class TestDienst : IDisposable
 
     /// <summary>Die ganze Antwort auf einen Aufruf {m, p}.</summary>
     public async Task<JsonObject> Antwort(string m, object? p = null) =>
-        JsonNode.Parse(await Dienst.Aufruf(JsonSerializer.Serialize(new { id = 1, m, p })))!.AsObject();
+        JsonNode.Parse(await Dienst.Aufruf(JsonSerializer.Serialize(new { id = 1, m, p }))).AsObject();
 
     /// <summary>Das Ergebnis d eines Aufrufs, der gelingen muss.</summary>
     public async Task<JsonNode?> Rufen(string m, object? p = null)
@@ -81,15 +81,15 @@ internal sealed class TestDienst : IDisposable
     {
         var a = await Antwort(m, p);
         if ((bool?)a["ok"] != false) throw new Xunit.Sdk.XunitException(m + " hätte scheitern sollen: " + a["d"]?.ToJsonString());
-        return (string)a["fehler"]!;
+        return (string)a["fehler"];
     }
 
     /// <summary>Ändert ein Feld der gespeicherten Lizenzdaten (Probebeginn, Token).</summary>
     public void Lizenzdaten(string feld, string wert)
     {
-        var l = JsonNode.Parse(File.ReadAllText(Lizenz.RegistryErsatz!))!;
+        var l = JsonNode.Parse(File.ReadAllText(Lizenz.RegistryErsatz));
         l[feld] = wert;
-        File.WriteAllText(Lizenz.RegistryErsatz!, l.ToJsonString());
+        File.WriteAllText(Lizenz.RegistryErsatz, l.ToJsonString());
     }
 
     public void Dispose()
@@ -100,18 +100,26 @@ internal sealed class TestDienst : IDisposable
 }
 
 
+/// <summary>Grundlage der Testklassen: ein frischer TestDienst je Test und kurze Aufrufe.</summary>
+public abstract class DienstTest : IDisposable
+{
+    private protected readonly TestDienst t = new();
+    public void Dispose() => t.Dispose();
+    private protected async Task<JsonNode> R(string m, object? p = null) => (await t.Rufen(m, p));
+    /// <summary>Die Felder k von n, mit | verbunden.</summary>
+    private protected static string Felder(JsonNode n, params string[] k) => string.Join("|", k.Select(x => n[x]?.ToString()));
+}
+
 /// <summary>Dovecot und aiosmtpd aus stubs/dienste/mail.sh mit den Postfächern von anna und bert (Kennwort: Name + "-geheim").</summary>
 internal static class Post
 {
     public static readonly int Imap = Port("IMAP"), Smtp = Port("SMTP");
-    static int Port(string n) => int.Parse(Environment.GetEnvironmentVariable("LANVINIA_TEST_" + n)!);
+    static int Port(string n) => int.Parse(Environment.GetEnvironmentVariable("LANVINIA_TEST_" + n));
 
-    /// <summary>Ein TestDienst auf leeren Postfächern.</summary>
-    public static TestDienst Leer()
+    public static void Leeren()
     {
         foreach (var n in new[] { "anna", "bert" })
-            try { Directory.Delete(Path.Combine(Environment.GetEnvironmentVariable("LANVINIA_LAUF")!, "mail", n + "@localhost"), true); } catch (DirectoryNotFoundException) { }
-        return new TestDienst();
+            try { Directory.Delete(Path.Combine(Environment.GetEnvironmentVariable("LANVINIA_LAUF"), "mail", n + "@localhost"), true); } catch (DirectoryNotFoundException) { }
     }
 
     public static async Task Senden(string betreff, MimeEntity? inhalt = null, string an = "anna")
@@ -131,9 +139,9 @@ internal static class Post
     public static async Task Konten(this TestDienst t) { await t.Konto("anna"); await t.Konto("bert"); }
 
     public static async Task<long> OrdnerId(this TestDienst t, string k, string rolle) =>
-        (long)(await t.Rufen("ordner"))!.AsArray().First(o => (string)o!["konto"]! == k && (string)o["rolle"]! == rolle)!["id"]!;
+        (long)(await t.Rufen("ordner")).AsArray().First(o => (string)o["konto"] == k && (string)o["rolle"] == rolle)["id"];
 
     /// <summary>Die Mails eines Ordners, neueste zuerst, wahlweise nur die mit diesem Betreff.</summary>
     public static async Task<List<long>> Ids(this TestDienst t, string k, string rolle = "posteingang", string? betreff = null) =>
-        (await t.Rufen("liste", new { ordner = await t.OrdnerId(k, rolle) }))!.AsArray().Where(m => betreff == null || (string)m!["betreff"]! == betreff).Select(m => (long)m!["id"]!).ToList();
+        (await t.Rufen("liste", new { ordner = await t.OrdnerId(k, rolle) })).AsArray().Where(m => betreff == null || (string)m["betreff"] == betreff).Select(m => (long)m["id"]).ToList();
 }

@@ -7,15 +7,13 @@ using static LanviNia.Tests.Post;
 namespace LanviNia.Tests;
 
 /// <summary>Gegen Dovecot und aiosmtpd (Post); jeder Test beginnt mit leeren Postfächern von anna und bert.</summary>
-public sealed class MailTests : IDisposable
+public sealed class MailTests : DienstTest
 {
-    readonly TestDienst t = Leer();
-    public void Dispose() => t.Dispose();
-    Task<JsonNode?> R(string m, object? p = null) => t.Rufen(m, p);
+    public MailTests() => Leeren();
     async Task<int> Zahl(string k, string rolle = "posteingang") => (await t.Ids(k, rolle)).Count;
-    async Task<JsonNode> Mail(long id) => (await R("mail", new { id }))!;
-    async Task<string> Text(long id) => ((string)(await Mail(id))["text"]!).Trim();
-    async Task<int> Geladen() => (int)(await R("speicher"))!.AsArray()[0]!["geladen"]!;
+    Task<JsonNode> Mail(long id) => R("mail", new { id });
+    async Task<string> Text(long id) => ((string)(await Mail(id))["text"]).Trim();
+    async Task<int> Geladen() => (int)(await R("speicher")).AsArray()[0]["geladen"];
     static async Task Bis(Func<Task<bool>> ok) { for (var i = 0; i < 100 && !await ok(); i++) await Task.Delay(100); }
 
     static async Task<ImapClient> Server()
@@ -29,9 +27,9 @@ public sealed class MailTests : IDisposable
     [Fact]
     public async Task Konten()
     {
-        var s = (await R("kontoSuchen", new { adresse = "anna@localhost" }))!;
-        Assert.Equal($"localhost {Imap} keine anna@localhost|{Smtp}", string.Join(" ", s["eingang"]!.AsObject().Select(e => e.Value)) + "|" + s["ausgang"]!["port"]);
-        Assert.True((bool)(await R("kontoPruefen", new { adresse = "anna@localhost", kennwort = "anna-geheim", eingang = s["eingang"], ausgang = s["ausgang"] }))!);
+        var s = await R("kontoSuchen", new { adresse = "anna@localhost" });
+        Assert.Equal($"localhost {Imap} keine anna@localhost|{Smtp}", string.Join(" ", s["eingang"].AsObject().Select(e => e.Value)) + "|" + s["ausgang"]["port"]);
+        Assert.True((bool)(await R("kontoPruefen", new { adresse = "anna@localhost", kennwort = "anna-geheim", eingang = s["eingang"], ausgang = s["ausgang"] })));
         Assert.Equal("Posteingang: Authentication failed.", await t.Fehler("kontoPruefen", new { adresse = "anna@localhost", kennwort = "x", eingang = s["eingang"] }));
         await Senden("eins");
         await t.Konten();
@@ -41,9 +39,9 @@ public sealed class MailTests : IDisposable
         Assert.Equal(0, await Geladen());
         Assert.Equal("Hallo eins", await Text(m));
         await R("kontoReihe", new { ids = new[] { "bert" } });
-        Assert.Equal("bert anna", string.Join(" ", (await R("konten"))!.AsArray().Select(k => k!["id"])));
+        Assert.Equal("bert anna", string.Join(" ", (await R("konten")).AsArray().Select(k => k["id"])));
         await R("kontoEntfernen", new { id = "anna" });
-        Assert.Equal("bert", (string)(await R("konten"))!.AsArray().Single()!["id"]!);
+        Assert.Equal("bert", (string)(await R("konten")).AsArray().Single()["id"]);
     }
 
     [Fact]
@@ -62,7 +60,7 @@ public sealed class MailTests : IDisposable
         await Bis(async () => Gemeldet().Length > 14);
         Assert.Equal("neu0 neu1 neu2 neu3", Gemeldet());
         lock (t.Ereignisse) Assert.Equal(t.Host.Mails.Count, t.Ereignisse.Count(e => e.Contains("\"neueMails\"")));
-        Assert.True((bool)(await R("ordnerAbgleichen", new { ordner = await t.OrdnerId("anna", "posteingang") }))!);
+        Assert.True((bool)(await R("ordnerAbgleichen", new { ordner = await t.OrdnerId("anna", "posteingang") })));
     }
 
     [Fact]
@@ -78,10 +76,10 @@ public sealed class MailTests : IDisposable
         var m = new List<JsonNode>();
         foreach (var id in await t.Ids("anna")) m.Add(await Mail(id));
         Assert.Equal("multi html text", string.Join(" ", m.Select(x => x["betreff"])));
-        Assert.Contains("Hallo text", (string)m[2]["html"]!);
-        Assert.Equal("Hallo Welt & mehr", (string)m[1]["text"]!);
+        Assert.Contains("Hallo text", (string)m[2]["html"]);
+        Assert.Equal("Hallo Welt & mehr", (string)m[1]["text"]);
         Assert.Equal("Teil|<img src=\"data:image/png;base64,AQID\">|0 plan.txt text/plain",
-            m[0]["text"] + "|" + m[0]["html"] + "|" + string.Join(" ", m[0]["anhaenge"]![0]!.AsObject().Select(e => e.Value)));
+            m[0]["text"] + "|" + m[0]["html"] + "|" + string.Join(" ", m[0]["anhaenge"][0].AsObject().Select(e => e.Value)));
         Assert.Equal(3, await Geladen());
     }
 
@@ -106,7 +104,7 @@ public sealed class MailTests : IDisposable
         var quelle = $"\"geaendert\",\"d\":{{\"konto\":\"anna\",\"ordner\":{await t.OrdnerId("anna", "posteingang")}}}";
         var ziel = await t.OrdnerId("bert", "posteingang");
         lock (t.Ereignisse) t.Ereignisse.Clear();
-        Assert.Equal(1, (int)(await R("verschieben", new { ids = ids.Skip(1).Take(1), ziel }))!);
+        Assert.Equal(1, (int)(await R("verschieben", new { ids = ids.Skip(1).Take(1), ziel })));
         lock (t.Ereignisse) Assert.Contains(t.Ereignisse, e => e.Contains(quelle));
         await R("verschieben", new { ids = ids.Skip(2).Take(1), ziel, kopieren = true });
         await Bis(async () => await Zahl("bert") == 2);
@@ -129,9 +127,9 @@ public sealed class MailTests : IDisposable
         await R("loeschen", new { ids = ids.Take(1) });
         Assert.Equal(0, await Zahl("anna", "papierkorb"));
         await t.Konto("bert", "falsch");
-        var r = (await R("rolleLeeren", new { rolle = "spam" }))!;
-        Assert.Equal("1 bert@localhost: Authentication failed.", r["anzahl"] + " " + r["fehler"]![0]);
-        Assert.Equal(1, (int)(await R("rolleLeeren", new { rolle = "papierkorb", konto = "anna" }))!["anzahl"]!);
+        var r = await R("rolleLeeren", new { rolle = "spam" });
+        Assert.Equal("1 bert@localhost: Authentication failed.", r["anzahl"] + " " + r["fehler"][0]);
+        Assert.Equal(1, (int)(await R("rolleLeeren", new { rolle = "papierkorb", konto = "anna" }))["anzahl"]);
         await R("abrufen");
         Assert.Equal(0, await Zahl("anna", "papierkorb"));
     }
@@ -141,19 +139,19 @@ public sealed class MailTests : IDisposable
     {
         await Senden("alt");
         await t.Konto("anna");
-        async Task<JsonArray> Ordner() => (await R("ordner"))!.AsArray();
-        Assert.Equal("Archive:archiv Drafts:entwuerfe INBOX:posteingang Junk:spam Sent:gesendet Trash:papierkorb", string.Join(" ", (await Ordner()).Select(o => o!["pfad"] + ":" + o["rolle"])));
+        async Task<JsonArray> Ordner() => (await R("ordner")).AsArray();
+        Assert.Equal("Archive:archiv Drafts:entwuerfe INBOX:posteingang Junk:spam Sent:gesendet Trash:papierkorb", string.Join(" ", (await Ordner()).Select(o => o["pfad"] + ":" + o["rolle"])));
         // Der Name einer Rolle, die Archive schon durch Special-Use hat, gibt keine zweite.
-        var neu = (long)(await R("ordnerAnlegen", new { konto = "anna", name = "Archiv" }))!["id"]!;
-        JsonNode Neu(JsonNode? l) => l!.AsArray().Single(x => (long)x!["id"]! == neu)!;
+        var neu = (long)(await R("ordnerAnlegen", new { konto = "anna", name = "Archiv" }))["id"];
+        JsonNode Neu(JsonNode? l) => l.AsArray().Single(x => (long)x["id"] == neu);
         var o = Neu(await Ordner());
         Assert.Equal("Archiv  1", o["pfad"] + " " + o["rolle"] + " " + o["sichtbar"]);
-        Assert.Contains((await R("ordnerAbos", new { konto = "anna" }))!.AsArray(), x => x!["pfad"] + " " + x["abo"] == "Archiv true");
-        Assert.Equal(0, (int)Neu(await R("ordnerAbosSetzen", new { konto = "anna", pfade = new[] { "INBOX" } }))["sichtbar"]!);
+        Assert.Contains((await R("ordnerAbos", new { konto = "anna" })).AsArray(), x => x["pfad"] + " " + x["abo"] == "Archiv true");
+        Assert.Equal(0, (int)Neu(await R("ordnerAbosSetzen", new { konto = "anna", pfade = new[] { "INBOX" } }))["sichtbar"]);
         await R("ordnerLoeschen", new { ordner = neu });
-        Assert.DoesNotContain(await Ordner(), x => (long)x!["id"]! == neu);
+        Assert.DoesNotContain(await Ordner(), x => (long)x["id"] == neu);
         // Ein anderes Programm löscht Projekte und legt Archive neu an: der nächste Abruf baut beide neu auf.
-        neu = (long)(await R("ordnerAnlegen", new { konto = "anna", name = "Projekte" }))!["id"]!;
+        neu = (long)(await R("ordnerAnlegen", new { konto = "anna", name = "Projekte" }))["id"];
         await R("rolleVerschieben", new { ids = await t.Ids("anna"), rolle = "archiv" });
         using (var c = await Server())
         {
@@ -163,7 +161,7 @@ public sealed class MailTests : IDisposable
             await f.AppendAsync(new MimeMessage(new[] { MailboxAddress.Parse("x@example.org") }, new InternetAddress[0], "ersatz", new TextPart()), MessageFlags.None);
         }
         await R("abrufen");
-        Assert.DoesNotContain(await Ordner(), x => (long)x!["id"]! == neu);
-        Assert.Equal("ersatz", (string)(await R("liste", new { ordner = await t.OrdnerId("anna", "archiv") }))!.AsArray().Single()!["betreff"]!);
+        Assert.DoesNotContain(await Ordner(), x => (long)x["id"] == neu);
+        Assert.Equal("ersatz", (string)(await R("liste", new { ordner = await t.OrdnerId("anna", "archiv") })).AsArray().Single()["betreff"]);
     }
 }

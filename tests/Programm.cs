@@ -7,12 +7,12 @@ internal static class Programm
 {
     // tests/bin/<Konfiguration>/net48 -> 002_LanviNia/bin/<Konfiguration>/net48
     public static string Exe => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "002_LanviNia", "bin",
-        new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48", "LanviNia.exe"));
+        new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net48", "LanviNia.exe"));
 
     public static Process Starten(Dictionary<string, string> umgebung, string argumente = "")
     {
         var si = new ProcessStartInfo("mono", $"\"{Exe}\" {argumente}") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
         foreach (var e in umgebung) si.EnvironmentVariables[e.Key] = e.Value;
-        return Process.Start(si)!;
+        return Process.Start(si);
     }
 }

@@ -1,5 +1,4 @@
 using System.Drawing;
-using Xunit;
 
 namespace LanviNia.Tests;
 
@@ -28,5 +27,5 @@ public class StartTests
         Assert.False(Ok(Woerterbuch.Lernen("zwei Worte")));
     }
 
-    private static bool Ok(object antwort) => (bool)antwort.GetType().GetProperty("ok")!.GetValue(antwort)!;
+    private static bool Ok(object antwort) => (bool)antwort.GetType().GetProperty("ok").GetValue(antwort);
 }
