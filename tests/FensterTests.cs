@@ -7,9 +7,9 @@ namespace LanviNia.Tests;
 public class FensterTests
 {
     /// <summary>Tippt jede Zeile (' für ") in ein Fenster auf frischem Datenordner, auf eigenem STA-Thread, schickt sie ab und liefert die Antworten aus dem Protokoll.</summary>
-    private static List<JsonObject> Tippen(params string[] zeilen)
+    static List<JsonObject> Tippen(params string[] zeilen)
     {
-        var ordner = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lanvinia-fenster-" + Guid.NewGuid().ToString("N"))).FullName;
+        var ordner = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lanvinia-fenster-" + Programm.Neu())).FullName;
         Lizenz.RegistryErsatz = Path.Combine(ordner, "lizenz-testprofil.json");
         var antworten = new List<JsonObject>();
         Exception? fehler = null;
@@ -17,7 +17,7 @@ public class FensterTests
         {
             try
             {
-                var f = new Hauptfenster(ordner, new EventWaitHandle(false, EventResetMode.AutoReset), false, false, new DateiAufrufe("LanviNia-Test-" + Guid.NewGuid().ToString("N"), new()));
+                var f = new Hauptfenster(ordner, new EventWaitHandle(false, EventResetMode.AutoReset), false, false, new DateiAufrufe("LanviNia-Test-" + Programm.Neu(), new()));
                 f.Show();
                 foreach (var z in zeilen)
                 {
@@ -42,23 +42,19 @@ public class FensterTests
     public void GetippterAufrufErreichtDenDienstUndSeineAntwortDasProtokoll()
     {
         var a = Tippen("{'id':3,'m':'start'}", "kein JSON", "{'m':'gibtsNicht'}", "{'m':'einstellung','p':{'s':'ton','w':'aus'}}");
-        Assert.Equal(3, (int?)a[0]["id"]);
-        Assert.Equal("probezeit", (string?)a[0]["d"]["lizenz"]["status"]);
-        Assert.False((bool)a[1]["ok"]);
-        Assert.Equal("Unbekannter Aufruf: gibtsNicht", (string?)a[2]["fehler"]);
-        Assert.True((bool)a[3]["d"]);   // nach den Fehlern geht es weiter
+        // Nach den Fehlern geht es weiter.
+        Assert.Equal("3|probezeit|false|Unbekannter Aufruf: gibtsNicht|true", $"{a[0]["id"]}|{a[0]["d"]["lizenz"]["status"]}|{a[1]["ok"]}|{a[2]["fehler"]}|{a[3]["d"]}");
     }
 
     [Fact]
     public void WortLernenBeantwortetDasFensterUeberDasWoerterbuch()
     {
-        var wort = "Lanvi" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var wort = Programm.Wort();
         Assert.Equal("{\"id\":5,\"ok\":true,\"d\":{\"ok\":true}}", Tippen("{'id':5,'m':'wortLernen','p':{'wort':'" + wort + "'}}")[0].ToJsonString());
-        var datei = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Spelling", "de-DE", "default.dic");
-        Assert.Contains(wort, File.ReadAllLines(datei, System.Text.Encoding.Unicode));
+        Assert.Contains(wort, Programm.Gelernt());
     }
 
-    private static void MailStandardWeg()
+    static void MailStandardWeg()
     {
         foreach (var k in new[] { @"Software\Clients\Mail\LanviNia", @"Software\Classes\LanviNia.eml" }) Registry.CurrentUser.DeleteSubKeyTree(k, false);
         foreach (var k in new[] { @"Software\Clients\Mail", @"Software\Classes\.eml" }) using (var s = Registry.CurrentUser.OpenSubKey(k, true)) s?.DeleteValue("", false);
@@ -73,7 +69,7 @@ public class FensterTests
         {
             var a = Tippen("{'m':'autostart','p':{'an':true}}", "{'m':'autostart'}", "{'m':'autostart','p':{'an':false}}",
                 "{'m':'mailStandard'}", "{'m':'mailStandardFestlegen'}", "{'m':'mailStandard'}", "{'m':'explorerMenue','p':{'an':true}}");
-            Assert.Equal(new bool?[] { true, true, false, false, true, true, true }, a.Select(x => (bool?)x["d"]));
+            Assert.Equal("true true false false true true true", string.Join(" ", a.Select(x => x["d"])));
             using (var k = Registry.CurrentUser.OpenSubKey(menue + @"\command")) Assert.EndsWith(" \"%1\"", (string)k.GetValue(""));
             Tippen("{'m':'explorerMenue','p':{'an':false}}");
             Assert.Null(Registry.CurrentUser.OpenSubKey(menue));
@@ -84,9 +80,9 @@ public class FensterTests
     [Fact]
     public async Task DateiAufrufeUebergibtVorhandeneEmlDateienMitVollemPfad()
     {
-        var eml = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + " Post.EML");
-        File.WriteAllText(eml, "Subject: x\r\n\r\nx");
-        var kanal = "LanviNia-Test-" + Guid.NewGuid().ToString("N");
+        var eml = Path.Combine(Path.GetTempPath(), Programm.Neu() + " Post.EML");
+        File.WriteAllText(eml, "");
+        var kanal = "LanviNia-Test-" + Programm.Neu();
         var da = new TaskCompletionSource<List<string>>();
         using (var aufrufe = new DateiAufrufe(kanal, new()))
         {
@@ -101,10 +97,7 @@ public class FensterTests
     [Fact]
     public void MenueprobeZeichnetVierStileZweiMalZwei()
     {
-        var png = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
-        using var p = Programm.Starten(new() { ["LANVINIA_MENUEPROBE"] = png });
-        Assert.True(p.WaitForExit(60000));
-        using var bild = new Bitmap(png);
+        using var bild = Programm.Probe("LANVINIA_MENUEPROBE");
         int w = (bild.Width - 60) / 2, h = (bild.Height - 60) / 2;
         var stile = new[] { ("#070d16", "#18c8ff"), ("#eef2f7", "#0a72d6"), ("#2a4a35", "#c4a24f"), ("#000000", "#ffe500") };
         for (int i = 0; i < 4; i++)

@@ -99,30 +99,29 @@ internal sealed class TestDienst : IDisposable
     }
 }
 
-
 /// <summary>Grundlage der Testklassen: ein frischer TestDienst je Test und kurze Aufrufe.</summary>
 public abstract class DienstTest : IDisposable
 {
     private protected readonly TestDienst t = new();
     public void Dispose() => t.Dispose();
-    private protected async Task<JsonNode> R(string m, object? p = null) => (await t.Rufen(m, p));
+    protected async Task<JsonNode> R(string m, object? p = null) => (await t.Rufen(m, p))!;
     /// <summary>Die Felder k von n, mit | verbunden.</summary>
-    private protected static string Felder(JsonNode n, params string[] k) => string.Join("|", k.Select(x => n[x]?.ToString()));
+    protected static string Felder(JsonNode n, params string[] k) => string.Join("|", k.Select(x => n[x]?.ToString()));
 }
 
-/// <summary>Dovecot und aiosmtpd aus stubs/dienste/mail.sh mit den Postfächern von anna und bert (Kennwort: Name + "-geheim").</summary>
-internal static class Post
+/// <summary>Gegen Dovecot und aiosmtpd aus stubs/dienste/mail.sh; jeder Test beginnt mit leeren Postfächern von anna und bert (Kennwort: Name + "-geheim").</summary>
+public abstract class MailTest : DienstTest
 {
-    public static readonly int Imap = Port("IMAP"), Smtp = Port("SMTP");
+    protected static readonly int Imap = Port("IMAP"), Smtp = Port("SMTP");
     static int Port(string n) => int.Parse(Environment.GetEnvironmentVariable("LANVINIA_TEST_" + n));
 
-    public static void Leeren()
+    protected MailTest()
     {
         foreach (var n in new[] { "anna", "bert" })
             try { Directory.Delete(Path.Combine(Environment.GetEnvironmentVariable("LANVINIA_LAUF"), "mail", n + "@localhost"), true); } catch (DirectoryNotFoundException) { }
     }
 
-    public static async Task Senden(string betreff, MimeEntity? inhalt = null, string an = "anna")
+    protected static async Task Senden(string betreff, MimeEntity? inhalt = null, string an = "anna")
     {
         using var c = new SmtpClient();
         await c.ConnectAsync("127.0.0.1", Smtp, SecureSocketOptions.None);
@@ -130,18 +129,17 @@ internal static class Post
     }
 
     /// <summary>Speichert das Konto n@localhost unter der id n.</summary>
-    public static Task<JsonNode?> Konto(this TestDienst t, string n, string? kennwort = null) => t.Rufen("kontoSpeichern", new
+    protected Task<JsonNode> Konto(string n, string? kennwort = null) => R("kontoSpeichern", new
     {
         id = n, adresse = n + "@localhost", kennwort = kennwort ?? n + "-geheim",
         eingang = new { host = "127.0.0.1", port = Imap }, ausgang = new { host = "127.0.0.1", port = Smtp },
     });
 
-    public static async Task Konten(this TestDienst t) { await t.Konto("anna"); await t.Konto("bert"); }
+    protected async Task BeideKonten() { await Konto("anna"); await Konto("bert"); }
 
-    public static async Task<long> OrdnerId(this TestDienst t, string k, string rolle) =>
-        (long)(await t.Rufen("ordner")).AsArray().First(o => (string)o["konto"] == k && (string)o["rolle"] == rolle)["id"];
+    protected async Task<long> OrdnerId(string k, string rolle) => (long)(await R("ordner")).AsArray().First(o => (string)o["konto"] == k && (string)o["rolle"] == rolle)["id"];
 
     /// <summary>Die Mails eines Ordners, neueste zuerst, wahlweise nur die mit diesem Betreff.</summary>
-    public static async Task<List<long>> Ids(this TestDienst t, string k, string rolle = "posteingang", string? betreff = null) =>
-        (await t.Rufen("liste", new { ordner = await t.OrdnerId(k, rolle) })).AsArray().Where(m => betreff == null || (string)m["betreff"] == betreff).Select(m => (long)m["id"]).ToList();
+    protected async Task<List<long>> Ids(string k, string rolle = "posteingang", string? betreff = null) =>
+        (await R("liste", new { ordner = await OrdnerId(k, rolle) })).AsArray().Where(m => betreff == null || (string)m["betreff"] == betreff).Select(m => (long)m["id"]).ToList();
 }

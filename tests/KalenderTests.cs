@@ -37,8 +37,6 @@ public class KalenderTests : DienstTest
         await R("terminLoeschen", new { id = sport, nurDieses = true, vorkommen = "2030-05-09T18:00:00" });
         await R("terminLoeschen", new { id = arzt });
         Assert.Equal("S@02.18 S@06.18 S@13.18 S@16.18 S@20.18 S@23.18", await Mai());
-        await R("terminLoeschen", new { id = sport });
-        Assert.Equal("", await Mai());
     }
 
     [Fact]

@@ -2,15 +2,12 @@ using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
 using MimeKit;
-using static LanviNia.Tests.Post;
 
 namespace LanviNia.Tests;
 
-/// <summary>Gegen Dovecot und aiosmtpd (Post); jeder Test beginnt mit leeren Postfächern von anna und bert.</summary>
-public sealed class MailTests : DienstTest
+public sealed class MailTests : MailTest
 {
-    public MailTests() => Leeren();
-    async Task<int> Zahl(string k, string rolle = "posteingang") => (await t.Ids(k, rolle)).Count;
+    async Task<int> Zahl(string k, string rolle = "posteingang") => (await Ids(k, rolle)).Count;
     Task<JsonNode> Mail(long id) => R("mail", new { id });
     async Task<string> Text(long id) => ((string)(await Mail(id))["text"]).Trim();
     async Task<int> Geladen() => (int)(await R("speicher")).AsArray()[0]["geladen"];
@@ -32,8 +29,8 @@ public sealed class MailTests : DienstTest
         Assert.True((bool)(await R("kontoPruefen", new { adresse = "anna@localhost", kennwort = "anna-geheim", eingang = s["eingang"], ausgang = s["ausgang"] })));
         Assert.Equal("Posteingang: Authentication failed.", await t.Fehler("kontoPruefen", new { adresse = "anna@localhost", kennwort = "x", eingang = s["eingang"] }));
         await Senden("eins");
-        await t.Konten();
-        var m = (await t.Ids("anna")).Single();
+        await BeideKonten();
+        var m = (await Ids("anna")).Single();
         Assert.Equal(("Hallo eins", 1), (await Text(m), await Geladen()));
         await R("kontoLeeren", new { id = "anna" });
         Assert.Equal(0, await Geladen());
@@ -48,7 +45,7 @@ public sealed class MailTests : DienstTest
     public async Task AbrufMeldetNeueEinmalNichtDieSchonDaWaren()
     {
         await Senden("alt");
-        await t.Konto("anna");
+        await Konto("anna");
         for (var i = 0; i < 3; i++) await Senden("neu" + i);
         await R("abrufen");
         Assert.Equal(4, await Zahl("anna"));
@@ -60,7 +57,7 @@ public sealed class MailTests : DienstTest
         await Bis(async () => Gemeldet().Length > 14);
         Assert.Equal("neu0 neu1 neu2 neu3", Gemeldet());
         lock (t.Ereignisse) Assert.Equal(t.Host.Mails.Count, t.Ereignisse.Count(e => e.Contains("\"neueMails\"")));
-        Assert.True((bool)(await R("ordnerAbgleichen", new { ordner = await t.OrdnerId("anna", "posteingang") })));
+        Assert.True((bool)(await R("ordnerAbgleichen", new { ordner = await OrdnerId("anna", "posteingang") })));
     }
 
     [Fact]
@@ -72,9 +69,9 @@ public sealed class MailTests : DienstTest
         b.LinkedResources.Add("b.png", new byte[] { 1, 2, 3 }).ContentId = "b1";
         b.Attachments.Add("plan.txt", new byte[] { 80 });
         await Senden("multi", b.ToMessageBody());
-        await t.Konto("anna");
+        await Konto("anna");
         var m = new List<JsonNode>();
-        foreach (var id in await t.Ids("anna")) m.Add(await Mail(id));
+        foreach (var id in await Ids("anna")) m.Add(await Mail(id));
         Assert.Equal("multi html text", string.Join(" ", m.Select(x => x["betreff"])));
         Assert.Contains("Hallo text", (string)m[2]["html"]);
         Assert.Equal("Hallo Welt & mehr", (string)m[1]["text"]);
@@ -87,8 +84,8 @@ public sealed class MailTests : DienstTest
     public async Task KennzeichenUndVerschieben()
     {
         for (var i = 0; i < 4; i++) await Senden("m" + i);
-        await t.Konten();
-        var ids = await t.Ids("anna");
+        await BeideKonten();
+        var ids = await Ids("anna");
         await R("kennzeichen", new { ids = ids.Take(2), art = "gelesen", an = true });
         await R("kennzeichen", new { ids = ids.Take(1), art = "markiert", an = true });
         await R("kennzeichen", new { ids = ids.Skip(1).Take(1), art = "gelesen", an = false });
@@ -98,11 +95,11 @@ public sealed class MailTests : DienstTest
             var f = await c.Inbox.FetchAsync(0, -1, MessageSummaryItems.Flags | MessageSummaryItems.Envelope);
             Assert.Equal("None None None Seen, Flagged", string.Join(" ", f.OrderBy(s => s.Envelope.Subject).Select(s => s.Flags & ~MessageFlags.Recent)));
         }
-        await R("verschieben", new { ids = ids.Take(1), ziel = await t.OrdnerId("anna", "archiv") });
+        await R("verschieben", new { ids = ids.Take(1), ziel = await OrdnerId("anna", "archiv") });
         Assert.Equal(1, await Zahl("anna", "archiv"));
         // Zwischen Konten wird der Quellordner gemeldet.
-        var quelle = $"\"geaendert\",\"d\":{{\"konto\":\"anna\",\"ordner\":{await t.OrdnerId("anna", "posteingang")}}}";
-        var ziel = await t.OrdnerId("bert", "posteingang");
+        var quelle = $"\"geaendert\",\"d\":{{\"konto\":\"anna\",\"ordner\":{await OrdnerId("anna", "posteingang")}}}";
+        var ziel = await OrdnerId("bert", "posteingang");
         lock (t.Ereignisse) t.Ereignisse.Clear();
         Assert.Equal(1, (int)(await R("verschieben", new { ids = ids.Skip(1).Take(1), ziel })));
         lock (t.Ereignisse) Assert.Contains(t.Ereignisse, e => e.Contains(quelle));
@@ -115,8 +112,8 @@ public sealed class MailTests : DienstTest
     public async Task RollenLoeschenUndLeerenMitScheiterndemKonto()
     {
         for (var i = 0; i < 3; i++) await Senden("m" + i);
-        await t.Konten();
-        var ids = await t.Ids("anna");
+        await BeideKonten();
+        var ids = await Ids("anna");
         await R("rolleVerschieben", new { ids = ids.Take(2), rolle = "spam" });
         await R("rolleVerschieben", new { ids = ids.Take(1), rolle = "posteingang" });
         Assert.Equal(1L, t.Dienst.Ablage.Wert("SELECT COUNT(*) FROM spam_nichtspam"));
@@ -126,7 +123,7 @@ public sealed class MailTests : DienstTest
         Assert.Equal((0, 1), (await Zahl("anna"), await Zahl("anna", "papierkorb")));
         await R("loeschen", new { ids = ids.Take(1) });
         Assert.Equal(0, await Zahl("anna", "papierkorb"));
-        await t.Konto("bert", "falsch");
+        await Konto("bert", "falsch");
         var r = await R("rolleLeeren", new { rolle = "spam" });
         Assert.Equal("1 bert@localhost: Authentication failed.", r["anzahl"] + " " + r["fehler"][0]);
         Assert.Equal(1, (int)(await R("rolleLeeren", new { rolle = "papierkorb", konto = "anna" }))["anzahl"]);
@@ -138,7 +135,7 @@ public sealed class MailTests : DienstTest
     public async Task OrdnerRollenAbosUndVomServerGeaenderte()
     {
         await Senden("alt");
-        await t.Konto("anna");
+        await Konto("anna");
         async Task<JsonArray> Ordner() => (await R("ordner")).AsArray();
         Assert.Equal("Archive:archiv Drafts:entwuerfe INBOX:posteingang Junk:spam Sent:gesendet Trash:papierkorb", string.Join(" ", (await Ordner()).Select(o => o["pfad"] + ":" + o["rolle"])));
         // Der Name einer Rolle, die Archive schon durch Special-Use hat, gibt keine zweite.
@@ -152,7 +149,7 @@ public sealed class MailTests : DienstTest
         Assert.DoesNotContain(await Ordner(), x => (long)x["id"] == neu);
         // Ein anderes Programm löscht Projekte und legt Archive neu an: der nächste Abruf baut beide neu auf.
         neu = (long)(await R("ordnerAnlegen", new { konto = "anna", name = "Projekte" }))["id"];
-        await R("rolleVerschieben", new { ids = await t.Ids("anna"), rolle = "archiv" });
+        await R("rolleVerschieben", new { ids = await Ids("anna"), rolle = "archiv" });
         using (var c = await Server())
         {
             await (await c.GetFolderAsync("Projekte")).DeleteAsync();
@@ -162,6 +159,6 @@ public sealed class MailTests : DienstTest
         }
         await R("abrufen");
         Assert.DoesNotContain(await Ordner(), x => (long)x["id"] == neu);
-        Assert.Equal("ersatz", (string)(await R("liste", new { ordner = await t.OrdnerId("anna", "archiv") })).AsArray().Single()["betreff"]);
+        Assert.Equal("ersatz", (string)(await R("liste", new { ordner = await OrdnerId("anna", "archiv") })).AsArray().Single()["betreff"]);
     }
 }

@@ -1,15 +1,13 @@
 namespace LanviNia.Tests;
 
-/// <summary>Sicherungen der Konten anna und bert (Post), in einen eigenen Sicherungsordner.</summary>
-public sealed class SicherungTests : DienstTest
+/// <summary>Sicherungen der Konten anna und bert in einen eigenen Sicherungsordner.</summary>
+public sealed class SicherungTests : MailTest
 {
-    public SicherungTests() => Post.Leeren();
-
     /// <summary>Zwei Mails an anna, eine an bert, beide Konten angelegt und der Sicherungsordner gewählt.</summary>
     async Task Anlegen()
     {
-        foreach (var (an, b) in new[] { ("anna", "eins"), ("anna", "zwei"), ("bert", "drei") }) await Post.Senden(b, an: an);
-        await t.Konten();
+        foreach (var (an, b) in new[] { ("anna", "eins"), ("anna", "zwei"), ("bert", "drei") }) await Senden(b, an: an);
+        await BeideKonten();
         t.Host.Ordner = Path.Combine(t.Ordner, "sicherung");
         Assert.Equal(Path.GetFullPath(t.Host.Ordner), (string)(await R("sicherungOrdner")));
     }
@@ -47,15 +45,15 @@ public sealed class SicherungTests : DienstTest
         var mails = (await R("sicherungLesen", new { id }))["mails"].AsArray();
         var annas = Enumerable.Range(0, mails.Count).Where(n => (string)mails[n]["konto"] == "anna").ToArray();
         async Task<long> Leer() => (long)(await R("ordner")).AsArray().First(o => (string)o["pfad"] == "Leer")["id"];
-        await R("loeschen", new { ids = await t.Ids("anna") });
+        await R("loeschen", new { ids = await Ids("anna") });
         await R("rolleLeeren", new { rolle = "papierkorb" });
         await R("ordnerLoeschen", new { ordner = await Leer() });
         Assert.Equal(2, (int)(await R("sicherungOriginalZurueck", new { id, mails = annas }))["anzahl"]);
         await R("abrufen");
-        Assert.Equal(2, (await t.Ids("anna")).Count);
+        Assert.Equal(2, (await Ids("anna")).Count);
         await R("sicherungOriginalZurueck", new { id, mails = Array.Empty<int>(), ordner = new { konto = "anna", pfad = "Leer" } });
         await Leer();
-        Assert.Equal(1, (int)(await R("sicherungZurueckholen", new { id, mails = new[] { annas[0] }, ziel = await t.OrdnerId("bert", "archiv") })));
+        Assert.Equal(1, (int)(await R("sicherungZurueckholen", new { id, mails = new[] { annas[0] }, ziel = await OrdnerId("bert", "archiv") })));
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System.Drawing;
-
 namespace LanviNia.Tests;
 
 public class StartTests
@@ -7,10 +5,7 @@ public class StartTests
     [Fact]
     public void ErinnerungsprobeSchreibtVierStileZweiMalZwei()
     {
-        var png = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
-        using var p = Programm.Starten(new() { ["LANVINIA_ERINNERUNGSPROBE"] = png });
-        Assert.True(p.WaitForExit(60000));
-        using var bild = new Bitmap(png);
+        using var bild = Programm.Probe("LANVINIA_ERINNERUNGSPROBE");
         // Drei Termine: 64 + 3·78 + 80 = 378 hoch, 540 breit; zwei mal zwei mit 20 px Rand.
         Assert.Equal((540 * 2 + 60, 378 * 2 + 60), (bild.Width, bild.Height));
     }
@@ -18,14 +13,13 @@ public class StartTests
     [Fact]
     public void LernenSchreibtDasWortEinmalUndLehntLeeresUndZweiWorteAb()
     {
-        var wort = "Lanvi" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var wort = Programm.Wort();
         Assert.True(Ok(Woerterbuch.Lernen(wort)));
         Assert.True(Ok(Woerterbuch.Lernen(" " + wort + " ")));
-        var datei = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Spelling", "de-DE", "default.dic");
-        Assert.Single(File.ReadAllLines(datei, System.Text.Encoding.Unicode), wort);
+        Assert.Single(Programm.Gelernt(), wort);
         Assert.False(Ok(Woerterbuch.Lernen(" ")));
         Assert.False(Ok(Woerterbuch.Lernen("zwei Worte")));
     }
 
-    private static bool Ok(object antwort) => (bool)antwort.GetType().GetProperty("ok").GetValue(antwort);
+    static bool Ok(object antwort) => (bool)antwort.GetType().GetProperty("ok").GetValue(antwort);
 }

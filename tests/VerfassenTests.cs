@@ -1,15 +1,12 @@
 using MimeKit;
-using static LanviNia.Tests.Post;
 
 namespace LanviNia.Tests;
 
-/// <summary>Gegen Dovecot und aiosmtpd (Post); jeder Test beginnt mit leeren Postfächern von anna und bert.</summary>
-public sealed class VerfassenTests : DienstTest
+public sealed class VerfassenTests : MailTest
 {
     // Ein JPEG mit Exif-Block: IFD0 trägt die Ausrichtung 6 (90°), IFD1 das Vorschaubild Mini (FF D8 01 02 03 FF D9).
     const string Mini = "/9gBAgP/2Q==";
     static readonly byte[] Jpeg = Convert.FromBase64String("/9j/4QBHRXhpZgAASUkqAAgAAAABABIBAwABAAAABgAAABoAAAACAAECBAABAAAAOAAAAAICBAABAAAABwAAAAAAAAD/2AECA//Z/9oAAv/Z");
-    public VerfassenTests() => Leeren();
 
     async Task<MimeMessage> Nachricht(long id)
     {
@@ -20,14 +17,14 @@ public sealed class VerfassenTests : DienstTest
     /// <summary>anna an bert, Cc an sich: ein Bild zweimal im Text, Foto, Notiz und Daten im Anhang; die id bei bert.</summary>
     async Task<long> Schicken(string betreff)
     {
-        await t.Konten();
+        await BeideKonten();
         var foto = Path.Combine(t.Ordner, "foto.jpg");
         File.WriteAllBytes(foto, Jpeg);
         const string bild = "<img src=\"data:image/png;base64,AQID\">";
         await R("senden", new { konto = "anna", an = "bert@localhost", cc = "anna@localhost", betreff, html = "<p>Hallo</p>" + bild + bild,
             anhaenge = new object[] { new { pfad = foto }, new { name = "notiz.txt", daten = "Tm90aXo=" }, new { name = "d.bin", daten = "AAE=" } } });
         await R("abrufen");
-        return (await t.Ids("bert")).Single();
+        return (await Ids("bert")).Single();
     }
 
     [Fact]
@@ -38,12 +35,12 @@ public sealed class VerfassenTests : DienstTest
         // Das zweimal gezeigte Bild liegt einmal bei und wird zweimal über cid: verwiesen.
         var bild = m.BodyParts.OfType<MimePart>().Single(p => p.ContentType.MediaType == "image" && !p.IsAttachment);
         Assert.Equal(3, m.HtmlBody.Split(new[] { "cid:" + bild.ContentId }, 0).Length);
-        Assert.Equal((1, 1), ((await t.Ids("anna")).Count, (await t.Ids("anna", "gesendet")).Count));
+        Assert.Equal((1, 1), ((await Ids("anna")).Count, (await Ids("anna", "gesendet")).Count));
         Assert.Equal("„kaputt“ ist keine gültige Mailadresse.", await t.Fehler("senden", new { konto = "anna", an = "bert@localhost; kaputt" }));
         Assert.Equal("Bitte mindestens einen Empfänger eintragen.", await t.Fehler("senden", new { konto = "anna", an = " " }));
         var e1 = (await R("entwurfSpeichern", new { konto = "anna", betreff = "E1" }))["id"];
         var e2 = (long)(await R("entwurfSpeichern", new { konto = "anna", betreff = "E2", entwurfId = e1 }))["id"];
-        Assert.Equal(new[] { e2 }, await t.Ids("anna", "entwuerfe"));
+        Assert.Equal(new[] { e2 }, await Ids("anna", "entwuerfe"));
         // Nach der Probezeit sendet nichts mehr, wie beim Abrufen.
         t.Lizenzdaten("probeStart", "2000-01-01T00:00:00Z");
         Assert.StartsWith("Die Probezeit ist abgelaufen.", await t.Fehler("senden", new { konto = "anna", an = "bert@localhost" }));
@@ -62,7 +59,7 @@ public sealed class VerfassenTests : DienstTest
         w["an"] = "anna@localhost";
         await R("senden", w);
         await R("abrufen");
-        async Task<long> Id(string b) => (await t.Ids("anna", betreff: b)).Single();
+        async Task<long> Id(string b) => (await Ids("anna", betreff: b)).Single();
         var aw = await Nachricht(await Id("AW: Frage"));
         var mid = (await Nachricht(id)).MessageId;
         Assert.Equal((mid, mid), (aw.InReplyTo, aw.References.Single()));
@@ -101,15 +98,15 @@ public sealed class VerfassenTests : DienstTest
     [Fact]
     public async Task EmlOeffnenImportierenExportieren()
     {
-        await t.Konto("bert");
+        await Konto("bert");
         t.Host.Dateien = new() { Path.Combine(t.Ordner, "brief.eml") };
         File.WriteAllText(t.Host.Dateien[0], "From: x@example.org\r\nTo: bert@localhost, c@example.org\r\nCc: anna@localhost\r\nSubject: Brief\r\n\r\nLieber Bert\r\n");
         var o = (await R("emlOeffnen"))[0];
         Assert.Equal("Brief|x@example.org", Felder(o, "betreff", "von"));
         Assert.Contains("Lieber Bert", (string)o["html"]);
-        var ziel = await t.OrdnerId("bert", "posteingang");
+        var ziel = await OrdnerId("bert", "posteingang");
         for (var i = 0; i < 2; i++) Assert.Equal(1, (int)(await R("emlImportieren", new { ids = new[] { o["id"], o["id"] }, ziel })));
-        var ids = await t.Ids("bert");
+        var ids = await Ids("bert");
         // Allen: die übrigen Empfänger ins Cc, berts eigene Adresse nicht.
         Assert.Equal("x@example.org|c@example.org, anna@localhost", Felder(await R("antwortVorlage", new { id = ids[0], art = "allen" }), "an", "cc"));
         t.Host.Speichern = Path.Combine(t.Ordner, "eins.eml");
