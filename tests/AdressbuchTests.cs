@@ -2,7 +2,7 @@ namespace LanviNia.Tests;
 
 public class AdressbuchTests : DienstTest
 {
-    string Datei(string name, string inhalt) { var p = Path.Combine(t.Ordner, name); File.WriteAllText(p, inhalt); return p; }
+    string Datei(string name, string inhalt) { File.WriteAllText(Pfad(name), inhalt); return Pfad(name); }
     async Task<string> Speichern(object kontakt) => (string)(await R("kontaktSpeichern", new { kontakt }))["id"];
     Task<JsonNode> ZurAdresse(string adresse) => R("kontaktZurAdresse", new { adresse });
     static object E(string adresse) => new[] { new { adresse } };
@@ -72,7 +72,7 @@ public class AdressbuchTests : DienstTest
             vorname = "Ö", nachname = "Semi;kolon", anzeige = "Chefin", firma = "A, B", notiz = "zwei\nZeilen", geburtstag = "1980-05-17", gruppen = new[] { "Familie" },
             emails = new[] { new { adresse = "o@x.de", art = "arbeit" }, new { adresse = "o2@x.de", art = "sonst" } }, telefone = new[] { new { nummer = "+49 1", art = "mobil" } },
             adressen = new[] { new { strasse = "Weg 1", plz = "12345", ort = "Ort", land = "DE", art = "privat" } }, avatar = "data:image/jpeg;base64," + new string('A', 100) }) };
-        t.Host.Speichern = Path.Combine(t.Ordner, "alle.vcf");
+        t.Host.Speichern = Pfad("alle.vcf");
         Assert.Equal(3, (int)(await R("kontakteExport"))["anzahl"]);
         var vorher = (await R("kontakte")).AsArray();
         await R("kontakteLoeschen", new { ids });
@@ -81,7 +81,7 @@ public class AdressbuchTests : DienstTest
         string Ohne(JsonNode? k) { var o = k.DeepClone().AsObject(); o.Remove("id"); o.Remove("geaendert"); return o.ToJsonString(); }
         var nachher = (await R("kontakte")).AsArray();
         Assert.Equal(vorher.Select(Ohne), nachher.Select(Ohne));
-        t.Host.Speichern = Path.Combine(t.Ordner, "zwei.vcf");   // Bert und Cafe, nicht Chefin
+        t.Host.Speichern = Pfad("zwei.vcf");   // Bert und Cafe, nicht Chefin
         Assert.Equal(2, (int)(await R("kontakteExport", new { ids = nachher.Take(2).Select(k => k["id"]) }))["anzahl"]);
     }
 

@@ -6,7 +6,7 @@ namespace LanviNia.Tests;
 
 public class FensterTests
 {
-    /// <summary>Tippt jede Zeile (' für ") in ein Fenster auf frischem Datenordner, auf eigenem STA-Thread, schickt sie ab und liefert die Antworten aus dem Protokoll.</summary>
+    // Tippt jede Zeile (' für ") in ein Fenster auf frischem Datenordner, auf eigenem STA-Thread, schickt sie ab und liefert die Antworten aus dem Protokoll.
     static List<JsonObject> Tippen(params string[] zeilen)
     {
         var ordner = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lanvinia-fenster-" + Programm.Neu())).FullName;

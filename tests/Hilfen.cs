@@ -72,7 +72,7 @@ internal sealed class TestDienst : IDisposable
     public async Task<JsonNode?> Rufen(string m, object? p = null)
     {
         var a = await Antwort(m, p);
-        if ((bool?)a["ok"] != true) throw new Xunit.Sdk.XunitException(m + ": " + a["fehler"]);
+        Assert.True((bool)a["ok"], m + ": " + a["fehler"]);
         return a["d"];
     }
 
@@ -80,7 +80,7 @@ internal sealed class TestDienst : IDisposable
     public async Task<string> Fehler(string m, object? p = null)
     {
         var a = await Antwort(m, p);
-        if ((bool?)a["ok"] != false) throw new Xunit.Sdk.XunitException(m + " hätte scheitern sollen: " + a["d"]?.ToJsonString());
+        Assert.False((bool)a["ok"], m + " hätte scheitern sollen: " + a["d"]?.ToJsonString());
         return (string)a["fehler"];
     }
 
@@ -105,6 +105,7 @@ public abstract class DienstTest : IDisposable
     private protected readonly TestDienst t = new();
     public void Dispose() => t.Dispose();
     protected async Task<JsonNode> R(string m, object? p = null) => (await t.Rufen(m, p))!;
+    protected string Pfad(string name) => Path.Combine(t.Ordner, name);
     /// <summary>Die Felder k von n, mit | verbunden.</summary>
     protected static string Felder(JsonNode n, params string[] k) => string.Join("|", k.Select(x => n[x]?.ToString()));
 }

@@ -13,7 +13,7 @@ public class KalenderTests : DienstTest
     async Task<JsonArray> Offen() => (await R("erinnerungen")).AsArray();
     async Task<JsonArray> Kalender() => (await R("kalender"))["kalender"].AsArray();
 
-    /// <summary>Mai 2030 als "Titel@Tag.Stunde".</summary>
+    // Mai 2030 als "Titel@Tag.Stunde".
     async Task<string> Mai() => string.Join(" ", (await R("termine", new { von = "2030-05-01", bis = "2030-06-01" })).AsArray()
         .Select(x => x["titel"] + "@" + ((DateTime)x["beginn"]).ToString("dd.HH")));
 
@@ -52,7 +52,7 @@ public class KalenderTests : DienstTest
     [Fact]
     public async Task IcsImportieren()
     {
-        t.Host.Dateien = new() { Path.Combine(t.Ordner, "a.ics") };
+        t.Host.Dateien = new() { Pfad("a.ics") };
         File.WriteAllText(t.Host.Dateien[0], Ics(Ev("Messe", "20300514") + Ev("Fest", "20300520", "RRULE:FREQ=DAILY;COUNT=2\r\n")));
         Assert.Equal(2, (int)await R("kalenderImport", new { kalender = "lokal" }));
         await R("kalenderImport", new { kalender = "lokal" });    // gleiche UIDs ersetzen
@@ -79,10 +79,10 @@ public class KalenderTests : DienstTest
         await R("kalenderAbgleichen");
         Assert.Equal("Zahnarzt@06.09", await Mai());
         var id = await Neu(new { titel = "Friseur", beginn = "2030-05-08T15:00", kalender = (await Kalender()).Single(k => (string)k["quelle"] == "caldav")["id"] });
-        var server = new WebClient { Credentials = new NetworkCredential("test", "geheim") };
-        Assert.Contains("SUMMARY:Friseur", server.DownloadString(url + "test/privat/"));
+        string Server() => new WebClient { Credentials = new NetworkCredential("test", "geheim") }.DownloadString(url + "test/privat/");
+        Assert.Contains("SUMMARY:Friseur", Server());
         await R("terminLoeschen", new { id });
-        Assert.DoesNotContain("Friseur", server.DownloadString(url + "test/privat/"));
+        Assert.DoesNotContain("Friseur", Server());
         await R("kalenderZugangEntfernen", new { id = zugang });
         Assert.Equal("", await Mai());
     }
@@ -144,9 +144,10 @@ public class KalenderTests : DienstTest
         t.Host.Dateien = new() { "/tmp/eigen.wav" };
         Assert.Equal("/tmp/eigen.wav", (string)await R("tonWaehlen"));
         await R("erinnerungTonProbe", new { ton = "gong" });
-        var d = t.Dienst;
-        Assert.Equal(("gong", "glocke", "kalender"), (t.Host.Toene.Last(), d.ErinnerungsTon("fehlt"), d.ErinnerungsTon("windows")));
-        d.Einstellungen.Setzen("erinnerungTon", JsonSerializer.SerializeToElement("harfe"));
-        Assert.Equal(("harfe", "harfe", "gong"), (d.ErinnerungsTon(""), d.ErinnerungsTon("fehlt"), d.ErinnerungsTon("gong")));
+        Assert.Equal("gong", t.Host.Toene.Last());
+        string Ton() => string.Join(" ", new[] { "", "fehlt", "windows", "gong" }.Select(t.Dienst.ErinnerungsTon));
+        Assert.Equal("glocke glocke kalender gong", Ton());
+        t.Dienst.Einstellungen.Setzen("erinnerungTon", JsonSerializer.SerializeToElement("harfe"));
+        Assert.Equal("harfe harfe kalender gong", Ton());
     }
 }

@@ -10,7 +10,7 @@ public sealed class MailTests : MailTest
     async Task<int> Zahl(string k, string rolle = "posteingang") => (await Ids(k, rolle)).Count;
     Task<JsonNode> Mail(long id) => R("mail", new { id });
     async Task<string> Text(long id) => ((string)(await Mail(id))["text"]).Trim();
-    async Task<int> Geladen() => (int)(await R("speicher")).AsArray()[0]["geladen"];
+    async Task<int> Geladen() => (int)(await R("speicher"))[0]["geladen"];
     static async Task Bis(Func<Task<bool>> ok) { for (var i = 0; i < 100 && !await ok(); i++) await Task.Delay(100); }
 
     static async Task<ImapClient> Server()
@@ -24,6 +24,7 @@ public sealed class MailTests : MailTest
     [Fact]
     public async Task Konten()
     {
+        async Task<string> K() => string.Join(" ", (await R("konten")).AsArray().Select(k => k["id"]));
         var s = await R("kontoSuchen", new { adresse = "anna@localhost" });
         Assert.Equal($"localhost {Imap} keine anna@localhost|{Smtp}", string.Join(" ", s["eingang"].AsObject().Select(e => e.Value)) + "|" + s["ausgang"]["port"]);
         Assert.True((bool)(await R("kontoPruefen", new { adresse = "anna@localhost", kennwort = "anna-geheim", eingang = s["eingang"], ausgang = s["ausgang"] })));
@@ -36,9 +37,9 @@ public sealed class MailTests : MailTest
         Assert.Equal(0, await Geladen());
         Assert.Equal("Hallo eins", await Text(m));
         await R("kontoReihe", new { ids = new[] { "bert" } });
-        Assert.Equal("bert anna", string.Join(" ", (await R("konten")).AsArray().Select(k => k["id"])));
+        Assert.Equal("bert anna", await K());
         await R("kontoEntfernen", new { id = "anna" });
-        Assert.Equal("bert", (string)(await R("konten")).AsArray().Single()["id"]);
+        Assert.Equal("bert", await K());
     }
 
     [Fact]

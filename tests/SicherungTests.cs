@@ -3,13 +3,13 @@ namespace LanviNia.Tests;
 /// <summary>Sicherungen der Konten anna und bert in einen eigenen Sicherungsordner.</summary>
 public sealed class SicherungTests : MailTest
 {
-    /// <summary>Zwei Mails an anna, eine an bert, beide Konten angelegt und der Sicherungsordner gewählt.</summary>
+    // Zwei Mails an anna, eine an bert, beide Konten angelegt und der Sicherungsordner gewählt.
     async Task Anlegen()
     {
         foreach (var (an, b) in new[] { ("anna", "eins"), ("anna", "zwei"), ("bert", "drei") }) await Senden(b, an: an);
         await BeideKonten();
-        t.Host.Ordner = Path.Combine(t.Ordner, "sicherung");
-        Assert.Equal(Path.GetFullPath(t.Host.Ordner), (string)(await R("sicherungOrdner")));
+        t.Host.Ordner = Pfad("sicherung");
+        Assert.Equal(t.Host.Ordner, (string)await R("sicherungOrdner"));
     }
 
     [Fact]
@@ -19,7 +19,7 @@ public sealed class SicherungTests : MailTest
         var laeuft = R("sicherungErstellen");
         Assert.Equal("Eine Sicherung läuft bereits.", await t.Fehler("sicherungErstellen"));
         var neu = await laeuft;
-        Assert.Equal((3, 0), ((int)neu["anzahl"], (int)neu["warnungen"]));
+        Assert.Equal("3|0", Felder(neu, "anzahl", "warnungen"));
         var id = (string)neu["id"];
         Assert.Equal(id, (string)(await R("sicherungen"))["staende"][0]["id"]);
         var stand = await R("sicherungLesen", new { id });
@@ -30,10 +30,7 @@ public sealed class SicherungTests : MailTest
         Assert.Equal("Die Nachricht fehlt in dieser Sicherung.", await t.Fehler("sicherungMail", new { id, index = 3 }));
         // Der Datenordner und der Programmordner sind kein Sicherungsziel.
         foreach (var ziel in new[] { t.Ordner, AppContext.BaseDirectory })
-        {
-            t.Host.Ordner = ziel;
-            Assert.StartsWith("Bitte einen eigenen Sicherungsordner", await t.Fehler("sicherungOrdner"));
-        }
+        { t.Host.Ordner = ziel; Assert.StartsWith("Bitte einen eigenen Sicherungsordner", await t.Fehler("sicherungOrdner")); }
     }
 
     [Fact]

@@ -11,14 +11,14 @@ public sealed class VerfassenTests : MailTest
     async Task<MimeMessage> Nachricht(long id)
     {
         await R("mail", new { id });
-        return MimeMessage.Load(Path.Combine(t.Ordner, (string)t.Dienst.Ablage.Wert("SELECT datei FROM mails WHERE id=$i", ("$i", id))));
+        return MimeMessage.Load(Pfad((string)t.Dienst.Ablage.Wert("SELECT datei FROM mails WHERE id=$i", ("$i", id))));
     }
 
-    /// <summary>anna an bert, Cc an sich: ein Bild zweimal im Text, Foto, Notiz und Daten im Anhang; die id bei bert.</summary>
+    // anna an bert, Cc an sich: ein Bild zweimal im Text, Foto, Notiz und Daten im Anhang; die id bei bert.
     async Task<long> Schicken(string betreff)
     {
         await BeideKonten();
-        var foto = Path.Combine(t.Ordner, "foto.jpg");
+        var foto = Pfad("foto.jpg");
         File.WriteAllBytes(foto, Jpeg);
         const string bild = "<img src=\"data:image/png;base64,AQID\">";
         await R("senden", new { konto = "anna", an = "bert@localhost", cc = "anna@localhost", betreff, html = "<p>Hallo</p>" + bild + bild,
@@ -72,7 +72,7 @@ public sealed class VerfassenTests : MailTest
     public async Task AnhaengeEinerEmpfangenenMail()
     {
         var id = await Schicken("Fotos");
-        var o = t.Host.Ordner = Directory.CreateDirectory(Path.Combine(t.Ordner, "ziel")).FullName;
+        var o = t.Host.Ordner = Directory.CreateDirectory(Pfad("ziel")).FullName;
         var x = t.Host.Speichern = Path.Combine(o, "x.jpg");
         Assert.Equal(x, (string)(await R("anhangSpeichern", new { id, nr = 0 })));
         Assert.Equal(Jpeg, File.ReadAllBytes(x));
@@ -99,7 +99,7 @@ public sealed class VerfassenTests : MailTest
     public async Task EmlOeffnenImportierenExportieren()
     {
         await Konto("bert");
-        t.Host.Dateien = new() { Path.Combine(t.Ordner, "brief.eml") };
+        t.Host.Dateien = new() { Pfad("brief.eml") };
         File.WriteAllText(t.Host.Dateien[0], "From: x@example.org\r\nTo: bert@localhost, c@example.org\r\nCc: anna@localhost\r\nSubject: Brief\r\n\r\nLieber Bert\r\n");
         var o = (await R("emlOeffnen"))[0];
         Assert.Equal("Brief|x@example.org", Felder(o, "betreff", "von"));
@@ -109,10 +109,10 @@ public sealed class VerfassenTests : MailTest
         var ids = await Ids("bert");
         // Allen: die übrigen Empfänger ins Cc, berts eigene Adresse nicht.
         Assert.Equal("x@example.org|c@example.org, anna@localhost", Felder(await R("antwortVorlage", new { id = ids[0], art = "allen" }), "an", "cc"));
-        t.Host.Speichern = Path.Combine(t.Ordner, "eins.eml");
+        t.Host.Speichern = Pfad("eins.eml");
         Assert.Equal(1, (int)(await R("emlExportieren", new { ids = ids.Take(1) }))["anzahl"]);
         Assert.Equal("Brief", MimeMessage.Load(t.Host.Speichern).Subject);
-        t.Host.Ordner = Directory.CreateDirectory(Path.Combine(t.Ordner, "export")).FullName;
+        t.Host.Ordner = Directory.CreateDirectory(Pfad("export")).FullName;
         Assert.Equal(2, (int)(await R("emlExportieren", new { ids }))["anzahl"]);
         Assert.Equal("Brief (2).eml Brief.eml", string.Join(" ", Directory.GetFiles(t.Host.Ordner).Select(Path.GetFileName).OrderBy(f => f)));
     }

@@ -26,7 +26,7 @@ public class WebdiensteTests : DienstTest
             await Schluessel(art, " " + wert + " ");
             Assert.True((bool)(await R("schluesselTesten", new { art, wert = "" }))["ok"]);
         }
-        Assert.DoesNotContain("probe", File.ReadAllText(Path.Combine(t.Ordner, "einstellungen.json")));
+        Assert.DoesNotContain("probe", File.ReadAllText(Pfad("einstellungen.json")));
         Assert.Equal("{\"klipy\":true,\"webRisk\":true,\"deepl\":true}", (await R("schluesselStand")).ToJsonString());
         await Schluessel("klipy", "");
         Assert.False((bool)(await R("schluesselStand"))["klipy"]);
