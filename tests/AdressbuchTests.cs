@@ -2,7 +2,6 @@ namespace LanviNia.Tests;
 
 public class AdressbuchTests : DienstTest
 {
-    string Datei(string name, string inhalt) { File.WriteAllText(Pfad(name), inhalt); return Pfad(name); }
     async Task<string> Speichern(object kontakt) => (string)(await R("kontaktSpeichern", new { kontakt }))["id"];
     Task<JsonNode> ZurAdresse(string adresse) => R("kontaktZurAdresse", new { adresse });
     static object E(string adresse) => new[] { new { adresse } };

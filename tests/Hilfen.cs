@@ -106,6 +106,8 @@ public abstract class DienstTest : IDisposable
     public void Dispose() => t.Dispose();
     protected async Task<JsonNode> R(string m, object? p = null) => (await t.Rufen(m, p))!;
     protected string Pfad(string name) => Path.Combine(t.Ordner, name);
+    protected string Datei(string name, string inhalt) { File.WriteAllText(Pfad(name), inhalt); return Pfad(name); }
+    protected static string Env(string n) => Environment.GetEnvironmentVariable(n);
     /// <summary>Die Felder k von n, mit | verbunden.</summary>
     protected static string Felder(JsonNode n, params string[] k) => string.Join("|", k.Select(x => n[x]?.ToString()));
 }
@@ -114,12 +116,12 @@ public abstract class DienstTest : IDisposable
 public abstract class MailTest : DienstTest
 {
     protected static readonly int Imap = Port("IMAP"), Smtp = Port("SMTP");
-    static int Port(string n) => int.Parse(Environment.GetEnvironmentVariable("LANVINIA_TEST_" + n));
+    static int Port(string n) => int.Parse(Env("LANVINIA_TEST_" + n));
 
     protected MailTest()
     {
         foreach (var n in new[] { "anna", "bert" })
-            try { Directory.Delete(Path.Combine(Environment.GetEnvironmentVariable("LANVINIA_LAUF"), "mail", n + "@localhost"), true); } catch (DirectoryNotFoundException) { }
+            try { Directory.Delete(Path.Combine(Env("LANVINIA_LAUF"), "mail", n + "@localhost"), true); } catch (DirectoryNotFoundException) { }
     }
 
     protected static async Task Senden(string betreff, MimeEntity? inhalt = null, string an = "anna")

@@ -5,10 +5,10 @@ namespace LanviNia.Tests;
 
 public class KalenderTests : DienstTest
 {
-    static string Env(string n) => Environment.GetEnvironmentVariable(n);
     static string Ics(string ev) => "BEGIN:VCALENDAR\r\nX-WR-CALNAME:Feiertage\r\n" + ev + "END:VCALENDAR\r\n";
     static string Ev(string uid, string tag, string mehr = "") => $"BEGIN:VEVENT\r\nUID:{uid}\r\nSUMMARY:{uid}\r\nDTSTART;VALUE=DATE:{tag}\r\n{mehr}END:VEVENT\r\n";
-    async Task<string> Neu(object p) => (string)await R("terminSpeichern", p);
+    Task<JsonNode> Neu(string titel, string beginn, string? wiederholung = null, int? erinnerung = null, bool ganztags = false, object? kalender = null) =>
+        R("terminSpeichern", new { titel, beginn, wiederholung, erinnerung, ganztags, kalender });
     void Uhr(int tag, int h, int m, int s = 0) => t.Dienst.Jetzt = () => new DateTime(2030, 5, tag, h, m, s);
     async Task<JsonArray> Offen() => (await R("erinnerungen")).AsArray();
     async Task<JsonArray> Kalender() => (await R("kalender"))["kalender"].AsArray();
@@ -30,8 +30,8 @@ public class KalenderTests : DienstTest
     [Fact]
     public async Task TermineEinzelnUndWoechentlich()
     {
-        var arzt = await Neu(new { titel = "A", beginn = "2030-05-07T10:00" });
-        var sport = await Neu(new { titel = "S", beginn = "2030-04-29T18:00", wiederholung = "FREQ=WEEKLY;BYDAY=MO,TH;COUNT=8" });
+        var arzt = await Neu("A", "2030-05-07T10:00");
+        var sport = await Neu("S", "2030-04-29T18:00", "FREQ=WEEKLY;BYDAY=MO,TH;COUNT=8");
         Assert.Equal("S@02.18 S@06.18 A@07.10 S@09.18 S@13.18 S@16.18 S@20.18 S@23.18", await Mai());
         Assert.Equal("A", (string)(await R("termin", new { id = arzt }))["titel"]);
         await R("terminLoeschen", new { id = sport, nurDieses = true, vorkommen = "2030-05-09T18:00:00" });
@@ -42,18 +42,17 @@ public class KalenderTests : DienstTest
     [Fact]
     public async Task WiederholungenUeberEinenMonat()
     {
-        await Neu(new { titel = "A", beginn = "2030-04-28T07:00", wiederholung = "FREQ=DAILY;INTERVAL=3;UNTIL=20300510T070000" });
-        await Neu(new { titel = "B", beginn = "2030-01-01T12:00", wiederholung = "FREQ=MONTHLY;BYDAY=2TU" });
-        await Neu(new { titel = "C", beginn = "2029-03-31T08:00", wiederholung = "FREQ=MONTHLY;INTERVAL=2" });
-        await Neu(new { titel = "D", beginn = "2000-05-15", ganztags = true, wiederholung = "FREQ=YEARLY" });
+        await Neu("A", "2030-04-28T07:00", "FREQ=DAILY;INTERVAL=3;UNTIL=20300510T070000");
+        await Neu("B", "2030-01-01T12:00", "FREQ=MONTHLY;BYDAY=2TU");
+        await Neu("C", "2029-03-31T08:00", "FREQ=MONTHLY;INTERVAL=2");
+        await Neu("D", "2000-05-15", "FREQ=YEARLY", ganztags: true);
         Assert.Equal("A@01.07 A@04.07 A@07.07 A@10.07 B@14.12 D@15.00 C@31.08", await Mai());
     }
 
     [Fact]
     public async Task IcsImportieren()
     {
-        t.Host.Dateien = new() { Pfad("a.ics") };
-        File.WriteAllText(t.Host.Dateien[0], Ics(Ev("Messe", "20300514") + Ev("Fest", "20300520", "RRULE:FREQ=DAILY;COUNT=2\r\n")));
+        t.Host.Dateien = new() { Datei("a.ics", Ics(Ev("Messe", "20300514") + Ev("Fest", "20300520", "RRULE:FREQ=DAILY;COUNT=2\r\n"))) };
         Assert.Equal(2, (int)await R("kalenderImport", new { kalender = "lokal" }));
         await R("kalenderImport", new { kalender = "lokal" });    // gleiche UIDs ersetzen
         Assert.Equal("Messe@14.00 Fest@20.00 Fest@21.00", await Mai());
@@ -78,7 +77,7 @@ public class KalenderTests : DienstTest
         var zugang = await R("kalenderVerbinden", new { adresse = url, benutzer = "test", kennwort = "geheim" });
         await R("kalenderAbgleichen");
         Assert.Equal("Zahnarzt@06.09", await Mai());
-        var id = await Neu(new { titel = "Friseur", beginn = "2030-05-08T15:00", kalender = (await Kalender()).Single(k => (string)k["quelle"] == "caldav")["id"] });
+        var id = await Neu("Friseur", "2030-05-08T15:00", kalender: (await Kalender()).Single(k => (string)k["quelle"] == "caldav")["id"]);
         string Server() => new WebClient { Credentials = new NetworkCredential("test", "geheim") }.DownloadString(url + "test/privat/");
         Assert.Contains("SUMMARY:Friseur", Server());
         await R("terminLoeschen", new { id });
@@ -110,7 +109,7 @@ public class KalenderTests : DienstTest
     public async Task ErinnerungMitHinweisTonUndFenster()
     {
         Uhr(6, 8, 44, 30);
-        await Neu(new { titel = "Zahnarzt", beginn = "2030-05-06T09:00", erinnerung = 15 });
+        await Neu("Zahnarzt", "2030-05-06T09:00", erinnerung: 15);
         Assert.Equal(("Zahnarzt", "glocke"), (t.Host.Hinweise.Single().Single().Titel, t.Host.Toene.Single()));
         Uhr(6, 8, 45, 10);
         var ids = (await Offen()).Single()["ids"];
@@ -126,7 +125,7 @@ public class KalenderTests : DienstTest
     [Fact]
     public async Task EigeneErinnerungUndSchluesselJeVorkommen()
     {
-        var id = await Neu(new { titel = "Sport", beginn = "2030-05-06T18:00", wiederholung = "FREQ=WEEKLY", erinnerung = 15 });
+        var id = await Neu("Sport", "2030-05-06T18:00", "FREQ=WEEKLY", 15);
         Assert.Equal("[15]", (await R("terminErinnerung", new { id }))["minuten"].ToJsonString());
         await R("terminErinnerungSpeichern", new { id, melden = new { minuten = new[] { 60, 15 }, ton = "gong" } });
         Uhr(6, 17, 50);

@@ -24,21 +24,24 @@ public sealed class MailTests : MailTest
     [Fact]
     public async Task Konten()
     {
-        async Task<string> K() => string.Join(" ", (await R("konten")).AsArray().Select(k => k["id"]));
+        async Task<string> K() => string.Join(" ", (await R("konten")).AsArray().Select(x => x["id"]));
         var s = await R("kontoSuchen", new { adresse = "anna@localhost" });
         Assert.Equal($"localhost {Imap} keine anna@localhost|{Smtp}", string.Join(" ", s["eingang"].AsObject().Select(e => e.Value)) + "|" + s["ausgang"]["port"]);
-        Assert.True((bool)(await R("kontoPruefen", new { adresse = "anna@localhost", kennwort = "anna-geheim", eingang = s["eingang"], ausgang = s["ausgang"] })));
+        var k = new { adresse = "anna@localhost", kennwort = "anna-geheim", eingang = s["eingang"], ausgang = s["ausgang"] };
+        Assert.True((bool)await R("kontoPruefen", k));
         Assert.Equal("Posteingang: Authentication failed.", await t.Fehler("kontoPruefen", new { adresse = "anna@localhost", kennwort = "x", eingang = s["eingang"] }));
         await Senden("eins");
-        await BeideKonten();
-        var m = (await Ids("anna")).Single();
+        // Mit den gefundenen Servern und ohne id: ein neues Konto.
+        var a = (string)(await R("kontoSpeichern", k))["id"];
+        await Konto("bert");
+        var m = (await Ids(a)).Single();
         Assert.Equal(("Hallo eins", 1), (await Text(m), await Geladen()));
-        await R("kontoLeeren", new { id = "anna" });
+        await R("kontoLeeren", new { id = a });
         Assert.Equal(0, await Geladen());
         Assert.Equal("Hallo eins", await Text(m));
         await R("kontoReihe", new { ids = new[] { "bert" } });
-        Assert.Equal("bert anna", await K());
-        await R("kontoEntfernen", new { id = "anna" });
+        Assert.Equal("bert " + a, await K());
+        await R("kontoEntfernen", new { id = a });
         Assert.Equal("bert", await K());
     }
 
@@ -58,7 +61,7 @@ public sealed class MailTests : MailTest
         await Bis(async () => Gemeldet().Length > 14);
         Assert.Equal("neu0 neu1 neu2 neu3", Gemeldet());
         lock (t.Ereignisse) Assert.Equal(t.Host.Mails.Count, t.Ereignisse.Count(e => e.Contains("\"neueMails\"")));
-        Assert.True((bool)(await R("ordnerAbgleichen", new { ordner = await OrdnerId("anna", "posteingang") })));
+        Assert.True((bool)await R("ordnerAbgleichen", new { ordner = await OrdnerId("anna", "posteingang") }));
     }
 
     [Fact]
@@ -77,7 +80,7 @@ public sealed class MailTests : MailTest
         Assert.Contains("Hallo text", (string)m[2]["html"]);
         Assert.Equal("Hallo Welt & mehr", (string)m[1]["text"]);
         Assert.Equal("Teil|<img src=\"data:image/png;base64,AQID\">|0 plan.txt text/plain",
-            m[0]["text"] + "|" + m[0]["html"] + "|" + string.Join(" ", m[0]["anhaenge"][0].AsObject().Select(e => e.Value)));
+            Felder(m[0], "text", "html") + "|" + string.Join(" ", m[0]["anhaenge"][0].AsObject().Select(e => e.Value)));
         Assert.Equal(3, await Geladen());
     }
 
@@ -102,7 +105,7 @@ public sealed class MailTests : MailTest
         var quelle = $"\"geaendert\",\"d\":{{\"konto\":\"anna\",\"ordner\":{await OrdnerId("anna", "posteingang")}}}";
         var ziel = await OrdnerId("bert", "posteingang");
         lock (t.Ereignisse) t.Ereignisse.Clear();
-        Assert.Equal(1, (int)(await R("verschieben", new { ids = ids.Skip(1).Take(1), ziel })));
+        Assert.Equal(1, (int)await R("verschieben", new { ids = ids.Skip(1).Take(1), ziel }));
         lock (t.Ereignisse) Assert.Contains(t.Ereignisse, e => e.Contains(quelle));
         await R("verschieben", new { ids = ids.Skip(2).Take(1), ziel, kopieren = true });
         await Bis(async () => await Zahl("bert") == 2);
@@ -142,8 +145,7 @@ public sealed class MailTests : MailTest
         // Der Name einer Rolle, die Archive schon durch Special-Use hat, gibt keine zweite.
         var neu = (long)(await R("ordnerAnlegen", new { konto = "anna", name = "Archiv" }))["id"];
         JsonNode Neu(JsonNode? l) => l.AsArray().Single(x => (long)x["id"] == neu);
-        var o = Neu(await Ordner());
-        Assert.Equal("Archiv  1", o["pfad"] + " " + o["rolle"] + " " + o["sichtbar"]);
+        Assert.Equal("Archiv||1", Felder(Neu(await Ordner()), "pfad", "rolle", "sichtbar"));
         Assert.Contains((await R("ordnerAbos", new { konto = "anna" })).AsArray(), x => x["pfad"] + " " + x["abo"] == "Archiv true");
         Assert.Equal(0, (int)Neu(await R("ordnerAbosSetzen", new { konto = "anna", pfade = new[] { "INBOX" } }))["sichtbar"]);
         await R("ordnerLoeschen", new { ordner = neu });

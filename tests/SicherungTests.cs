@@ -50,7 +50,7 @@ public sealed class SicherungTests : MailTest
         Assert.Equal(2, (await Ids("anna")).Count);
         await R("sicherungOriginalZurueck", new { id, mails = Array.Empty<int>(), ordner = new { konto = "anna", pfad = "Leer" } });
         await Leer();
-        Assert.Equal(1, (int)(await R("sicherungZurueckholen", new { id, mails = new[] { annas[0] }, ziel = await OrdnerId("bert", "archiv") })));
+        Assert.Equal(1, (int)await R("sicherungZurueckholen", new { id, mails = new[] { annas[0] }, ziel = await OrdnerId("bert", "archiv") }));
     }
 
     [Fact]

@@ -18,11 +18,10 @@ public sealed class VerfassenTests : MailTest
     async Task<long> Schicken(string betreff)
     {
         await BeideKonten();
-        var foto = Pfad("foto.jpg");
-        File.WriteAllBytes(foto, Jpeg);
+        File.WriteAllBytes(Pfad("foto.jpg"), Jpeg);
         const string bild = "<img src=\"data:image/png;base64,AQID\">";
         await R("senden", new { konto = "anna", an = "bert@localhost", cc = "anna@localhost", betreff, html = "<p>Hallo</p>" + bild + bild,
-            anhaenge = new object[] { new { pfad = foto }, new { name = "notiz.txt", daten = "Tm90aXo=" }, new { name = "d.bin", daten = "AAE=" } } });
+            anhaenge = new object[] { new { pfad = Pfad("foto.jpg") }, new { name = "notiz.txt", daten = "Tm90aXo=" }, new { name = "d.bin", daten = "AAE=" } } });
         await R("abrufen");
         return (await Ids("bert")).Single();
     }
@@ -74,13 +73,13 @@ public sealed class VerfassenTests : MailTest
         var id = await Schicken("Fotos");
         var o = t.Host.Ordner = Directory.CreateDirectory(Pfad("ziel")).FullName;
         var x = t.Host.Speichern = Path.Combine(o, "x.jpg");
-        Assert.Equal(x, (string)(await R("anhangSpeichern", new { id, nr = 0 })));
+        Assert.Equal(x, (string)await R("anhangSpeichern", new { id, nr = 0 }));
         Assert.Equal(Jpeg, File.ReadAllBytes(x));
         await R("alleAnhaengeSpeichern", new { id, nrs = new[] { 0, 1 } });
         Assert.Equal(Path.Combine(o, "foto (2).jpg"), (string)(await R("alleAnhaengeSpeichern", new { id, nrs = new[] { 0, 1 } }))["pfad"]);
         Assert.Equal("Notiz", File.ReadAllText(Path.Combine(o, "notiz (2).txt")));
         Environment.SetEnvironmentVariable("LANVINIA_DOWNLOADS", o);
-        Assert.Equal(Path.Combine(o, "d.bin"), (string)(await R("anhangDownload", new { id, nr = 2 })));
+        Assert.Equal(Path.Combine(o, "d.bin"), (string)await R("anhangDownload", new { id, nr = 2 }));
         Environment.SetEnvironmentVariable("LANVINIA_DOWNLOADS", null);
         await R("anhangOeffnen", new { id, nr = 1 });
         await R("anhangDateiOeffnen", new { ausMail = id, nr = 0 });
@@ -99,13 +98,12 @@ public sealed class VerfassenTests : MailTest
     public async Task EmlOeffnenImportierenExportieren()
     {
         await Konto("bert");
-        t.Host.Dateien = new() { Pfad("brief.eml") };
-        File.WriteAllText(t.Host.Dateien[0], "From: x@example.org\r\nTo: bert@localhost, c@example.org\r\nCc: anna@localhost\r\nSubject: Brief\r\n\r\nLieber Bert\r\n");
+        t.Host.Dateien = new() { Datei("brief.eml", "From: x@example.org\r\nTo: bert@localhost, c@example.org\r\nCc: anna@localhost\r\nSubject: Brief\r\n\r\nLieber Bert\r\n") };
         var o = (await R("emlOeffnen"))[0];
         Assert.Equal("Brief|x@example.org", Felder(o, "betreff", "von"));
         Assert.Contains("Lieber Bert", (string)o["html"]);
         var ziel = await OrdnerId("bert", "posteingang");
-        for (var i = 0; i < 2; i++) Assert.Equal(1, (int)(await R("emlImportieren", new { ids = new[] { o["id"], o["id"] }, ziel })));
+        for (var i = 0; i < 2; i++) Assert.Equal(1, (int)await R("emlImportieren", new { ids = new[] { o["id"], o["id"] }, ziel }));
         var ids = await Ids("bert");
         // Allen: die übrigen Empfänger ins Cc, berts eigene Adresse nicht.
         Assert.Equal("x@example.org|c@example.org, anna@localhost", Felder(await R("antwortVorlage", new { id = ids[0], art = "allen" }), "an", "cc"));

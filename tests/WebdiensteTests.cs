@@ -59,7 +59,7 @@ public class WebdiensteTests : DienstTest
         await Schluessel("webRisk", "webrisk-probe");
         var d = await Check("http://downloads.schadsoftware.test/setup.exe");
         Assert.Equal("warnung|[\"MALWARE\",\"UNWANTED_SOFTWARE\"]", d["status"] + "|" + Quelle(d, "Google Web Risk")["gefahren"].ToJsonString());
-        var w = Environment.GetEnvironmentVariable("LANVINIA_WEBRISK");
+        var w = Env("LANVINIA_WEBRISK");
         Environment.SetEnvironmentVariable("LANVINIA_WEBRISK", "http://127.0.0.1:1");
         try { Assert.Equal("teilweiseGeprueft", (string)(await Check("harmlos.example"))["status"]); }
         finally { Environment.SetEnvironmentVariable("LANVINIA_WEBRISK", w); }
@@ -70,7 +70,7 @@ public class WebdiensteTests : DienstTest
     {
         const string z = "Google Web Risk (zentral)";
         await R("einstellung", new { s = "googleServerCheck", w = true });
-        await R("einstellung", new { s = "googleCheckServer", w = Environment.GetEnvironmentVariable("LANVINIA_WEBRISK") });
+        await R("einstellung", new { s = "googleCheckServer", w = Env("LANVINIA_WEBRISK") });
         Assert.Equal("nichtGeprueft", (string)Quelle(await Check("konto-sperre.test"), z)["status"]);
         t.Lizenzdaten("token", "LANVEDOR-PROBE-0001");
         var q = Quelle(await Check("https://konto-sperre.test/"), z);
