@@ -42,7 +42,6 @@ public sealed partial class Dienst
         var z = Lizenz.Zustand();
         return new { status = (string?)z["status"], probeTage = (int?)z["probeTage"], darf = (bool?)z["darf"], token = (string?)z["token"] != "" };
     }
-    private object UpdateInfo() => throw new NotImplementedException();
     private object Liste(JsonObject p) => throw new NotImplementedException();
     private Task<object> MailInfo(long id) => throw new NotImplementedException();
     private Task<object> KontoSuchen(JsonObject p) => throw new NotImplementedException();

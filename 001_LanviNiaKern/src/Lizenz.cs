@@ -107,5 +107,8 @@ public sealed class Lizenz
 
     public void TokenEntfernen() { Schreiben("token", ""); Schreiben("status", ""); }
 
-    public Task VersionHolen() => throw new NotImplementedException();
+    /// <summary>Was der Update-Server als neueste Version anbietet (version, datei, groesse, sha256); null, bis VersionHolen lief.</summary>
+    public JsonObject? Angebot { get; private set; }
+
+    public async Task VersionHolen() => Angebot = JsonNode.Parse(await http.GetStringAsync(new Uri(new Uri(Aktualisierung.Server), "version.json")))!.AsObject();
 }
