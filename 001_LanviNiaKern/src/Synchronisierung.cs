@@ -58,10 +58,18 @@ public static class Synchronisierung
         return o;
     }
 
+    /// <summary>Die Tabellen der Kontakte und Kalender in mail.db, die mitgehen.</summary>
+    private static readonly string[] Tabellen = { "kontakte", "kalender", "termine" };
+
+    private static List<string> Spalten(Ablage ablage, string tabelle) =>
+        ablage.Abfrage("SELECT name FROM pragma_table_info($t)", ("$t", tabelle)).Select(z => (string)z["name"]!).ToList();
+
     public static JsonObject Exportieren(Dienst dienst) => new()
     {
         ["konten"] = new JsonArray(dienst.Konten.Alle().Select(k => (JsonNode)KontoOffen(k)).ToArray()),
         ["einstellungen"] = JsonSerializer.SerializeToNode(dienst.Einstellungen.Alle(), Dienst.Json),
+        ["tabellen"] = new JsonObject(Tabellen.Where(t => Spalten(dienst.Ablage, t).Count > 0)
+            .Select(t => new KeyValuePair<string, JsonNode?>(t, JsonSerializer.SerializeToNode(dienst.Ablage.Abfrage("SELECT * FROM " + t), Dienst.Json)))),
     };
 
     public static void Importieren(Dienst dienst, JsonObject paket)
@@ -74,5 +82,18 @@ public static class Synchronisierung
         }
         foreach (var e in paket["einstellungen"]?.AsObject() ?? new JsonObject())
             dienst.Einstellungen.Setzen(e.Key, JsonSerializer.SerializeToElement(e.Value));
+        // Kontakte und Kalender ersetzen die hiesigen ganz; nur Spalten, die die Tabelle hier hat.
+        foreach (string t in Tabellen)
+        {
+            var spalten = Spalten(dienst.Ablage, t);
+            if (paket["tabellen"]?[t] is not JsonArray zeilen || spalten.Count == 0) continue;
+            dienst.Ablage.Ausfuehren("DELETE FROM " + t);
+            foreach (var z in zeilen.OfType<JsonObject>())
+            {
+                var namen = spalten.Where(z.ContainsKey).ToList();
+                dienst.Ablage.Ausfuehren("INSERT INTO " + t + "(" + string.Join(",", namen) + ") VALUES(" + string.Join(",", namen.Select(n => "$" + n)) + ")",
+                    namen.Select(n => ("$" + n, z[n] is JsonValue v && v.GetValueKind() == JsonValueKind.Number ? (v.TryGetValue(out long l) ? l : (object)(double)v) : (object?)(string?)z[n])).ToArray());
+            }
+        }
     }
 }
