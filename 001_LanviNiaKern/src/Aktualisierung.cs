@@ -13,7 +13,6 @@ public sealed class Aktualisierung
     /// <summary>Der Update-Server des Herstellers; LANVINIA_UPDATESERVER lenkt ihn um.</summary>
     public static string Server => Environment.GetEnvironmentVariable("LANVINIA_UPDATESERVER") is { Length: > 0 } s ? s : "https://mail-app.example/";
     private static readonly string ordner = Path.Combine(Path.GetTempPath(), "LanviNia-Update");
-    private static readonly HttpClient http = new();
 
     private readonly Lizenz lizenz;
     public Aktualisierung(Lizenz lizenz) { this.lizenz = lizenz; }
@@ -37,7 +36,7 @@ public sealed class Aktualisierung
         string name = Path.GetFileName((string?)a["datei"] ?? "");
         Directory.CreateDirectory(ordner);
         string datei = Path.Combine(ordner, name);
-        using (var antwort = await http.GetAsync(new Uri(new Uri(Server), name), HttpCompletionOption.ResponseHeadersRead))
+        using (var antwort = await Web.Http.GetAsync(new Uri(new Uri(Server), name), HttpCompletionOption.ResponseHeadersRead))
         {
             antwort.EnsureSuccessStatusCode();
             long gesamt = (long?)a["groesse"] ?? antwort.Content.Headers.ContentLength ?? -1, von = 0;

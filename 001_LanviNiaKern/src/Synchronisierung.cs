@@ -11,7 +11,7 @@ public static class TeilenVorlage
     /// <summary>Der Server füllt install.html mit Sprache und Code: ein Probecode muss im Teilen-Link ankommen, kein Platzhalter darf stehen bleiben.</summary>
     public static async Task<string?> Pruefen(string server)
     {
-        using var antwort = await Synchronisierung.Http.GetAsync(new Uri(Synchronisierung.Basis(server), "install.html?lang=de&k=PRUEFCODE&teilen=1"));
+        using var antwort = await Web.Http.GetAsync(new Uri(Synchronisierung.Basis(server), "install.html?lang=de&k=PRUEFCODE&teilen=1"));
         if (!antwort.IsSuccessStatusCode) return "Die Teilen-Vorlage fehlt auf dem Server (HTTP " + (int)antwort.StatusCode + ").";
         string html = await antwort.Content.ReadAsStringAsync();
         if (Regex.Match(html, @"\{\{\w+\}\}") is { Success: true } platzhalter)
@@ -23,14 +23,12 @@ public static class TeilenVorlage
 /// <summary>Benutzerkonto am Server und das Übertragen der Daten.</summary>
 public static class Synchronisierung
 {
-    internal static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
-
     internal static Uri Basis(string server) => new(server.EndsWith("/") ? server : server + "/");
 
     /// <summary>Schickt JSON an den Kontoserver; eine Ablehnung ({"fehler": ...}) kommt als InvalidOperationException.</summary>
     internal static async Task<JsonObject> Senden(string server, string pfad, JsonObject inhalt)
     {
-        using var antwort = await Http.PostAsync(new Uri(Basis(server), pfad), new StringContent(inhalt.ToJsonString(), Encoding.UTF8, "application/json"));
+        using var antwort = await Web.Http.PostAsync(new Uri(Basis(server), pfad), new StringContent(inhalt.ToJsonString(), Encoding.UTF8, "application/json"));
         JsonObject? j = null;
         try { j = JsonNode.Parse(await antwort.Content.ReadAsStringAsync()) as JsonObject; } catch (JsonException) { }
         if (j?["fehler"] is JsonNode fehler) throw new InvalidOperationException((string?)fehler);
