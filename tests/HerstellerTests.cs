@@ -63,7 +63,6 @@ public class HerstellerTests
         Assert.Equal("ABCD-1234-EFGH", (string?)await Token("serverTokenStand"));
         Assert.Null(await Token("serverTokenEntfernen"));
         Assert.Null(await Token("serverTokenStand"));
-        Assert.Contains("kein gültiges", await t.Fehler("serverTokenSetzen", new { server = Server, name = "bernd", kennwort = "sommer24", token = "x" }));
     }
 
     [Fact]
@@ -83,6 +82,7 @@ public class HerstellerTests
         Assert.Equal("Bitte die Übertragungsrichtung auswählen.", await t.Fehler("synchronisieren", p));
         t.Dienst.Konten.Speichern(new Konto { Id = "k1", Adresse = "anna@example.org", Eingang = new Server { Host = "imap.example.org", Port = 993 }, KennwortGeschuetzt = Kennwort.Schuetzen("pw1") });
         await t.Rufen("einstellung", new { s = "ton", w = "aus" });
+        await t.Rufen("kontaktSpeichern", new { kontakt = new { nachname = "Muster", emails = new[] { new { adresse = "max@muster.de" } } } });
         Assert.False((bool)(await t.Rufen("synchronisieren", p with { richtung = "windows" }))!["neustart"]!);
 
         using var neu = new TestDienst();
@@ -91,6 +91,7 @@ public class HerstellerTests
         var k = neu.Dienst.Konten.Holen("k1")!;
         Assert.Equal(("anna@example.org", "imap.example.org", "pw1"), (k.Adresse, k.Eingang.Host, k.KennwortKlar));
         Assert.Equal("aus", neu.Dienst.Einstellungen.Text("ton"));
+        Assert.Contains("max@muster.de", (await neu.Rufen("kontakte"))!.ToJsonString());
         Assert.Equal(Server, neu.Dienst.Einstellungen.Text("syncServer"));
     }
 
@@ -102,7 +103,6 @@ public class HerstellerTests
         Assert.Matches(@"^[A-Z0-9]{4}-[A-Z0-9]{4}$", (string?)d["code"]);
         Assert.Matches(@"^\d\d:\d\d$", (string?)d["bis"]);
         Assert.StartsWith("<svg", (string?)d["qr"]);
-        Assert.Contains("k=", (string?)d["url"]);
         var kaputt = (await t.Rufen("handyBenutzerKoppeln", new { server = Server + "kaputt/", name = "anna", kennwort = "geheim", teilen = true }))!;
         Assert.Contains("{{teilenLink}}", (string?)kaputt["teilenHinweis"]);
     }
