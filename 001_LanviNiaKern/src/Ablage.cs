@@ -33,8 +33,8 @@ public sealed class Ablage
         "CREATE TABLE IF NOT EXISTS kalender_zugaenge(id TEXT PRIMARY KEY, art TEXT NOT NULL, adresse TEXT NOT NULL, benutzer TEXT NOT NULL, kennwort TEXT NOT NULL, fehler TEXT NOT NULL DEFAULT '')",
     };
 
-    /// <summary>Was SicherungsTabellen als Kontakte und als Kalender zurücksetzt.</summary>
-    private static readonly string[] KontaktTabellen = { "kontakte" }, KalenderTabellen = { "kalender", "termine", "erinnerungen", "kalender_zugaenge" };
+    /// <summary>Was SicherungsTabellen als Kontakte und als Kalender zurücksetzt und die Synchronisierung mitnimmt.</summary>
+    internal static readonly string[] KontaktTabellen = { "kontakte" }, KalenderTabellen = { "kalender", "termine", "erinnerungen", "kalender_zugaenge" };
 
     public Ablage(string datenOrdner)
     {

@@ -56,8 +56,7 @@ public static class Synchronisierung
         return o;
     }
 
-    /// <summary>Die Tabellen der Kontakte und Kalender in mail.db, die mitgehen.</summary>
-    private static readonly string[] Tabellen = { "kontakte", "kalender", "termine" };
+    private static readonly string[] Tabellen = Ablage.KontaktTabellen.Concat(Ablage.KalenderTabellen).ToArray();
 
     private static List<string> Spalten(Ablage ablage, string tabelle) =>
         ablage.Abfrage("SELECT name FROM pragma_table_info($t)", ("$t", tabelle)).Select(z => (string)z["name"]!).ToList();
