@@ -64,6 +64,18 @@ public class MailGuardTests
     }
 
     [Fact]
+    public async Task SicherheitscheckNenntDenEintragDerSperrliste()
+    {
+        using var t = new TestDienst();
+        Assert.StartsWith("Nicht verbunden", (string?)(await t.Rufen("sicherheitscheck", new { eingabe = "https://boese.example/" }))!["guard"]);
+        await Verbinden(t, "prueft@example.org");
+        await t.Rufen("sperren", new { eintraege = new[] { "boese.example", "x@y.example" } });
+        Assert.Equal("Gesperrt: boese.example", (string?)(await t.Rufen("sicherheitscheck", new { eingabe = "https://shop.boese.example/a" }))!["guard"]);
+        Assert.Equal("Gesperrt: x@y.example", (string?)(await t.Rufen("sicherheitscheck", new { eingabe = "x@y.example" }))!["guard"]);
+        Assert.StartsWith("Kein Eintrag", (string?)(await t.Rufen("sicherheitscheck", new { eingabe = "https://y.example/" }))!["guard"]);
+    }
+
+    [Fact]
     public void TrefferNachAdresseDomainUnterdomainUndOhneGrossschreibung()
     {
         var liste = new HashSet<string> { "boese@example.org", "Spam.Example", "@werbung.example" };
