@@ -43,5 +43,4 @@ public sealed partial class Dienst
         return new { status = (string?)z["status"], probeTage = (int?)z["probeTage"], darf = (bool?)z["darf"], token = (string?)z["token"] != "" };
     }
     private object UpdateInfo() => throw new NotImplementedException();
-    private Task<object> SpamCheck() => throw new NotImplementedException();
 }

@@ -451,8 +451,38 @@ public sealed class Postfach : IDisposable
         lock (sperre) { warten?.Cancel(); warten = null; }
     }
 
-    public Task GuardAktualisieren(HashSet<string> sperrliste, CancellationToken ct) => throw new NotImplementedException();
-    public void GuardTrennen() => throw new NotImplementedException();
+    /// <summary>Die zuletzt angewandte Sperrliste und bis zu welcher UID der Posteingang des Servers mit ihr geprüft ist.</summary>
+    private HashSet<string>? guardListe;
+    private uint guardBis;
+
+    /// <summary>
+    /// Verschiebt Mail gesperrter Absender aus dem Posteingang des Servers in den Spam-Ordner, bevor ein Abruf sie holt.
+    /// Mit derselben Liste wie zuletzt nur, was seither kam; was als "kein Spam" zurückgeholt wurde, bleibt. Liefert die Zahl.
+    /// </summary>
+    public Task<int> GuardAktualisieren(HashSet<string> sperrliste, CancellationToken ct) => Mit(async c =>
+    {
+        if (ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND rolle='spam'", ("$k", konto.Id)) is not long spam
+            || ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND rolle='posteingang'", ("$k", konto.Id)) is not long eingang) return 0;
+        if (guardListe == null || !guardListe.SetEquals(sperrliste)) guardBis = 0;
+        guardListe = sperrliste;
+        var f = await Oeffnen(c, eingang, FolderAccess.ReadWrite);
+        var uids = await f.SearchAsync(SearchQuery.Uids(new UniqueIdRange(new UniqueId(guardBis + 1), UniqueId.MaxValue)), ct);
+        if (uids.Count == 0) return 0;
+        var treffer = (await f.FetchAsync(uids, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate, ct))
+            .Where(s => s.Envelope.From.Mailboxes.FirstOrDefault() is { } von && MailGuard.Treffer(sperrliste, von.Address) != ""
+                && ablage.Wert("SELECT 1 FROM spam_nichtspam WHERE konto=$k AND nachricht=$n", ("$k", konto.Id), ("$n", s.Envelope.MessageId is { Length: > 0 } id ? id
+                    : von.Address + "\n" + (s.Envelope.Subject ?? "") + "\n" + (s.Envelope.Date ?? s.InternalDate)?.ToUnixTimeSeconds())) == null)
+            .Select(s => s.UniqueId).ToList();
+        guardBis = uids.Max(u => u.Id);
+        if (treffer.Count == 0) return 0;
+        // Was schon in der Ablage liegt, wandert mit seiner id mit; der Rest kommt beim Abruf gleich im Spam-Ordner an.
+        foreach (var paar in await f.MoveToAsync(treffer, await c.GetFolderAsync(Pfad(spam)), ct))
+            ablage.Ausfuehren("UPDATE mails SET ordner=$s, uid=$n WHERE ordner=$e AND uid=$u", ("$s", spam), ("$n", (long)paar.Value.Id), ("$e", eingang), ("$u", (long)paar.Key.Id));
+        return treffer.Count;
+    });
+
+    /// <summary>Ohne Mail Guard: die Liste vergessen, der nächste Abgleich prüft wieder alles.</summary>
+    public void GuardTrennen() { guardListe = null; guardBis = 0; }
 
     public void Dispose()
     {
