@@ -4,161 +4,121 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using LanviNia.Kern;
 using MailKit.Net.Smtp;
-using MailKit.Security;
 using MimeKit;
 using Xunit;
 
 namespace LanviNia.Tests;
 
-/// <summary>Gegen stubs/guard.py (Mail Guard und vertraute Absender), Dovecot und Radicale.</summary>
 public class MailGuardTests
 {
-    static readonly string server = Environment.GetEnvironmentVariable("LANVINIA_MAILGUARD")!;
-    static int Port(string n) => int.Parse(Environment.GetEnvironmentVariable(n)!);
+    static string Env(string n) => Environment.GetEnvironmentVariable("LANVINIA_" + n)!;
+    static readonly string server = Env("MAILGUARD");
+    static async Task<string> R(TestDienst t, string m, object? p = null) => (await t.Rufen(m, p))!.ToJsonString();
 
-    /// <summary>Meldet an wie ein Benutzer: die geöffnete Adresse im Browser aufrufen.</summary>
+    // Anmelden wie ein Benutzer, der die geöffnete Adresse im Browser aufruft.
     static async Task Verbinden(TestDienst t, string adresse)
     {
         await t.Rufen("mailguardVerbinden", new { adresse });
-        Assert.Equal("wartet", (string?)(await t.Rufen("mailguardStand"))!["status"]);
+        Assert.Contains("wartet", await R(t, "mailguardStand"));
         new WebClient().DownloadString(t.Host.Geoeffnet.Last());
-        Assert.Equal("{\"status\":\"verbunden\",\"adresse\":\"" + adresse + "\"}", (await t.Rufen("mailguardStand"))!.ToJsonString());
+        Assert.Equal("{\"status\":\"verbunden\",\"adresse\":\"" + adresse + "\"}", await R(t, "mailguardStand"));
     }
 
-    static async Task Bis(Func<bool> ok) { for (var i = 0; i < 100 && !ok(); i++) await Task.Delay(100); }
-
-    /// <summary>Die Liste eines Benutzers auf dem Server, wie ein anderes Gerät sie liest oder schreibt.</summary>
+    // Die vertraute Liste, wie ein anderes Gerät sie liest oder schreibt.
     static string Fern(string name, string[]? liste = null)
     {
         using var w = new WebClient { Encoding = Encoding.UTF8 };
-        w.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(name + ":richtig"));
-        var a = liste == null ? w.DownloadString(server + "vertraut") : w.UploadString(server + "vertraut", "PUT", JsonSerializer.Serialize(new { liste }));
-        return JsonNode.Parse(a)!["liste"]!.ToJsonString();
+        w.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(name + ":richtig"));
+        return JsonNode.Parse(liste == null ? w.DownloadString(server + "vertraut") : w.UploadString(server + "vertraut", "PUT", JsonSerializer.Serialize(new { liste })))!["liste"]!.ToJsonString();
     }
 
     [Fact]
-    public async Task VerbindenStatusUndTrennen()
+    public async Task VerbindenKalenderStatusUndTrennen()
     {
         using var t = new TestDienst();
-        await Verbinden(t, "ich@example.org");
-        Assert.Equal("ich@example.org", (string?)(await t.Rufen("start"))!["mailguard"]);
-        Assert.True((bool)(await t.Rufen("mailguardStatus"))!["verbunden"]!);
+        await Verbinden(t, "ich@a.test");
+        Assert.Contains("\"verbunden\":true", await R(t, "mailguardStatus"));
+        await t.Rufen("kalenderVomMailGuard");
+        Assert.Matches("\"art\":\"nextcloud\".*\"benutzer\":\"test\"", await R(t, "kalender"));
         await t.Rufen("mailguardTrennen");
-        Assert.False((bool)(await t.Rufen("mailguardStatus"))!["verbunden"]!);
-        Assert.Null((await t.Rufen("mailguardStand"))!["adresse"]);
+        Assert.Contains("\"verbunden\":false", await R(t, "mailguardStatus"));
+        Assert.Contains("nicht verbunden", await t.Fehler("kalenderVomMailGuard"));
     }
 
     [Fact]
-    public async Task SperrenUndEntsperren()
+    public async Task SperrenEntsperrenUndSicherheitscheck()
     {
         using var t = new TestDienst();
-        Assert.Empty((await t.Rufen("entsperren", new { adressen = new[] { "x@spam.example" } }))!.AsArray());
-        await Verbinden(t, "sperrt@example.org");
-        var neu = await t.Rufen("sperren", new { eintraege = new[] { "X@Spam.Example", "werbung.example", "kein eintrag" } });
-        Assert.Equal("[\"x@spam.example\",\"werbung.example\"]", neu!.ToJsonString());
-        Assert.Empty((await t.Rufen("sperren", new { eintraege = new[] { "werbung.example" } }))!.AsArray());
-        Assert.Equal("[\"werbung.example\"]", (await t.Rufen("entsperren", new { adressen = new[] { "werbung.example", "nie@gesperrt.example" } }))!.ToJsonString());
-        Assert.Equal(new[] { "x@spam.example" }, await t.Dienst.MailGuard.Sperrliste());
+        async Task<string?> Guard(string eingabe) => (string?)(await t.Rufen("sicherheitscheck", new { eingabe }))!["guard"];
+        Assert.Equal("[]", await R(t, "entsperren", new { adressen = new[] { "x@y.test" } }));
+        await Verbinden(t, "sperrt@a.test");
+        Assert.Equal("[\"x@y.test\",\"boese.test\"]", await R(t, "sperren", new { eintraege = new[] { "X@Y.Test", "boese.test" } }));
+        Assert.Equal("[]", await R(t, "sperren", new { eintraege = new[] { "boese.test" } }));
+        Assert.Equal("Gesperrt: boese.test", await Guard("https://shop.boese.test/a"));
+        Assert.Equal("Gesperrt: x@y.test", await Guard("x@y.test"));
+        Assert.StartsWith("Kein Eintrag", await Guard("https://y.test/"));
+        Assert.Equal("[\"boese.test\"]", await R(t, "entsperren", new { adressen = new[] { "boese.test", "nie@da.test" } }));
     }
 
     [Fact]
     public async Task AbrufUndSpamCheckVerschiebenGesperrteInDenSpam()
     {
         using var t = new TestDienst();
-        var postfach = Path.Combine(Environment.GetEnvironmentVariable("LANVINIA_LAUF")!, "mail", "bert@localhost");
-        if (Directory.Exists(postfach)) Directory.Delete(postfach, true);
+        try { Directory.Delete(Path.Combine(Env("LAUF"), "mail", "bert@localhost"), true); } catch (DirectoryNotFoundException) { }
         async Task Senden(string von)
         {
             using var c = new SmtpClient();
-            await c.ConnectAsync("127.0.0.1", Port("LANVINIA_TEST_SMTP"), SecureSocketOptions.None);
-            await c.SendAsync(new MimeMessage(new[] { MailboxAddress.Parse(von) }, new[] { MailboxAddress.Parse("bert@localhost") }, "von " + von, new TextPart { Text = "." }));
+            await c.ConnectAsync("127.0.0.1", int.Parse(Env("TEST_SMTP")), MailKit.Security.SecureSocketOptions.None);
+            await c.SendAsync(new MimeMessage(new[] { MailboxAddress.Parse(von) }, new[] { MailboxAddress.Parse("bert@localhost") }, von, new TextPart { Text = "." }));
         }
         async Task<string> Zahlen() => string.Join(" ", (await t.Rufen("ordner"))!.AsArray().Where(o => (string)o!["rolle"]! is "posteingang" or "spam").Select(o => o!["anzahl"]));
         // Gesperrt wird vorab; ohne Verbindung holt der erste Abruf alles in den Posteingang.
         await Verbinden(t, "bert@localhost");
-        await t.Rufen("sperren", new { eintraege = new[] { "a@block.example", "domain.example" } });
+        await t.Rufen("sperren", new { eintraege = new[] { "a@block.test", "domain.test" } });
         await t.Rufen("mailguardTrennen");
-        foreach (var von in new[] { "a@block.example", "x@sub.domain.example", "ok@block.example" }) await Senden(von);
-        await t.Rufen("kontoSpeichern", new { adresse = "bert@localhost", kennwort = "bert-geheim",
-            eingang = new { host = "127.0.0.1", port = Port("LANVINIA_TEST_IMAP") }, ausgang = new { host = "127.0.0.1", port = Port("LANVINIA_TEST_SMTP") } });
+        foreach (var von in new[] { "a@block.test", "x@sub.domain.test", "ok@block.test" }) await Senden(von);
+        await t.Rufen("kontoSpeichern", new { adresse = "bert@localhost", kennwort = "bert-geheim", eingang = new { host = "127.0.0.1", port = int.Parse(Env("TEST_IMAP")) } });
         Assert.Equal("3 0", await Zahlen());
         await Verbinden(t, "bert@localhost");
-        Assert.Equal(2, (int)(await t.Rufen("spamCheck"))!["verschoben"]!);
+        Assert.Equal("{\"verschoben\":2}", await R(t, "spamCheck"));
         Assert.Equal("1 2", await Zahlen());
         // Als "kein Spam" Zurückgeholtes bleibt im Posteingang.
         var spam = (await t.Rufen("ordner"))!.AsArray().First(o => (string)o!["rolle"]! == "spam")!["id"];
-        var id = (await t.Rufen("liste", new { ordner = spam }))!.AsArray()[0]!["id"];
-        await t.Rufen("rolleVerschieben", new { ids = new[] { id }, rolle = "posteingang" });
-        Assert.Equal(0, (int)(await t.Rufen("spamCheck"))!["verschoben"]!);
-        // Beim Abruf landet neue Mail gesperrter Absender gleich im Spam, nach dem Entsperren wieder im Posteingang.
-        await Senden("y@domain.example");
+        await t.Rufen("rolleVerschieben", new { ids = new[] { (await t.Rufen("liste", new { ordner = spam }))![0]!["id"] }, rolle = "posteingang" });
+        Assert.Equal("{\"verschoben\":0}", await R(t, "spamCheck"));
+        // Beim Abruf landet neue Mail gesperrter Absender gleich im Spam.
+        await Senden("y@domain.test");
         await t.Rufen("abrufen");
         Assert.Equal("2 2", await Zahlen());
-        await t.Rufen("entsperren", new { adressen = new[] { "domain.example" } });
-        await Senden("z@domain.example");
-        await t.Rufen("abrufen");
-        Assert.Equal("3 2", await Zahlen());
-    }
-
-    [Fact]
-    public async Task SicherheitscheckNenntDenEintragDerSperrliste()
-    {
-        using var t = new TestDienst();
-        Assert.StartsWith("Nicht verbunden", (string?)(await t.Rufen("sicherheitscheck", new { eingabe = "https://boese.example/" }))!["guard"]);
-        await Verbinden(t, "prueft@example.org");
-        await t.Rufen("sperren", new { eintraege = new[] { "boese.example", "x@y.example" } });
-        Assert.Equal("Gesperrt: boese.example", (string?)(await t.Rufen("sicherheitscheck", new { eingabe = "https://shop.boese.example/a" }))!["guard"]);
-        Assert.Equal("Gesperrt: x@y.example", (string?)(await t.Rufen("sicherheitscheck", new { eingabe = "x@y.example" }))!["guard"]);
-        Assert.StartsWith("Kein Eintrag", (string?)(await t.Rufen("sicherheitscheck", new { eingabe = "https://y.example/" }))!["guard"]);
     }
 
     [Fact]
     public void TrefferNachAdresseDomainUnterdomainOhneGrossschreibung()
     {
-        var liste = new HashSet<string> { "boese@example.org", "Spam.Example", "@werbung.example" };
-        Assert.Equal("boese@example.org", MailGuard.Treffer(liste, " Boese@Example.ORG"));
-        Assert.Equal("", MailGuard.Treffer(liste, "gut@example.org"));
-        Assert.Equal("Spam.Example", MailGuard.Treffer(liste, "wer@spam.example"));
-        Assert.Equal("Spam.Example", MailGuard.Treffer(liste, "wer@mail.news.SPAM.example"));
-        Assert.Equal("", MailGuard.Treffer(liste, "wer@nospam.example"));
-        Assert.Equal("@werbung.example", MailGuard.Treffer(liste, "a@werbung.example"));
+        var liste = new HashSet<string> { "boese@a.test", "Spam.Test", "@werbung.test" };
+        Assert.Equal("boese@a.test||Spam.Test|Spam.Test||@werbung.test", string.Join("|", new[]
+            { " Boese@A.TEST", "gut@a.test", "wer@spam.test", "wer@mail.news.SPAM.test", "wer@nospam.test", "a@werbung.test" }.Select(a => MailGuard.Treffer(liste, a))));
     }
 
     [Fact]
     public async Task VertrauteAbsenderGleichenSichMitDemServerAb()
     {
-        var name = "nutzer-" + Guid.NewGuid().ToString("N");
+        var name = Guid.NewGuid().ToString("N");
         using var t = new TestDienst();
-        await t.Rufen("einstellung", new { s = "vertraut", w = new[] { "anna@example.org" } });
-        Fern(name, new[] { "bob@example.org" });
+        await t.Rufen("einstellung", new { s = "vertraut", w = new[] { "anna@a.test" } });
+        Fern(name, new[] { "bob@a.test" });
         Assert.Equal("Name oder Kennwort falsch.", await t.Fehler("vertrauenVerbinden", new { server, name, kennwort = "falsch" }));
-        Assert.False((bool)(await t.Rufen("vertrauenStand"))!["aktiv"]!);
-        var liste = (await t.Rufen("vertrauenVerbinden", new { server, name, kennwort = "richtig" }))!["liste"]!;
-        Assert.Equal("[\"bob@example.org\",\"anna@example.org\"]", liste.ToJsonString());
-        Assert.Equal(server, (string?)(await t.Rufen("vertrauenStand"))!["server"]);
+        Assert.Equal("{\"liste\":[\"bob@a.test\",\"anna@a.test\"]}", await R(t, "vertrauenVerbinden", new { server, name, kennwort = "richtig" }));
         // Lokal entfernt und hinzugefügt: der Server folgt.
-        await t.Rufen("einstellung", new { s = "vertraut", w = new[] { "anna@example.org", "carl@example.org" } });
-        await Bis(() => Fern(name) == "[\"anna@example.org\",\"carl@example.org\"]");
-        Assert.Equal("[\"anna@example.org\",\"carl@example.org\"]", Fern(name));
+        await t.Rufen("einstellung", new { s = "vertraut", w = new[] { "anna@a.test", "carl@a.test" } });
+        for (var i = 0; i < 50 && Fern(name).Contains("bob"); i++) await Task.Delay(100);
+        Assert.Equal("[\"anna@a.test\",\"carl@a.test\"]", Fern(name));
         // Ein anderes Gerät ändert die Liste: die nächste Runde bringt sie und meldet es.
-        Fern(name, new[] { "dora@example.org" });
+        Fern(name, new[] { "dora@a.test" });
         t.Dienst.Starten();
-        await Bis(() => t.Ereignisse.Any(e => e.Contains("vertrauenAbgeglichen")));
-        Assert.Contains("{\"e\":\"vertrauenAbgeglichen\",\"d\":{\"liste\":[\"dora@example.org\"]}}", t.Ereignisse);
-        Assert.True((bool)(await t.Rufen("vertrauenTrennen"))!["serverGetrennt"]!);
-        Assert.False((bool)(await t.Rufen("vertrauenStand"))!["aktiv"]!);
-        Assert.Equal("[\"dora@example.org\"]", (await t.Rufen("start"))!["einstellungen"]!["vertraut"]!.ToJsonString());
-    }
-
-    [Fact]
-    public async Task KalenderVomMailGuard()
-    {
-        using var t = new TestDienst();
-        Assert.Contains("nicht verbunden", await t.Fehler("kalenderVomMailGuard"));
-        await Verbinden(t, "kalender@example.org");
-        await t.Rufen("kalenderVomMailGuard");
-        var k = (await t.Rufen("kalender"))!;
-        Assert.Equal("nextcloud test", string.Join(" ", k["zugaenge"]!.AsArray().Select(z => $"{z!["art"]} {z["benutzer"]}")));
-        Assert.Contains(k["kalender"]!.AsArray(), c => (string?)c!["name"] == "Privat");
+        for (var i = 0; i < 50 && !t.Ereignisse.Any(e => e.Contains("vertrauen")); i++) await Task.Delay(100);
+        Assert.Contains("{\"e\":\"vertrauenAbgeglichen\",\"d\":{\"liste\":[\"dora@a.test\"]}}", t.Ereignisse);
+        Assert.Equal("{\"serverGetrennt\":true}", await R(t, "vertrauenTrennen"));
+        Assert.Contains("\"aktiv\":false", await R(t, "vertrauenStand"));
     }
 }

@@ -473,11 +473,11 @@ public sealed class Postfach : IDisposable
                 && ablage.Wert("SELECT 1 FROM spam_nichtspam WHERE konto=$k AND nachricht=$n", ("$k", konto.Id), ("$n", s.Envelope.MessageId is { Length: > 0 } id ? id
                     : von.Address + "\n" + (s.Envelope.Subject ?? "") + "\n" + (s.Envelope.Date ?? s.InternalDate)?.ToUnixTimeSeconds())) == null)
             .Select(s => s.UniqueId).ToList();
-        guardBis = uids.Max(u => u.Id);
-        if (treffer.Count == 0) return 0;
         // Was schon in der Ablage liegt, wandert mit seiner id mit; der Rest kommt beim Abruf gleich im Spam-Ordner an.
-        foreach (var paar in await f.MoveToAsync(treffer, await c.GetFolderAsync(Pfad(spam)), ct))
-            ablage.Ausfuehren("UPDATE mails SET ordner=$s, uid=$n WHERE ordner=$e AND uid=$u", ("$s", spam), ("$n", (long)paar.Value.Id), ("$e", eingang), ("$u", (long)paar.Key.Id));
+        if (treffer.Count > 0)
+            foreach (var paar in await f.MoveToAsync(treffer, await c.GetFolderAsync(Pfad(spam)), ct))
+                ablage.Ausfuehren("UPDATE mails SET ordner=$s, uid=$n WHERE ordner=$e AND uid=$u", ("$s", spam), ("$n", (long)paar.Value.Id), ("$e", eingang), ("$u", (long)paar.Key.Id));
+        guardBis = uids.Max(u => u.Id);
         return treffer.Count;
     });
 
