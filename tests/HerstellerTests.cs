@@ -83,6 +83,8 @@ public class HerstellerTests
         t.Dienst.Konten.Speichern(new Konto { Id = "k1", Adresse = "anna@example.org", Eingang = new Server { Host = "imap.example.org", Port = 993 }, KennwortGeschuetzt = Kennwort.Schuetzen("pw1") });
         await t.Rufen("einstellung", new { s = "ton", w = "aus" });
         await t.Rufen("kontaktSpeichern", new { kontakt = new { nachname = "Muster", emails = new[] { new { adresse = "max@muster.de" } } } });
+        await t.Rufen("kalenderNeu", new { name = "Verein", farbe = "#ff0000" });
+        await t.Rufen("terminSpeichern", new { titel = "Zahnarzt", beginn = "2030-05-07T10:00" });
         Assert.False((bool)(await t.Rufen("synchronisieren", p with { richtung = "windows" }))!["neustart"]!);
 
         using var neu = new TestDienst();
@@ -92,6 +94,8 @@ public class HerstellerTests
         Assert.Equal(("anna@example.org", "imap.example.org", "pw1"), (k.Adresse, k.Eingang.Host, k.KennwortKlar));
         Assert.Equal("aus", neu.Dienst.Einstellungen.Text("ton"));
         Assert.Contains("max@muster.de", (await neu.Rufen("kontakte"))!.ToJsonString());
+        Assert.Contains("Verein", (await neu.Rufen("kalender"))!.ToJsonString());
+        Assert.Contains("Zahnarzt", (await neu.Rufen("termine", new { von = "2030-05-01", bis = "2030-06-01" }))!.ToJsonString());
         Assert.Equal(Server, neu.Dienst.Einstellungen.Text("syncServer"));
     }
 

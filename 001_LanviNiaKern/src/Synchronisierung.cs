@@ -58,15 +58,11 @@ public static class Synchronisierung
 
     private static readonly string[] Tabellen = Ablage.KontaktTabellen.Concat(Ablage.KalenderTabellen).ToArray();
 
-    private static List<string> Spalten(Ablage ablage, string tabelle) =>
-        ablage.Abfrage("SELECT name FROM pragma_table_info($t)", ("$t", tabelle)).Select(z => (string)z["name"]!).ToList();
-
     public static JsonObject Exportieren(Dienst dienst) => new()
     {
         ["konten"] = new JsonArray(dienst.Konten.Alle().Select(k => (JsonNode)KontoOffen(k)).ToArray()),
         ["einstellungen"] = JsonSerializer.SerializeToNode(dienst.Einstellungen.Alle(), Dienst.Json),
-        ["tabellen"] = new JsonObject(Tabellen.Where(t => Spalten(dienst.Ablage, t).Count > 0)
-            .Select(t => new KeyValuePair<string, JsonNode?>(t, JsonSerializer.SerializeToNode(dienst.Ablage.Abfrage("SELECT * FROM " + t), Dienst.Json)))),
+        ["tabellen"] = new JsonObject(Tabellen.Select(t => new KeyValuePair<string, JsonNode?>(t, JsonSerializer.SerializeToNode(dienst.Ablage.Abfrage("SELECT * FROM " + t), Dienst.Json)))),
     };
 
     public static void Importieren(Dienst dienst, JsonObject paket)
@@ -82,8 +78,8 @@ public static class Synchronisierung
         // Kontakte und Kalender ersetzen die hiesigen ganz; nur Spalten, die die Tabelle hier hat.
         foreach (string t in Tabellen)
         {
-            var spalten = Spalten(dienst.Ablage, t);
-            if (paket["tabellen"]?[t] is not JsonArray zeilen || spalten.Count == 0) continue;
+            if (paket["tabellen"]?[t] is not JsonArray zeilen) continue;
+            var spalten = dienst.Ablage.Abfrage("SELECT name FROM pragma_table_info($t)", ("$t", t)).Select(z => (string)z["name"]!).ToList();
             dienst.Ablage.Ausfuehren("DELETE FROM " + t);
             foreach (var z in zeilen.OfType<JsonObject>())
             {
