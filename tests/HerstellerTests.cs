@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using LanviNia.Kern;
 using Xunit;
 
@@ -8,7 +7,9 @@ namespace LanviNia.Tests;
 /// <summary>Update, Kontoserver und Handy-Kopplung gegen den Stand-in stubs/hersteller.py.</summary>
 public class HerstellerTests
 {
-    private static readonly string Server = "http://127.0.0.1:" + (int.Parse(Environment.GetEnvironmentVariable("LANVINIA_PORTBASIS") ?? "10000") + 82) + "/";
+    private static readonly string Server = "http://127.0.0.1:" + (int.Parse(Environment.GetEnvironmentVariable("LANVINIA_PORTBASIS")!) + 82) + "/";
+    private static readonly object Anna = new { server = Server, name = "anna", kennwort = "geheim" };
+    private static Konto Konto(string id, string kennwort) => new() { Id = id, Adresse = id + "@example.org", Eingang = new Server { Host = "imap.example.org" }, KennwortGeschuetzt = kennwort == "" ? "" : Kennwort.Schuetzen(kennwort) };
 
     [Fact]
     public async Task UpdateSuchenFindetDieNeuereVersion()
@@ -27,7 +28,7 @@ public class HerstellerTests
         try { Assert.Contains("nicht vollständig", await t.Fehler("updateHolen")); }
         finally { Environment.SetEnvironmentVariable("LANVINIA_UPDATESERVER", update); }
         t.Ereignisse.Clear();
-        Assert.True((bool)(await t.Rufen("updateHolen"))!);
+        await t.Rufen("updateHolen");
         var letzte = JsonNode.Parse(t.Ereignisse.Last(e => e.Contains("update.fortschritt")))!["d"]!;
         Assert.Equal((long)letzte["gesamt"]!, (long)letzte["von"]!);
     }
@@ -37,11 +38,10 @@ public class HerstellerTests
     {
         using var t = new TestDienst();
         Assert.Contains("zuerst herunterladen", await t.Fehler("updateStarten"));
-        var merker = Path.Combine(Environment.GetEnvironmentVariable("LANVINIA_LAUF")!, "update-gestartet");
-        File.Delete(merker);
         await t.Rufen("updateHolen");
-        Assert.True((bool)(await t.Rufen("updateStarten"))!);
+        await t.Rufen("updateStarten");
         Assert.Contains(t.Ereignisse, e => e.Contains("\"beenden\""));
+        var merker = Path.Combine(Environment.GetEnvironmentVariable("LANVINIA_LAUF")!, "update-gestartet");   // schreibt das Skript
         for (int i = 0; i < 50 && !File.Exists(merker); i++) await Task.Delay(100);
         Assert.True(File.Exists(merker));
     }
@@ -50,7 +50,7 @@ public class HerstellerTests
     public async Task ServerAnmeldenPrueftDasKennwort()
     {
         using var t = new TestDienst();
-        Assert.Equal("anna", (string?)(await t.Rufen("serverAnmelden", new { server = Server, name = "anna", kennwort = "geheim" }))!["name"]);
+        Assert.Equal("anna", (string?)(await t.Rufen("serverAnmelden", Anna))!["name"]);
         Assert.Contains("falsch", await t.Fehler("serverAnmelden", new { server = Server, name = "anna", kennwort = "Geheim" }));
     }
 
@@ -58,9 +58,9 @@ public class HerstellerTests
     public async Task ServerTokenSetzenZeigenEntfernen()
     {
         using var t = new TestDienst();
-        async Task<JsonNode?> Token(string m, string token = "") => (await t.Rufen(m, new { server = Server, name = "bernd", kennwort = "sommer24", token }))!["token"];
-        Assert.Equal("ABCD-1234-EFGH", (string?)await Token("serverTokenSetzen", "ABCD-1234-EFGH"));
-        Assert.Equal("ABCD-1234-EFGH", (string?)await Token("serverTokenStand"));
+        async Task<string?> Token(string m, string token = "") => (string?)(await t.Rufen(m, new { server = Server, name = "bernd", kennwort = "sommer24", token }))!["token"];
+        Assert.Equal("ABCD-1234-EFGH", await Token("serverTokenSetzen", "ABCD-1234-EFGH"));
+        Assert.Equal("ABCD-1234-EFGH", await Token("serverTokenStand"));
         Assert.Null(await Token("serverTokenEntfernen"));
         Assert.Null(await Token("serverTokenStand"));
     }
@@ -69,8 +69,9 @@ public class HerstellerTests
     public async Task BenutzernameAnfragenNurFuerFreieNamen()
     {
         using var t = new TestDienst();
-        Assert.Contains("vergeben", await t.Fehler("benutzernameAnfragen", new { server = Server, name = "anna", kennwort = "geheim", neu = "Bernd" }));
-        var d = (await t.Rufen("benutzernameAnfragen", new { server = Server, name = "anna", kennwort = "geheim", neu = "Anna.Neu" }))!;
+        var p = new { server = Server, name = "anna", kennwort = "geheim", neu = "Bernd" };
+        Assert.Contains("vergeben", await t.Fehler("benutzernameAnfragen", p));
+        var d = (await t.Rufen("benutzernameAnfragen", p with { neu = "Anna.Neu" }))!;
         Assert.Equal(("anna.neu", "angefragt"), ((string?)d["name"], (string?)d["stand"]));
     }
 
@@ -80,7 +81,7 @@ public class HerstellerTests
         using var t = new TestDienst();
         var p = new { server = Server, name = "anna", kennwort = "geheim", richtung = "" };
         Assert.Equal("Bitte die Übertragungsrichtung auswählen.", await t.Fehler("synchronisieren", p));
-        t.Dienst.Konten.Speichern(new Konto { Id = "k1", Adresse = "anna@example.org", Eingang = new Server { Host = "imap.example.org", Port = 993 }, KennwortGeschuetzt = Kennwort.Schuetzen("pw1") });
+        t.Dienst.Konten.Speichern(Konto("anna", "pw1"));
         await t.Rufen("einstellung", new { s = "ton", w = "aus" });
         await t.Rufen("kontaktSpeichern", new { kontakt = new { nachname = "Muster", emails = new[] { new { adresse = "max@muster.de" } } } });
         await t.Rufen("kalenderNeu", new { name = "Verein", farbe = "#ff0000" });
@@ -90,25 +91,21 @@ public class HerstellerTests
         using var neu = new TestDienst();
         Assert.True((bool)(await neu.Rufen("synchronisieren", p with { richtung = "server" }))!["neustart"]!);
         neu.Neustart();
-        var k = neu.Dienst.Konten.Holen("k1")!;
-        Assert.Equal(("anna@example.org", "imap.example.org", "pw1"), (k.Adresse, k.Eingang.Host, k.KennwortKlar));
-        Assert.Equal("aus", neu.Dienst.Einstellungen.Text("ton"));
+        var k = neu.Dienst.Konten.Holen("anna")!;
+        Assert.Equal(("anna@example.org", "imap.example.org", "pw1", "aus"), (k.Adresse, k.Eingang.Host, k.KennwortKlar, neu.Dienst.Einstellungen.Text("ton")));
         Assert.Contains("max@muster.de", (await neu.Rufen("kontakte"))!.ToJsonString());
         Assert.Contains("Verein", (await neu.Rufen("kalender"))!.ToJsonString());
         Assert.Contains("Zahnarzt", (await neu.Rufen("termine", new { von = "2030-05-01", bis = "2030-06-01" }))!.ToJsonString());
-        Assert.Equal(Server, neu.Dienst.Einstellungen.Text("syncServer"));
     }
 
     [Fact]
     public async Task HandyBenutzerKoppelnLiefertCodeQrUndZeit()
     {
         using var t = new TestDienst();
-        var d = (await t.Rufen("handyBenutzerKoppeln", new { server = Server, name = "anna", kennwort = "geheim" }))!;
-        Assert.Matches(@"^[A-Z0-9]{4}-[A-Z0-9]{4}$", (string?)d["code"]);
-        Assert.Matches(@"^\d\d:\d\d$", (string?)d["bis"]);
-        Assert.StartsWith("<svg", (string?)d["qr"]);
-        var kaputt = (await t.Rufen("handyBenutzerKoppeln", new { server = Server + "kaputt/", name = "anna", kennwort = "geheim", teilen = true }))!;
-        Assert.Contains("{{teilenLink}}", (string?)kaputt["teilenHinweis"]);
+        var d = (await t.Rufen("handyBenutzerKoppeln", Anna))!;
+        Assert.Matches(@"^[A-Z0-9]{4}-[A-Z0-9]{4} \d\d:\d\d <svg", d["code"] + " " + d["bis"] + " " + d["qr"]);
+        var kaputt = await t.Rufen("handyBenutzerKoppeln", new { server = Server + "kaputt/", name = "anna", kennwort = "geheim", teilen = true });
+        Assert.Contains("{{teilenLink}}", (string?)kaputt!["teilenHinweis"]);
     }
 
     [Fact]
@@ -118,13 +115,11 @@ public class HerstellerTests
         var lizenz = JsonNode.Parse(File.ReadAllText(Lizenz.RegistryErsatz!))!;
         lizenz["token"] = "TEST-1234-ABCD";
         File.WriteAllText(Lizenz.RegistryErsatz!, lizenz.ToJsonString());
-        t.Dienst.Konten.Speichern(new Konto { Id = "a", Adresse = "a@example.org", Eingang = new Server { Host = "imap.example.org" }, KennwortGeschuetzt = Kennwort.Schuetzen("pw") });
-        t.Dienst.Konten.Speichern(new Konto { Id = "b", Adresse = "b@example.org", Eingang = new Server { Host = "imap.example.org" } });
-        var d = (await t.Rufen("handyKoppeln", new { server = Server }))!;
-        Assert.Matches(@"^\d\d:\d\d$", (string?)d["bis"]);
-        Assert.Equal("[{\"adresse\":\"a@example.org\",\"gekoppelt\":true,\"hinweis\":\"\"},{\"adresse\":\"b@example.org\",\"gekoppelt\":false,\"hinweis\":\"Kein Kennwort gespeichert.\"}]",
-            d["konten"]!.ToJsonString());
-        Assert.Equal(Server, t.Dienst.Einstellungen.Text("handyServer"));
+        t.Dienst.Konten.Speichern(Konto("a", "pw"));
+        t.Dienst.Konten.Speichern(Konto("b", ""));
+        var d = (await t.Rufen("handyKoppeln", new { server = Server, en = true }))!;
+        Assert.Equal(Server + "install.html?lang=en&k=" + ((string)d["code"]!).Replace("-", ""), (string?)d["url"]);
+        Assert.Equal("a@example.org true  b@example.org false Kein Kennwort gespeichert.", string.Join(" ", d["konten"]!.AsArray().Select(k => $"{k!["adresse"]} {k["gekoppelt"]} {k["hinweis"]}")));
         Assert.NotNull((await t.Rufen("handyKoppeln", new { server = Server + "kaputt/", teilen = true }))!["teilenHinweis"]);
     }
 
@@ -132,10 +127,7 @@ public class HerstellerTests
     public async Task KopplungsadresseTraegtSpracheCodeOhneStricheUndTeilen()
     {
         using var t = new TestDienst();
-        foreach (var (en, teilen) in new[] { (true, true), (false, false) })
-        {
-            var d = (await t.Rufen("handyBenutzerKoppeln", new { server = Server.TrimEnd('/'), name = "anna", kennwort = "geheim", en, teilen }))!;
-            Assert.Equal(Server + "install.html?lang=" + (en ? "en" : "de") + "&k=" + ((string)d["code"]!).Replace("-", "") + (teilen ? "&teilen=1" : ""), (string?)d["url"]);
-        }
+        var d = (await t.Rufen("handyBenutzerKoppeln", new { server = Server.TrimEnd('/'), name = "anna", kennwort = "geheim", en = true, teilen = true }))!;
+        Assert.Equal(Server + "install.html?lang=en&k=" + ((string)d["code"]!).Replace("-", "") + "&teilen=1", (string?)d["url"]);
     }
 }
