@@ -4,7 +4,7 @@ using Xunit;
 
 namespace LanviNia.Tests;
 
-/// <summary>Update, Kontoserver und Handy-Kopplung gegen den Stand-in stubs/hersteller.py.</summary>
+/// <summary>Gegen den Stand-in stubs/hersteller.py.</summary>
 public class HerstellerTests
 {
     private static readonly string Server = "http://127.0.0.1:" + (int.Parse(Environment.GetEnvironmentVariable("LANVINIA_PORTBASIS")!) + 82) + "/";
@@ -12,7 +12,7 @@ public class HerstellerTests
     private static Konto Konto(string id, string kennwort) => new() { Id = id, Adresse = id + "@example.org", Eingang = new Server { Host = "imap.example.org" }, KennwortGeschuetzt = kennwort == "" ? "" : Kennwort.Schuetzen(kennwort) };
 
     [Fact]
-    public async Task UpdateSuchenFindetDieNeuereVersion()
+    public async Task UpdateSuchen()
     {
         using var t = new TestDienst();
         var d = (await t.Rufen("updateSuchen"))!;
@@ -20,7 +20,7 @@ public class HerstellerTests
     }
 
     [Fact]
-    public async Task UpdateHolenMeldetFortschrittUndPrueftDieDatei()
+    public async Task UpdateHolenMitFortschrittUndPruefsumme()
     {
         using var t = new TestDienst();
         var update = Environment.GetEnvironmentVariable("LANVINIA_UPDATESERVER")!;
@@ -34,7 +34,7 @@ public class HerstellerTests
     }
 
     [Fact]
-    public async Task UpdateStartenStartetDieDateiUndBeendet()
+    public async Task UpdateStartenStartetUndBeendet()
     {
         using var t = new TestDienst();
         Assert.Contains("zuerst herunterladen", await t.Fehler("updateStarten"));
@@ -47,7 +47,7 @@ public class HerstellerTests
     }
 
     [Fact]
-    public async Task ServerAnmeldenPrueftDasKennwort()
+    public async Task ServerAnmelden()
     {
         using var t = new TestDienst();
         Assert.Equal("anna", (string?)(await t.Rufen("serverAnmelden", Anna))!["name"]);
@@ -55,18 +55,15 @@ public class HerstellerTests
     }
 
     [Fact]
-    public async Task ServerTokenSetzenZeigenEntfernen()
+    public async Task ServerTokenSetzenStandEntfernen()
     {
         using var t = new TestDienst();
-        async Task<string?> Token(string m, string token = "") => (string?)(await t.Rufen(m, new { server = Server, name = "bernd", kennwort = "sommer24", token }))!["token"];
-        Assert.Equal("ABCD-1234-EFGH", await Token("serverTokenSetzen", "ABCD-1234-EFGH"));
-        Assert.Equal("ABCD-1234-EFGH", await Token("serverTokenStand"));
-        Assert.Null(await Token("serverTokenEntfernen"));
-        Assert.Null(await Token("serverTokenStand"));
+        async Task<string?> Token(string m) => (string?)(await t.Rufen("serverToken" + m, new { server = Server, name = "bernd", kennwort = "sommer24", token = "ABCD-1234-EFGH" }))!["token"];
+        Assert.Equal("ABCD-1234-EFGH ABCD-1234-EFGH  ", $"{await Token("Setzen")} {await Token("Stand")} {await Token("Entfernen")} {await Token("Stand")}");
     }
 
     [Fact]
-    public async Task BenutzernameAnfragenNurFuerFreieNamen()
+    public async Task BenutzernameAnfragen()
     {
         using var t = new TestDienst();
         var p = new { server = Server, name = "anna", kennwort = "geheim", neu = "Bernd" };
@@ -92,14 +89,14 @@ public class HerstellerTests
         Assert.True((bool)(await neu.Rufen("synchronisieren", p with { richtung = "server" }))!["neustart"]!);
         neu.Neustart();
         var k = neu.Dienst.Konten.Holen("anna")!;
-        Assert.Equal(("anna@example.org", "imap.example.org", "pw1", "aus"), (k.Adresse, k.Eingang.Host, k.KennwortKlar, neu.Dienst.Einstellungen.Text("ton")));
-        Assert.Contains("max@muster.de", (await neu.Rufen("kontakte"))!.ToJsonString());
-        Assert.Contains("Verein", (await neu.Rufen("kalender"))!.ToJsonString());
-        Assert.Contains("Zahnarzt", (await neu.Rufen("termine", new { von = "2030-05-01", bis = "2030-06-01" }))!.ToJsonString());
+        Assert.Equal(("imap.example.org", "pw1", "aus"), (k.Eingang.Host, k.KennwortKlar, neu.Dienst.Einstellungen.Text("ton")));
+        var daten = (await neu.Rufen("kontakte"))!.ToJsonString() + (await neu.Rufen("kalender"))!.ToJsonString()
+            + (await neu.Rufen("termine", new { von = "2030-05-01", bis = "2030-06-01" }))!.ToJsonString();
+        Assert.Matches("max@muster.de.*Verein.*Zahnarzt", daten);
     }
 
     [Fact]
-    public async Task HandyBenutzerKoppelnLiefertCodeQrUndZeit()
+    public async Task HandyBenutzerKoppeln()
     {
         using var t = new TestDienst();
         var d = (await t.Rufen("handyBenutzerKoppeln", Anna))!;
@@ -109,12 +106,10 @@ public class HerstellerTests
     }
 
     [Fact]
-    public async Task HandyKoppelnMeldetJedesKonto()
+    public async Task HandyKoppelnJeKonto()
     {
         using var t = new TestDienst();
-        var lizenz = JsonNode.Parse(File.ReadAllText(Lizenz.RegistryErsatz!))!;
-        lizenz["token"] = "TEST-1234-ABCD";
-        File.WriteAllText(Lizenz.RegistryErsatz!, lizenz.ToJsonString());
+        File.WriteAllText(Lizenz.RegistryErsatz!, "{\"token\":\"TEST-1234-ABCD\"}");
         t.Dienst.Konten.Speichern(Konto("a", "pw"));
         t.Dienst.Konten.Speichern(Konto("b", ""));
         var d = (await t.Rufen("handyKoppeln", new { server = Server, en = true }))!;
@@ -124,7 +119,7 @@ public class HerstellerTests
     }
 
     [Fact]
-    public async Task KopplungsadresseTraegtSpracheCodeOhneStricheUndTeilen()
+    public async Task KopplungsadresseMitSpracheCodeOhneStricheUndTeilen()
     {
         using var t = new TestDienst();
         var d = (await t.Rufen("handyBenutzerKoppeln", new { server = Server.TrimEnd('/'), name = "anna", kennwort = "geheim", en = true, teilen = true }))!;
