@@ -27,7 +27,7 @@ public sealed class Aktualisierung
             if (File.GetLastWriteTimeUtc(datei) < DateTime.UtcNow.AddMinutes(-1)) try { File.Delete(datei); } catch { }
     }
 
-    /// <summary>Lädt die angebotene Datei in den temporären Ordner und prüft Größe und SHA-256 gegen das Angebot.</summary>
+    /// <summary>Lädt die angebotene Datei in den temporären Ordner und prüft ihre SHA-256 gegen das Angebot.</summary>
     public async Task<(bool ok, string meldung, string datei)> Holen(Action<long, long> fortschritt)
     {
         if (lizenz.Angebot == null) await lizenz.VersionHolen();
