@@ -42,5 +42,4 @@ public sealed partial class Dienst
         var z = Lizenz.Zustand();
         return new { status = (string?)z["status"], probeTage = (int?)z["probeTage"], darf = (bool?)z["darf"], token = (string?)z["token"] != "" };
     }
-    private object UpdateInfo() => throw new NotImplementedException();
 }
