@@ -1,6 +1,10 @@
+global using System.Text.Json.Nodes;
+global using LanviNia.Kern;
+global using Xunit;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using LanviNia.Kern;
+using MailKit.Net.Smtp;
+using MailKit.Security;
+using MimeKit;
 
 // Die Tests teilen Datenordner-Einstellungen und Server: nacheinander, nicht nebeneinander.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -62,13 +66,13 @@ internal sealed class TestDienst : IDisposable
 
     /// <summary>Die ganze Antwort auf einen Aufruf {m, p}.</summary>
     public async Task<JsonObject> Antwort(string m, object? p = null) =>
-        JsonNode.Parse(await Dienst.Aufruf(JsonSerializer.Serialize(new { id = 1, m, p })))!.AsObject();
+        JsonNode.Parse(await Dienst.Aufruf(JsonSerializer.Serialize(new { id = 1, m, p }))).AsObject();
 
     /// <summary>Das Ergebnis d eines Aufrufs, der gelingen muss.</summary>
     public async Task<JsonNode?> Rufen(string m, object? p = null)
     {
         var a = await Antwort(m, p);
-        if ((bool?)a["ok"] != true) throw new Xunit.Sdk.XunitException(m + ": " + a["fehler"]);
+        Assert.True((bool)a["ok"], m + ": " + a["fehler"]);
         return a["d"];
     }
 
@@ -76,8 +80,16 @@ internal sealed class TestDienst : IDisposable
     public async Task<string> Fehler(string m, object? p = null)
     {
         var a = await Antwort(m, p);
-        if ((bool?)a["ok"] != false) throw new Xunit.Sdk.XunitException(m + " hätte scheitern sollen: " + a["d"]?.ToJsonString());
-        return (string)a["fehler"]!;
+        Assert.False((bool)a["ok"], m + " hätte scheitern sollen: " + a["d"]?.ToJsonString());
+        return (string)a["fehler"];
+    }
+
+    /// <summary>Ändert ein Feld der gespeicherten Lizenzdaten (Probebeginn, Token).</summary>
+    public void Lizenzdaten(string feld, string wert)
+    {
+        var l = JsonNode.Parse(File.ReadAllText(Lizenz.RegistryErsatz));
+        l[feld] = wert;
+        File.WriteAllText(Lizenz.RegistryErsatz, l.ToJsonString());
     }
 
     public void Dispose()
@@ -85,4 +97,52 @@ internal sealed class TestDienst : IDisposable
         try { Dienst.Dispose(); } catch { }
         try { Directory.Delete(Ordner, true); } catch { }
     }
+}
+
+/// <summary>Grundlage der Testklassen: ein frischer TestDienst je Test und kurze Aufrufe.</summary>
+public abstract class DienstTest : IDisposable
+{
+    private protected readonly TestDienst t = new();
+    public void Dispose() => t.Dispose();
+    protected async Task<JsonNode> R(string m, object? p = null) => (await t.Rufen(m, p))!;
+    protected string Pfad(string name) => Path.Combine(t.Ordner, name);
+    protected string Datei(string name, string inhalt) { File.WriteAllText(Pfad(name), inhalt); return Pfad(name); }
+    protected static string Env(string n) => Environment.GetEnvironmentVariable(n);
+    /// <summary>Die Felder k von n, mit | verbunden.</summary>
+    protected static string Felder(JsonNode n, params string[] k) => string.Join("|", k.Select(x => n[x]?.ToString()));
+}
+
+/// <summary>Gegen Dovecot und aiosmtpd aus stubs/dienste/mail.sh; jeder Test beginnt mit leeren Postfächern von anna und bert (Kennwort: Name + "-geheim").</summary>
+public abstract class MailTest : DienstTest
+{
+    protected static readonly int Imap = Port("IMAP"), Smtp = Port("SMTP");
+    static int Port(string n) => int.Parse(Env("LANVINIA_TEST_" + n));
+
+    protected MailTest()
+    {
+        foreach (var n in new[] { "anna", "bert" })
+            try { Directory.Delete(Path.Combine(Env("LANVINIA_LAUF"), "mail", n + "@localhost"), true); } catch (DirectoryNotFoundException) { }
+    }
+
+    protected static async Task Senden(string betreff, MimeEntity? inhalt = null, string an = "anna")
+    {
+        using var c = new SmtpClient();
+        await c.ConnectAsync("127.0.0.1", Smtp, SecureSocketOptions.None);
+        await c.SendAsync(new MimeMessage(new[] { MailboxAddress.Parse("c@example.org") }, new[] { MailboxAddress.Parse(an + "@localhost") }, betreff, inhalt ?? new TextPart { Text = "Hallo " + betreff }));
+    }
+
+    /// <summary>Speichert das Konto n@localhost unter der id n.</summary>
+    protected Task<JsonNode> Konto(string n, string? kennwort = null) => R("kontoSpeichern", new
+    {
+        id = n, adresse = n + "@localhost", kennwort = kennwort ?? n + "-geheim",
+        eingang = new { host = "127.0.0.1", port = Imap }, ausgang = new { host = "127.0.0.1", port = Smtp },
+    });
+
+    protected async Task BeideKonten() { await Konto("anna"); await Konto("bert"); }
+
+    protected async Task<long> OrdnerId(string k, string rolle) => (long)(await R("ordner")).AsArray().First(o => (string)o["konto"] == k && (string)o["rolle"] == rolle)["id"];
+
+    /// <summary>Die Mails eines Ordners, neueste zuerst, wahlweise nur die mit diesem Betreff.</summary>
+    protected async Task<List<long>> Ids(string k, string rolle = "posteingang", string? betreff = null) =>
+        (await R("liste", new { ordner = await OrdnerId(k, rolle) })).AsArray().Where(m => betreff == null || (string)m["betreff"] == betreff).Select(m => (long)m["id"]).ToList();
 }
