@@ -15,6 +15,7 @@ class Guard(BaseHTTPRequestHandler):
     def antworten(self, daten, code=200, art="application/json"):
         roh = (daten if isinstance(daten, str) else json.dumps(daten)).encode()
         self.send_response(code)
+        self.send_header("Connection", "close")   # sonst nimmt Monos HttpClient die geschlossene Verbindung noch einmal
         self.send_header("Content-Type", art + "; charset=utf-8")
         self.send_header("Content-Length", str(len(roh)))
         self.end_headers()

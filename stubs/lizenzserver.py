@@ -10,6 +10,7 @@ class Lizenz(BaseHTTPRequestHandler):
         token = str(daten.get("token", ""))
         antwort = json.dumps({"gueltig": False, "grund": f"Der Token „{token[:8]}…“ ist beim Lizenzserver nicht bekannt."}).encode()
         self.send_response(200)
+        self.send_header("Connection", "close")   # sonst nimmt Monos HttpClient die geschlossene Verbindung noch einmal
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(antwort)))
         self.end_headers()

@@ -41,7 +41,7 @@ def bedrohungen(uri, typen):
 class Handler(BaseHTTPRequestHandler):
     def senden(self, code, inhalt, art="application/json"):
         roh = inhalt if isinstance(inhalt, bytes) else json.dumps(inhalt).encode()
-        self.send_response(code); self.send_header("Content-Type", art); self.send_header("Content-Length", str(len(roh)))
+        self.send_response(code); self.send_header("Content-Type", art); self.send_header("Content-Length", str(len(roh))); self.send_header("Connection", "close")
         self.end_headers(); self.wfile.write(roh)
 
     def do_GET(self): self.bearbeiten({})
