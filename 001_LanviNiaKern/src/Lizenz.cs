@@ -16,7 +16,6 @@ public sealed class Lizenz
 
     private const int ProbeTage = 30;
     private const string Schluessel = @"Software\LanviNia\Lizenz";
-    private readonly string datenOrdner;
     private readonly string? ersatz = RegistryErsatz;
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
@@ -25,7 +24,6 @@ public sealed class Lizenz
 
     public Lizenz(string datenOrdner)
     {
-        this.datenOrdner = datenOrdner;
         // Die Probezeit beginnt mit der ersten Nutzung und wird nie neu gesetzt.
         if (Lesen("probeStart") == "") Schreiben("probeStart", DateTime.UtcNow.ToString("O"));
     }

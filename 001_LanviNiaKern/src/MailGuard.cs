@@ -8,10 +8,9 @@ namespace LanviNia.Kern;
 /// <summary>Die zentrale Sperrliste von Mail Guard.</summary>
 public sealed class MailGuard
 {
-    private readonly string datenOrdner;
     /// <summary>Die Verbindung (Adresse und Zugang) liegt im Datenordner.</summary>
     private readonly string datei;
-    public MailGuard(string datenOrdner) { this.datenOrdner = datenOrdner; datei = Path.Combine(datenOrdner, "mailguard.json"); }
+    public MailGuard(string datenOrdner) { datei = Path.Combine(datenOrdner, "mailguard.json"); }
 
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(20) };
     /// <summary>Der Dienst des Herstellers; LANVINIA_MAILGUARD lenkt ihn um.</summary>

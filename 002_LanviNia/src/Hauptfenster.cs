@@ -13,10 +13,7 @@ namespace LanviNia;
 /// </remarks>
 internal sealed class Hauptfenster : Form, IHost
 {
-    private readonly string datenordner;
-    private readonly EventWaitHandle wecker;
-    private readonly bool versteckt, tray;
-    private readonly DateiAufrufe aufrufe;
+    private readonly bool tray;
     private readonly Dienst dienst;
     private readonly NotifyIcon symbol;
     internal readonly TextBox Eingabe = new() { Dock = DockStyle.Top, Font = new Font(FontFamily.GenericMonospace, 10f) };
@@ -29,7 +26,7 @@ internal sealed class Hauptfenster : Form, IHost
 
     public Hauptfenster(string datenordner, EventWaitHandle wecker, bool versteckt, bool tray, DateiAufrufe aufrufe)
     {
-        this.datenordner = datenordner; this.wecker = wecker; this.versteckt = versteckt; this.tray = tray; this.aufrufe = aufrufe;
+        this.tray = tray;
         zeigen = !versteckt;
         Text = "LanviNia";
         Icon = ProgrammSymbol.Laden() ?? Icon;
