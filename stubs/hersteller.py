@@ -1,15 +1,16 @@
 #!/usr/bin/env python3
 # Stand-in für die Server des Herstellers, die es hier nicht gibt: den Update-Server (/update/: eine neuere
 # Version und ihre Datei mit Prüfsumme, /update/kaputt/ liefert sie unvollständig), den Kontoserver (/api/: Benutzer
-# aus hersteller.json, Gerätecodes mit Ablauf, Tokens, Namensanfragen, Handy-Kopplung, Datenpaket je Benutzer) und
-# die Teilen-Vorlage install.html (unter /kaputt/ eine fehlerhafte). Aufruf: hersteller.py PORT; Zustand nur im Speicher.
+# aus hersteller.json, Gerätecodes mit Ablauf, Namensanfragen, Datenpaket je Benutzer; wie der Lizenzserver kennt er
+# keinen gültigen Token und lehnt Token und Handy-Kopplung ab) und die Teilen-Vorlage install.html (unter /kaputt/
+# eine fehlerhafte). Aufruf: hersteller.py PORT; Zustand nur im Speicher.
 import hashlib, html, json, os, re, secrets, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlencode, urlsplit
 
 hier = os.path.dirname(os.path.abspath(__file__))
 cfg = json.load(open(os.path.join(hier, "hersteller.json"), encoding="utf-8"))
-benutzer, tokens, anfragen, pakete, codes, kopplungen = cfg["benutzer"], {}, {}, {}, {}, {}
+benutzer, anfragen, pakete, codes = cfg["benutzer"], {}, {}, {}
 sperre = threading.Lock()
 # Die angebotene "neue Version" ist ein harmloses Skript, das nur festhält, dass es lief.
 update = ("#!/bin/sh\n# LanviNia %s (Stand-in)\necho gestartet > \"${LANVINIA_LAUF:-/tmp}/update-gestartet\"\n"
@@ -25,31 +26,16 @@ def neuer_code(wem):
     return {"code": c[:4] + "-" + c[4:], "ablauf": jetzt + 600}
 
 
-def konto_pruefen(k):
-    if "@" not in k.get("adresse", ""): return "Die Adresse ist ungültig."
-    if not (k.get("eingang") or {}).get("host"): return "Kein Posteingangsserver eingetragen."
-    if not k.get("kennwort"): return "Kein Kennwort gespeichert."
-    return ""
-
-
 def api(pfad, b):
     if pfad == "koppeln":
-        t = b.get("token") or ""
-        if not re.fullmatch(r"[A-Za-z0-9-]{8,}", t): return 403, {"fehler": "Die Handy-App lässt sich nur mit einer Lizenz koppeln."}
-        ergebnis = [{"adresse": k.get("adresse", ""), "hinweis": konto_pruefen(k)} for k in b.get("konten", [])]
-        for e in ergebnis: e["gekoppelt"] = e["hinweis"] == ""
-        kopplungen[t] = [k for k, e in zip(b.get("konten", []), ergebnis) if e["gekoppelt"]]
-        return 200, dict(neuer_code(t), konten=ergebnis)
+        return 403, {"fehler": "Die Handy-App lässt sich nur mit einer Lizenz koppeln."}
     n, a = b.get("benutzer", ""), b.get("aktion", "")
     if pfad != "benutzer": return 404, {"fehler": "Unbekannte Adresse."}
     if n not in benutzer or benutzer[n] != b.get("kennwort"): return 403, {"fehler": "Benutzername oder Kennwort ist falsch."}
-    if a == "anmelden": return 200, {"name": n, "token": tokens.get(n)}
+    if a == "anmelden": return 200, {"name": n, "token": None}
     if a == "geraetecode": return 200, neuer_code(n)
-    if a == "benutzerTokenSetzen":
-        if not re.fullmatch(r"[A-Za-z0-9-]{8,}", b.get("token", "")): return 400, {"fehler": "Das ist kein gültiges Lizenz-Token."}
-        tokens[n] = b["token"]
-    if a == "benutzerTokenEntfernen": tokens.pop(n, None)
-    if a.startswith("benutzerToken"): return 200, {"token": tokens.get(n)}
+    if a == "benutzerTokenSetzen": return 400, {"fehler": "Das ist kein gültiges Lizenz-Token."}
+    if a.startswith("benutzerToken"): return 200, {"token": None}
     if a == "namensAnfrage":
         neu = b.get("name", "").strip().lower()
         if not re.fullmatch(r"[a-z0-9._-]{3,30}", neu): return 400, {"fehler": "Der Name braucht 3 bis 30 Zeichen aus a-z, 0-9, Punkt, Strich."}

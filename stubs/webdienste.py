@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 # Stand-in für die Webdienste, die es hier nicht gibt: DeepL (v2/translate), den freien Google-Übersetzer
 # (translate_a/single), KLIPY (api/v1/<key>/gifs/search und die GIF-Dateien), Google Web Risk (v1/uris:search),
-# die Domainlisten von CERT Polska und Phishing.Database und die zentrale Web-Risk-Prüfung des Herstellers
-# mit Lizenz-Token. Schlüssel, Wörter, Listen und Bedrohungen stehen in stubs/webdienste.json.
+# die Domainlisten von CERT Polska und Phishing.Database und die zentrale Web-Risk-Prüfung des Herstellers,
+# die wie der Lizenzserver jeden Token ablehnt. Schlüssel, Wörter, Listen und Bedrohungen stehen in stubs/webdienste.json.
 import json, sys, zlib, struct, urllib.parse
 from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
 
@@ -79,10 +79,8 @@ class Handler(BaseHTTPRequestHandler):
             if not gueltig("webrisk", eins("key")):
                 return self.senden(403, {"error": {"code": 403, "message": "API key not valid.", "status": "PERMISSION_DENIED"}})
             return self.senden(200, bedrohungen(eins("uri"), q.get("threatTypes", [])))
-        if weg == "/api/webrisk":   # zentrale Prüfung: Token statt Google-Schlüssel, alle Bedrohungsarten
-            if not gueltig("token", koerper.get("token", "")):
-                return self.senden(403, {"fehler": "Token ungültig"})
-            return self.senden(200, bedrohungen(koerper.get("uri", ""), ["MALWARE", "SOCIAL_ENGINEERING", "UNWANTED_SOFTWARE"]))
+        if weg == "/api/webrisk":   # zentrale Prüfung: einen gültigen Lizenz-Token gibt es hier nicht
+            return self.senden(403, {"fehler": "Token ungültig"})
         self.senden(404, {"error": "not found"})
 
     def log_message(self, *a): pass

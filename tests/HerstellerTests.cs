@@ -9,7 +9,7 @@ public class HerstellerTests
 {
     private static readonly string Server = "http://127.0.0.1:" + (int.Parse(Environment.GetEnvironmentVariable("LANVINIA_PORTBASIS")!) + 82) + "/";
     private static readonly object Anna = new { server = Server, name = "anna", kennwort = "geheim" };
-    private static Konto Konto(string id, string kennwort) => new() { Id = id, Adresse = id + "@example.org", Eingang = new Server { Host = "imap.example.org" }, KennwortGeschuetzt = kennwort == "" ? "" : Kennwort.Schuetzen(kennwort) };
+    private static Konto Konto(string id, string kennwort) => new() { Id = id, Adresse = id + "@example.org", Eingang = new Server { Host = "imap.example.org" }, KennwortGeschuetzt = Kennwort.Schuetzen(kennwort) };
 
     [Fact]
     public async Task UpdateSuchen()
@@ -55,11 +55,13 @@ public class HerstellerTests
     }
 
     [Fact]
-    public async Task ServerTokenSetzenStandEntfernen()
+    public async Task ServerTokenSetzenAbgelehntStandEntfernen()
     {
         using var t = new TestDienst();
-        async Task<string?> Token(string m) => (string?)(await t.Rufen("serverToken" + m, new { server = Server, name = "bernd", kennwort = "sommer24", token = "ABCD-1234-EFGH" }))!["token"];
-        Assert.Equal("ABCD-1234-EFGH ABCD-1234-EFGH  ", $"{await Token("Setzen")} {await Token("Stand")} {await Token("Entfernen")} {await Token("Stand")}");
+        var p = new { server = Server, name = "bernd", kennwort = "sommer24", token = "ABCD-1234-EFGH" };
+        async Task<string?> Token(string m) => (string?)(await t.Rufen("serverToken" + m, p))!["token"];
+        Assert.Contains("kein gültiges Lizenz-Token", await t.Fehler("serverTokenSetzen", p));
+        Assert.Equal(" ", $"{await Token("Stand")} {await Token("Entfernen")}");
     }
 
     [Fact]
@@ -106,16 +108,10 @@ public class HerstellerTests
     }
 
     [Fact]
-    public async Task HandyKoppelnJeKonto()
+    public async Task HandyKoppelnNurMitLizenz()
     {
         using var t = new TestDienst();
-        File.WriteAllText(Lizenz.RegistryErsatz!, "{\"token\":\"TEST-1234-ABCD\"}");
-        t.Dienst.Konten.Speichern(Konto("a", "pw"));
-        t.Dienst.Konten.Speichern(Konto("b", ""));
-        var d = (await t.Rufen("handyKoppeln", new { server = Server, en = true }))!;
-        Assert.Equal(Server + "install.html?lang=en&k=" + ((string)d["code"]!).Replace("-", ""), (string?)d["url"]);
-        Assert.Equal("a@example.org true  b@example.org false Kein Kennwort gespeichert.", string.Join(" ", d["konten"]!.AsArray().Select(k => $"{k!["adresse"]} {k["gekoppelt"]} {k["hinweis"]}")));
-        Assert.NotNull((await t.Rufen("handyKoppeln", new { server = Server + "kaputt/", teilen = true }))!["teilenHinweis"]);
+        Assert.Contains("nur mit einer Lizenz", await t.Fehler("handyKoppeln", new { server = Server }));
     }
 
     [Fact]

@@ -84,7 +84,7 @@ internal sealed class TestDienst : IDisposable
         return (string)a["fehler"];
     }
 
-    /// <summary>Ändert ein Feld der gespeicherten Lizenzdaten (Probebeginn, Token).</summary>
+    /// <summary>Ändert ein Feld der gespeicherten Lizenzdaten (Probebeginn).</summary>
     public void Lizenzdaten(string feld, string wert)
     {
         var l = JsonNode.Parse(File.ReadAllText(Lizenz.RegistryErsatz));

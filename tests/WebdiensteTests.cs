@@ -66,15 +66,11 @@ public class WebdiensteTests : DienstTest
     }
 
     [Fact]
-    public async Task SicherheitscheckZentralMitLizenzToken()
+    public async Task SicherheitscheckZentralNurMitLizenzToken()
     {
-        const string z = "Google Web Risk (zentral)";
         await R("einstellung", new { s = "googleServerCheck", w = true });
-        await R("einstellung", new { s = "googleCheckServer", w = Env("LANVINIA_WEBRISK") });
-        Assert.Equal("nichtGeprueft", (string)Quelle(await Check("konto-sperre.test"), z)["status"]);
-        t.Lizenzdaten("token", "LANVEDOR-PROBE-0001");
-        var q = Quelle(await Check("https://konto-sperre.test/"), z);
-        Assert.Equal("warnung|SOCIAL_ENGINEERING", q["status"] + "|" + q["gefahren"][0]);
+        var q = Quelle(await Check("konto-sperre.test"), "Google Web Risk (zentral)");
+        Assert.Equal("nichtGeprueft|Die zentrale Prüfung gibt es nur mit LANVEDOR-Token.", Felder(q, "status", "hinweis"));
     }
 
     [Fact]

@@ -21,6 +21,8 @@ public sealed class Postfach : IDisposable
     public event Action<string, int, int>? SicherungsFortschritt;
     public event Action<string, long>? Geaendert;
     public Func<CancellationToken, Task>? VorAutomatischemAbruf { get; set; }
+    /// <summary>Ob die Lizenz einen Abruf erlaubt; das Warten fragt vor jedem Abruf.</summary>
+    public Func<bool>? DarfAbrufen { get; set; }
 
     public Postfach(Konto konto, Ablage ablage) { this.konto = konto; this.ablage = ablage; }
 
@@ -213,7 +215,7 @@ public sealed class Postfach : IDisposable
                         }
                         finally { eingang.CountChanged -= neu; }
                     }
-                    if (eingang.Count <= vorher || ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND rolle='posteingang'", ("$k", konto.Id)) is not long ordner) continue;
+                    if (eingang.Count <= vorher || DarfAbrufen?.Invoke() == false || ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND rolle='posteingang'", ("$k", konto.Id)) is not long ordner) continue;
                     if (VorAutomatischemAbruf != null) await VorAutomatischemAbruf(ct);
                     await Abgleichen(ordner);
                     Geaendert?.Invoke(konto.Id, ordner);
