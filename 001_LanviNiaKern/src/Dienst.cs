@@ -78,7 +78,8 @@ public sealed partial class Dienst : IDisposable
         // calls do not attach them twice.
         return postfaecher.GetOrAdd(k.Id, _ =>
         {
-            var pf = new Postfach(k, Ablage) { DarfAbrufen = Lizenz.Darf };
+            var pf = new Postfach(k, Ablage);
+            pf.DarfAbrufen = Lizenz.Darf;
             pf.SicherungsFortschritt += (pfad, fertig, gesamt) =>
                 Senden("sicherungsFortschritt", new { konto = k.Id, pfad, fertig, gesamt });
             pf.VorAutomatischemAbruf = async ct =>
