@@ -39,6 +39,11 @@ public class HerstellerTests
         using var t = new TestDienst();
         Assert.Contains("zuerst herunterladen", await t.Fehler("updateStarten"));
         await t.Rufen("updateHolen");
+        var alt = Path.Combine(Path.GetTempPath(), "LanviNia-Update", "alt.sh");   // vor dem Start, vor weniger als einer Minute
+        File.WriteAllText(alt, "");
+        File.SetLastWriteTimeUtc(alt, DateTime.UtcNow.AddSeconds(-30));
+        t.Dienst.Update.Aufraeumen();
+        Assert.False(File.Exists(alt));
         await t.Rufen("updateStarten");
         Assert.Contains(t.Ereignisse, e => e.Contains("\"beenden\""));
         var merker = Path.Combine(Environment.GetEnvironmentVariable("LANVINIA_LAUF")!, "update-gestartet");   // schreibt das Skript

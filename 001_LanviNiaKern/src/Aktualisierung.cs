@@ -15,16 +15,17 @@ public sealed class Aktualisierung
     private static readonly string ordner = Path.Combine(Path.GetTempPath(), "LanviNia-Update");
 
     private readonly Lizenz lizenz;
+    private readonly DateTime gestartet = DateTime.UtcNow;   // mit dem Dienst, beim Programmstart
     public Aktualisierung(Lizenz lizenz) { this.lizenz = lizenz; }
 
     public static bool Neuer(string? version) => System.Version.TryParse(version, out var v) && v > System.Version.Parse(Version);
 
-    /// <summary>Löscht alte Downloads; was gerade läuft (gesperrt) oder eben geschrieben wird, bleibt bis zum nächsten Mal.</summary>
+    /// <summary>Löscht Downloads von vor dem Programmstart; was gerade läuft (gesperrt), bleibt bis zum nächsten Mal.</summary>
     public void Aufraeumen()
     {
         if (!Directory.Exists(ordner)) return;
         foreach (var datei in Directory.GetFiles(ordner))
-            if (File.GetLastWriteTimeUtc(datei) < DateTime.UtcNow.AddMinutes(-1)) try { File.Delete(datei); } catch { }
+            if (File.GetLastWriteTimeUtc(datei) < gestartet) try { File.Delete(datei); } catch { }
     }
 
     /// <summary>Lädt die angebotene Datei in den temporären Ordner und prüft ihre SHA-256 gegen das Angebot.</summary>
