@@ -90,6 +90,11 @@ public class HerstellerTests
         await t.Rufen("kontaktSpeichern", new { kontakt = new { nachname = "Muster", emails = new[] { new { adresse = "max@muster.de" } } } });
         await t.Rufen("kalenderNeu", new { name = "Verein", farbe = "#ff0000" });
         await t.Rufen("terminSpeichern", new { titel = "Zahnarzt", beginn = "2030-05-07T10:00" });
+        // Schlüssel und Kalenderkennwort reisen lesbar und sind danach für den neuen Benutzer geschützt.
+        await t.Rufen("schluesselSetzen", new { art = "deepl", wert = "deepl-probe:fx" });
+        await t.Rufen("kalenderVerbinden", new { adresse = Environment.GetEnvironmentVariable("LANVINIA_CALDAV"), benutzer = "test", kennwort = "geheim" });
+        var paket = Synchronisierung.Exportieren(t.Dienst);
+        Assert.Equal("deepl-probe:fx geheim", paket["einstellungen"]!["deeplSchluessel"] + " " + paket["tabellen"]!["kalender_zugaenge"]![0]!["kennwort"]);
         Assert.False((bool)(await t.Rufen("synchronisieren", p with { richtung = "windows" }))!["neustart"]!);
 
         using var neu = new TestDienst();
@@ -97,6 +102,7 @@ public class HerstellerTests
         neu.Neustart();
         var k = neu.Dienst.Konten.Holen("anna")!;
         Assert.Equal(("imap.example.org", "pw1", "aus"), (k.Eingang.Host, k.KennwortKlar, neu.Dienst.Einstellungen.Text("ton")));
+        Assert.Equal("deepl-probe:fx geheim", Kennwort.Lesen(neu.Dienst.Einstellungen.Text("deeplSchluessel")) + " " + Kennwort.Lesen((string)neu.Dienst.Ablage.Wert("SELECT kennwort FROM kalender_zugaenge")!));
         var daten = (await neu.Rufen("kontakte"))!.ToJsonString() + (await neu.Rufen("kalender"))!.ToJsonString()
             + (await neu.Rufen("termine", new { von = "2030-05-01", bis = "2030-06-01" }))!.ToJsonString();
         Assert.Matches("max@muster.de.*Verein.*Zahnarzt", daten);

@@ -58,15 +58,31 @@ public static class Synchronisierung
 
     private static readonly string[] Tabellen = Ablage.KontaktTabellen.Concat(Ablage.KalenderTabellen).ToArray();
 
-    public static JsonObject Exportieren(Dienst dienst) => new()
+    /// <summary>Einstellungen, die das Programm mit Kennwort.Schuetzen ablegt.</summary>
+    private static readonly string[] GeschuetzteEinstellungen = { "webRiskSchluessel", "klipySchluessel", "deeplSchluessel", "vertrauenSyncKennwort" };
+
+    /// <summary>
+    /// Was mit Kennwort.Schuetzen geschützt ist, gilt nur für diesen Benutzer: es reist lesbar wie die Kennwörter der Konten
+    /// (art Kennwort.Lesen) und wird beim Import für den neuen Benutzer geschützt (art Kennwort.Schuetzen).
+    /// </summary>
+    private static JsonObject Umschluesseln(JsonObject paket, Func<string, string> art)
+    {
+        var felder = (paket["tabellen"]?["kalender_zugaenge"] as JsonArray ?? new()).OfType<JsonObject>().Select(z => (z, "kennwort"))
+            .Concat(GeschuetzteEinstellungen.Select(n => (z: paket["einstellungen"] as JsonObject, n)));
+        foreach (var (o, f) in felder) if (o?[f] is JsonValue v && v.TryGetValue(out string? s) && s != "") o[f] = art(s);
+        return paket;
+    }
+
+    public static JsonObject Exportieren(Dienst dienst) => Umschluesseln(new()
     {
         ["konten"] = new JsonArray(dienst.Konten.Alle().Select(k => (JsonNode)KontoOffen(k)).ToArray()),
         ["einstellungen"] = JsonSerializer.SerializeToNode(dienst.Einstellungen.Alle(), Dienst.Json),
         ["tabellen"] = new JsonObject(Tabellen.Select(t => new KeyValuePair<string, JsonNode?>(t, JsonSerializer.SerializeToNode(dienst.Ablage.Abfrage("SELECT * FROM " + t), Dienst.Json)))),
-    };
+    }, Kennwort.Lesen);
 
     public static void Importieren(Dienst dienst, JsonObject paket)
     {
+        Umschluesseln(paket, Kennwort.Schuetzen);
         foreach (var o in paket["konten"]?.AsArray() ?? new JsonArray())
         {
             var k = o.Deserialize<Konto>(Dienst.Json)!;
