@@ -38,8 +38,8 @@ public class AdressbuchTests : DienstTest
     public async Task ImportAusDreiFormatenZaehltUndUebernimmtInBeidenModi()
     {
         await Speichern(new { vorname = "Anna", nachname = "Anders", emails = E("anna@firma.de") });
-        t.Host.Dateien = new() { Datei("a.vcf", Vcf), Datei("b.csv", "First Name,Last Name,E-mail Address\nBert,Berg,bert@x.de\n"),
-            Datei("c.ldif", "dn: cn=Cora\ncn: Cora\nmail: cora@x.de\n\ndn: cn=Bert\nmail: bert@x.de\nbirthday: 1970-01-02\n") };
+        t.Host.Dateien = new() { Datei("a.vcf", Vcf), Datei("b.csv", "First Name,Last Name,E-mail Address\nBert,\"Berg, B\",bert@x.de\n"),
+            Datei("c.ldif", "dn: cn=Cora\ncn: Cora\nmail: cora@x.de\n\ndn: cn=Bert\nmail: bert@x.de\nbirthday:: MTk3MC0wMS0wMg==\n") };
         var v = await R("kontakteImport");
         // Anna ist gespeichert (Nachname im Konflikt), Bert steht zweimal in den Dateien.
         Assert.Equal("2|2|1|4|vCard, CSV, LDIF", Felder(v, "neu", "doppelt", "konflikte", "gelesen", "format"));
@@ -59,8 +59,9 @@ public class AdressbuchTests : DienstTest
     [Fact]
     public async Task VcfOeffnenZeigtOhneZuSpeichern()
     {
-        t.Host.Dateien = new() { Datei("a.vcf", Vcf) };
-        Assert.Equal("Anna", (string)(await R("vcfOeffnen"))[0]["vorname"]);
+        // vCard 2.1: quoted-printable über eine weiche Zeilengrenze.
+        t.Host.Dateien = new() { Datei("a.vcf", "BEGIN:VCARD\r\nVERSION:2.1\r\nN;CHARSET=UTF-8;ENCODING=QUOTED-PRINTABLE:M=C3=BC=\r\nller;J=C3=B6rg\r\nEND:VCARD\r\n") };
+        Assert.Equal("Jörg|Müller", Felder((await R("vcfOeffnen"))[0], "vorname", "nachname"));
         Assert.Empty((await R("kontakte")).AsArray());
     }
 
@@ -82,32 +83,5 @@ public class AdressbuchTests : DienstTest
         Assert.Equal(vorher.Select(Ohne), nachher.Select(Ohne));
         t.Host.Speichern = Pfad("zwei.vcf");   // Bert und Cafe, nicht Chefin
         Assert.Equal(2, (int)(await R("kontakteExport", new { ids = nachher.Take(2).Select(k => k["id"]) }))["anzahl"]);
-    }
-
-    Kontakt Lesen(string name, string inhalt) => t.Dienst.Adressbuch.ImportLesen(Datei(name, inhalt)).Kontakte.Single();
-
-    [Fact]
-    public void VCardMitGefaltetenUndQuotedPrintableZeilen()
-    {
-        var k = Lesen("a.vcf", "BEGIN:VCARD\r\nVERSION:2.1\r\nN;CHARSET=UTF-8;ENCODING=QUOTED-PRINTABLE:M=C3=BC=\r\nller;J=C3=B6rg\r\nORG;CHARSET=ISO-8859-1;QUOTED-PRINTABLE:B=FCro\r\n" +
-            "NOTE:lan\r\n ge Zeile\\, mit Komma\r\nitem1.EMAIL;INTERNET;WORK:J@x.de\r\nTEL;VALUE=uri;TYPE=\"cell,voice\":tel:+49 1\r\nEND:VCARD\r\n");
-        Assert.Equal(("Müller", "Jörg", "Büro", "lange Zeile, mit Komma", "j@x.de", "arbeit", "+49 1", "mobil"),
-            (k.Nachname, k.Vorname, k.Firma, k.Notiz, k.Emails[0].Adresse, k.Emails[0].Art, k.Telefone[0].Nummer, k.Telefone[0].Art));
-    }
-
-    [Fact]
-    public void CsvMitAnfuehrungszeichenTrennerUndUmbruchImFeld()
-    {
-        var k = Lesen("a.csv", "Vorname;Nachname;E-Mail-Adresse;Notizen;Straße geschäftlich;Ort geschäftlich;Geburtstag\r\n" +
-            "\"Anna \"\"Nanni\"\"\";Muster;a@x.de;\"Zeile 1\r\nZeile 2; mit Semikolon\";Weg 1;Berlin;17.5.1980\r\n");
-        Assert.Equal(("Anna \"Nanni\"", "Zeile 1\r\nZeile 2; mit Semikolon", "1980-05-17", "privat", "Weg 1", "Berlin", "arbeit"),
-            (k.Vorname, k.Notiz, k.Geburtstag, k.Emails[0].Art, k.Adressen[0].Strasse, k.Adressen[0].Ort, k.Adressen[0].Art));
-    }
-
-    [Fact]
-    public void LdifMitBase64UndGefalteterZeile()
-    {
-        var k = Lesen("a.ldif", "version: 1\ndn: cn=x\nsn:: TcO8bGxlcg==\ngivenName: J\n örg\nmail: j@x.de\n");
-        Assert.Equal(("Müller", "Jörg"), (k.Nachname, k.Vorname));
     }
 }

@@ -112,8 +112,9 @@ public class HerstellerTests
     public async Task HandyBenutzerKoppeln()
     {
         using var t = new TestDienst();
-        var d = (await t.Rufen("handyBenutzerKoppeln", Anna))!;
+        var d = (await t.Rufen("handyBenutzerKoppeln", new { server = Server.TrimEnd('/'), name = "anna", kennwort = "geheim", en = true, teilen = true }))!;
         Assert.Matches(@"^[A-Z0-9]{4}-[A-Z0-9]{4} \d\d:\d\d <svg", d["code"] + " " + d["bis"] + " " + d["qr"]);
+        Assert.Equal(Server + "install.html?lang=en&k=" + ((string)d["code"]!).Replace("-", "") + "&teilen=1", (string?)d["url"]);
         var kaputt = await t.Rufen("handyBenutzerKoppeln", new { server = Server + "kaputt/", name = "anna", kennwort = "geheim", teilen = true });
         Assert.Contains("{{teilenLink}}", (string?)kaputt!["teilenHinweis"]);
     }
@@ -123,13 +124,5 @@ public class HerstellerTests
     {
         using var t = new TestDienst();
         Assert.Contains("nur mit einer Lizenz", await t.Fehler("handyKoppeln", new { server = Server }));
-    }
-
-    [Fact]
-    public async Task KopplungsadresseMitSpracheCodeOhneStricheUndTeilen()
-    {
-        using var t = new TestDienst();
-        var d = (await t.Rufen("handyBenutzerKoppeln", new { server = Server.TrimEnd('/'), name = "anna", kennwort = "geheim", en = true, teilen = true }))!;
-        Assert.Equal(Server + "install.html?lang=en&k=" + ((string)d["code"]!).Replace("-", "") + "&teilen=1", (string?)d["url"]);
     }
 }

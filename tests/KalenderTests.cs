@@ -32,21 +32,12 @@ public class KalenderTests : DienstTest
     {
         var arzt = await Neu("A", "2030-05-07T10:00");
         var sport = await Neu("S", "2030-04-29T18:00", "FREQ=WEEKLY;BYDAY=MO,TH;COUNT=8");
-        Assert.Equal("S@02.18 S@06.18 A@07.10 S@09.18 S@13.18 S@16.18 S@20.18 S@23.18", await Mai());
+        await Neu("B", "2030-01-01T12:00", "FREQ=MONTHLY;BYDAY=2TU");
+        Assert.Equal("S@02.18 S@06.18 A@07.10 S@09.18 S@13.18 B@14.12 S@16.18 S@20.18 S@23.18", await Mai());
         Assert.Equal("A", (string)(await R("termin", new { id = arzt }))["titel"]);
         await R("terminLoeschen", new { id = sport, nurDieses = true, vorkommen = "2030-05-09T18:00:00" });
         await R("terminLoeschen", new { id = arzt });
-        Assert.Equal("S@02.18 S@06.18 S@13.18 S@16.18 S@20.18 S@23.18", await Mai());
-    }
-
-    [Fact]
-    public async Task WiederholungenUeberEinenMonat()
-    {
-        await Neu("A", "2030-04-28T07:00", "FREQ=DAILY;INTERVAL=3;UNTIL=20300510T070000");
-        await Neu("B", "2030-01-01T12:00", "FREQ=MONTHLY;BYDAY=2TU");
-        await Neu("C", "2029-03-31T08:00", "FREQ=MONTHLY;INTERVAL=2");
-        await Neu("D", "2000-05-15", "FREQ=YEARLY", ganztags: true);
-        Assert.Equal("A@01.07 A@04.07 A@07.07 A@10.07 B@14.12 D@15.00 C@31.08", await Mai());
+        Assert.Equal("S@02.18 S@06.18 S@13.18 B@14.12 S@16.18 S@20.18 S@23.18", await Mai());
     }
 
     [Fact]

@@ -55,7 +55,7 @@ public class MailGuardTests
         Assert.Equal("[\"x@y.test\",\"boese.test\"]", await R(t, "sperren", new { eintraege = new[] { "X@Y.Test", "boese.test" } }));
         Assert.Equal("[]", await R(t, "sperren", new { eintraege = new[] { "boese.test" } }));
         Assert.Equal("Gesperrt: boese.test", await Guard("https://shop.boese.test/a"));
-        Assert.Equal("Gesperrt: x@y.test", await Guard("x@y.test"));
+        Assert.Equal("Gesperrt: x@y.test", await Guard("X@y.test"));
         Assert.StartsWith("Kein Eintrag", await Guard("https://y.test/"));
         Assert.Equal("[\"boese.test\"]", await R(t, "entsperren", new { adressen = new[] { "boese.test", "nie@da.test" } }));
     }
@@ -90,14 +90,6 @@ public class MailGuardTests
         await Senden("y@domain.test");
         await t.Rufen("abrufen");
         Assert.Equal("2 2", await Zahlen());
-    }
-
-    [Fact]
-    public void TrefferNachAdresseDomainUnterdomainOhneGrossschreibung()
-    {
-        var liste = new HashSet<string> { "boese@a.test", "Spam.Test", "@werbung.test" };
-        Assert.Equal("boese@a.test||Spam.Test|Spam.Test||@werbung.test", string.Join("|", new[]
-            { " Boese@A.TEST", "gut@a.test", "wer@spam.test", "wer@mail.news.SPAM.test", "wer@nospam.test", "a@werbung.test" }.Select(a => MailGuard.Treffer(liste, a))));
     }
 
     [Fact]

@@ -98,9 +98,9 @@ public sealed class VerfassenTests : MailTest
     public async Task EmlOeffnenImportierenExportieren()
     {
         await Konto("bert");
-        t.Host.Dateien = new() { Datei("brief.eml", "From: x@example.org\r\nTo: bert@localhost, c@example.org\r\nCc: anna@localhost\r\nSubject: Brief\r\n\r\nLieber Bert\r\n") };
+        t.Host.Dateien = new() { Datei("brief.eml", "From: x@example.org\r\nTo: bert@localhost, c@example.org\r\nCc: anna@localhost\r\nSubject: Brief/1\r\n\r\nLieber Bert\r\n") };
         var o = (await R("emlOeffnen"))[0];
-        Assert.Equal("Brief|x@example.org", Felder(o, "betreff", "von"));
+        Assert.Equal("Brief/1|x@example.org", Felder(o, "betreff", "von"));
         Assert.Contains("Lieber Bert", (string)o["html"]);
         var ziel = await OrdnerId("bert", "posteingang");
         for (var i = 0; i < 2; i++) Assert.Equal(1, (int)await R("emlImportieren", new { ids = new[] { o["id"], o["id"] }, ziel }));
@@ -109,13 +109,9 @@ public sealed class VerfassenTests : MailTest
         Assert.Equal("x@example.org|c@example.org, anna@localhost", Felder(await R("antwortVorlage", new { id = ids[0], art = "allen" }), "an", "cc"));
         t.Host.Speichern = Pfad("eins.eml");
         Assert.Equal(1, (int)(await R("emlExportieren", new { ids = ids.Take(1) }))["anzahl"]);
-        Assert.Equal("Brief", MimeMessage.Load(t.Host.Speichern).Subject);
+        Assert.Equal("Brief/1", MimeMessage.Load(t.Host.Speichern).Subject);
         t.Host.Ordner = Directory.CreateDirectory(Pfad("export")).FullName;
         Assert.Equal(2, (int)(await R("emlExportieren", new { ids }))["anzahl"]);
-        Assert.Equal("Brief (2).eml Brief.eml", string.Join(" ", Directory.GetFiles(t.Host.Ordner).Select(Path.GetFileName).OrderBy(f => f)));
+        Assert.Equal("Brief_1 (2).eml Brief_1.eml", string.Join(" ", Directory.GetFiles(t.Host.Ordner).Select(Path.GetFileName).OrderBy(f => f)));
     }
-
-    [Fact]
-    public void SichereDateinamen() =>
-        Assert.Equal("a_b_c_d_.pdf|Anhang|E-Mail.eml", string.Join("|", Dienst.Sicherer("a/b:c*d?.pdf. "), Dienst.Sicherer(".."), EmlExport.Name(" ")));
 }

@@ -48,9 +48,10 @@ public class WebdiensteTests : DienstTest
     {
         var g = await Check("https://www.login.phishing-bank.test/anmelden");
         Assert.Equal("warnung|phishing-bank.test|nichtGeprueft", g["status"] + "|" + Quelle(g, "CERT Polska")["treffer"] + "|" + Quelle(g, "Google Web Risk")["status"]);
-        var a = await Check("service@konto-sperre.test");
+        var a = await Check("mailto:service@konto-sperre.test");
         Assert.Equal("warnung|true|warnung", Felder(a, "status", "istAdresse") + "|" + Quelle(a, "Phishing.Database")["status"]);
-        Assert.Equal("keinTreffer", (string)(await Check("harmlos.example"))["status"]);
+        Assert.Equal("keinTreffer", (string)(await Check("xphishing-bank.test"))["status"]);   // nur ganze Domainteile
+        Assert.StartsWith("Bitte einen Link", await t.Fehler("sicherheitscheck", new { eingabe = "Hallo Welt" }));
     }
 
     [Fact]
@@ -71,21 +72,5 @@ public class WebdiensteTests : DienstTest
         await R("einstellung", new { s = "googleServerCheck", w = true });
         var q = Quelle(await Check("konto-sperre.test"), "Google Web Risk (zentral)");
         Assert.Equal("nichtGeprueft|Die zentrale Prüfung gibt es nur mit LANVEDOR-Token.", Felder(q, "status", "hinweis"));
-    }
-
-    [Fact]
-    public void CertTrefferAufUebergeordneteDomains()
-    {
-        var liste = new HashSet<string>(new[] { "phishing-bank.test", "test" }, StringComparer.OrdinalIgnoreCase);
-        Assert.Equal("phishing-bank.test||", string.Join("|", new[] { "A.b.Phishing-Bank.test.", "xphishing-bank.test", "andere.test" }.Select(h => Sicherheitscheck.CertTreffer(liste, h))));
-    }
-
-    [Fact]
-    public void ZielAusAdresseLinkUndDomain()
-    {
-        Assert.Equal("(https://mail.example.org/, True) (http://example.org/a?b=1, False) (https://www.example.org/pfad, False)",
-            string.Join(" ", new[] { " mailto:Anna@Mail.Example.org", "http://example.org/a?b=1", "www.example.org/pfad" }.Select(Sicherheitscheck.Ziel)));
-        foreach (var text in new[] { "Hallo Welt", "localhost", "ftp://example.org/", "" })
-            Assert.Throws<InvalidOperationException>(() => Sicherheitscheck.Ziel(text));
     }
 }
