@@ -61,8 +61,8 @@ internal sealed class Erinnerungsfenster : Form
             return;
         }
         // Die Farben werden beim Bauen des Fensters festgelegt.
-        // Ändern sich Hintergrund oder Sprache, wird es neu gebaut.
-        if (offen is null || offen.IsDisposed || offen.hg != hg || offen.en != en)
+        // Ändern sich Hintergrund, Akzent oder Sprache, wird es neu gebaut.
+        if (offen is null || offen.IsDisposed || offen.hg != hg || offen.akzent != akzent || offen.en != en)
         {
             offen?.Close();
             offen = new Erinnerungsfenster(hg, akzent, en, beenden, zurueck, oeffnen);
@@ -382,7 +382,7 @@ internal sealed class Erinnerungsfenster : Form
         // Width and height minus one keep the right and bottom border lines inside the window.
         using (var rahmen = new Pen(akzent)) g.DrawRectangle(rahmen, 0, 0, B - 1, H - 1);
 
-        var form = new StringFormat
+        using var form = new StringFormat
         {
             Trimming = StringTrimming.EllipsisCharacter,
             FormatFlags = StringFormatFlags.NoWrap,

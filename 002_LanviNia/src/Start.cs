@@ -98,7 +98,7 @@ internal static class Start
             }
             else
             {
-                try { if (!einmal.WaitOne(10000)) { wecker.Set(); return; } }
+                try { if (!einmal.WaitOne(10000)) { kt(); return; } }
                 catch (AbandonedMutexException) { }
             }
             // The stop event is manual reset and stays set after the older copies exit. Without
