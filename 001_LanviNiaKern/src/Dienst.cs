@@ -342,14 +342,16 @@ public sealed partial class Dienst : IDisposable
 
     /// <summary>
     /// Prüft fällige Erinnerungen. Bleibt die Liste unverändert, wird Windows nicht neu benachrichtigt.
+    /// Mit <paramref name="zuruecksetzen"/> (nach Beenden oder Später) wird es in jedem Fall benachrichtigt.
     /// </summary>
-    public async Task<Kalender.Stand?> ErinnerungenPruefen()
+    public async Task<Kalender.Stand?> ErinnerungenPruefen(bool zuruecksetzen = false)
     {
         // The reminder loop, calendar loading and interface calls all come through here.
         // erinnertZahl is only read and written under this lock.
         await erinnerSperre.WaitAsync();
         try
         {
+            if (zuruecksetzen) erinnertZahl = -1;
             var st = Kalender.Pruefen(Jetzt());
             if (st.Ton != null) host.Ton(ErinnerungsTon(st.Ton));            // der Kalender bestimmt den Ton
             // A new reminder whose appointment is already in the open list gets no extra small
@@ -368,10 +370,10 @@ public sealed partial class Dienst : IDisposable
     }
 
     /// <summary>Beendet Erinnerungen und prüft danach neu.</summary>
-    public async Task ErinnerungBeenden(IEnumerable<string> schluessel) { Kalender.Beenden(schluessel); erinnertZahl = -1; await ErinnerungenPruefen(); }
+    public async Task ErinnerungBeenden(IEnumerable<string> schluessel) { Kalender.Beenden(schluessel); await ErinnerungenPruefen(zuruecksetzen: true); }
 
     public async Task ErinnerungSpaeter(IEnumerable<string> schluessel, int minuten)
-    { Kalender.Spaeter(schluessel, minuten, Jetzt()); erinnertZahl = -1; await ErinnerungenPruefen(); }
+    { Kalender.Spaeter(schluessel, minuten, Jetzt()); await ErinnerungenPruefen(zuruecksetzen: true); }
 
     /// <summary>Holt von einem Konto was neu ist und meldet anschließend den Stand.</summary>
     private async Task<int> KontoAbgleichen(string konto, bool alleOrdner = false)
