@@ -20,7 +20,7 @@ public sealed partial class Dienst : IDisposable
         switch (art)
         {
             case "start":
-                return new { version = "1.0.3", konten = KontenInfo(), ordner = OrdnerInfo(), lizenz = LizenzInfo(),
+                return new { version = Aktualisierung.Version, konten = KontenInfo(), ordner = OrdnerInfo(), lizenz = LizenzInfo(),
                              einstellungen = Einstellungen.Alle(), datenordner = Ablage.Ordner, mailguard = MailGuard.Adresse, };
             case "einstellung":
                 // The trusted list is stored through Vertrauen and then synchronised, not written
@@ -390,8 +390,7 @@ public sealed partial class Dienst : IDisposable
             {
                 DarfArbeiten();
                 Sicherung.Stand daten = Sicherung.Lesen((string?)p!["id"]!);
-                JsonArray? auswahl = p["mails"] as JsonArray;
-                int[] ausgewaehlt = (auswahl ?? new JsonArray()).Select(n => (int)n!).Distinct().ToArray();
+                int[] ausgewaehlt = ((p["mails"] as JsonArray) ?? new JsonArray()).Select(n => (int)n!).Distinct().ToArray();
                 Sicherung.SicherungsOrdner? ordnerWahl = p["ordner"] is { } o
                     ? JsonSerializer.Deserialize<Sicherung.SicherungsOrdner>(o, Json) : null;
                 // A folder counts as part of the backup if it is listed in Ordner, or if at least
@@ -439,8 +438,7 @@ public sealed partial class Dienst : IDisposable
             {
                 DarfArbeiten();
                 Sicherung.Stand daten = Sicherung.Lesen((string?)p!["id"]!);
-                JsonArray? auswahl = p["mails"] as JsonArray;
-                int[] ausgewaehlt = (auswahl ?? new JsonArray()).Select(n => (int)n!).Distinct().ToArray();
+                int[] ausgewaehlt = ((p["mails"] as JsonArray) ?? new JsonArray()).Select(n => (int)n!).Distinct().ToArray();
                 if (ausgewaehlt.Length == 0 || ausgewaehlt.Any(n => n < 0 || n >= daten.Mails.Count))
                     throw new InvalidOperationException("Bitte Nachrichten auswählen.");
                 long ziel = (long)p["ziel"]!;
@@ -482,7 +480,7 @@ public sealed partial class Dienst : IDisposable
                 // folders changed.
                 List<long> quellOrdner = Ids(p).Select(id => Ablage.Wert("SELECT ordner FROM mails WHERE id=$i", ("$i", id)))
                     .OfType<long>().Distinct().ToList();
-                int gesendet = 0;
+                int verschoben = 0;
                 foreach ((string quelle, List<long> liste) in NachKonto(Ids(p)))
                 {
                     // Within one account the mailbox moves directly. A copy is made by fetching
@@ -490,12 +488,12 @@ public sealed partial class Dienst : IDisposable
                     if (quelle == zielKonto)
                     {
                         if (!kopieren)
-                            gesendet += await PostfachVon(quelle).Verschieben(liste, ziel);
+                            verschoben += await PostfachVon(quelle).Verschieben(liste, ziel);
                         else
                         {
                             Postfach postfach = PostfachVon(quelle);
                             List<(MimeMessage nachricht, MessageFlags flags, DateTimeOffset datum)> kopie = await PostfachVon(quelle).Holen(liste);
-                            gesendet += await postfach.Anhaengen(ziel, kopie);
+                            verschoben += await postfach.Anhaengen(ziel, kopie);
                         }
                         continue;
                     }
@@ -503,7 +501,7 @@ public sealed partial class Dienst : IDisposable
                     // removed from the source. If the append throws, the originals are still
                     // there.
                     List<(MimeMessage nachricht, MessageFlags flags, DateTimeOffset datum)> nachrichten = await PostfachVon(quelle).Holen(liste);
-                    gesendet += await PostfachVon(zielKonto).Anhaengen(ziel, nachrichten);
+                    verschoben += await PostfachVon(zielKonto).Anhaengen(ziel, nachrichten);
                     if (!kopieren)
                     {
                         await PostfachVon(quelle).Endgueltig(liste);
@@ -514,7 +512,7 @@ public sealed partial class Dienst : IDisposable
                 // The account sync runs in the background. ContinueWith reads the Exception so a
                 // failed sync is observed and not left as an unobserved task exception.
                 _ = Task.Run(() => KontoAbgleichen(zielKonto)).ContinueWith(aufgabe => { _ = aufgabe.Exception; });
-                return gesendet;
+                return verschoben;
             }
             case "rolleVerschieben":
             {
@@ -539,9 +537,7 @@ public sealed partial class Dienst : IDisposable
                         foreach (long id in liste)
                             Ablage.Ausfuehren("INSERT OR IGNORE INTO spam_nichtspam(konto,nachricht) SELECT o.konto, CASE WHEN m.msgid<>'' THEN m.msgid ELSE m.von_adresse||char(10)||m.betreff||char(10)||m.datum END FROM mails m JOIN ordner o ON o.id=m.ordner WHERE m.id=$i AND o.rolle='spam'", ("$i", id));
                     verschoben += await PostfachVon(konto).Verschieben(liste, (long)zielOrdner);
-                    // Each background sync gets its own folder value.
-                    long ordner = (long)zielOrdner;
-                    _ = Task.Run(() => PostfachVon(konto).Abgleichen(ordner)).ContinueWith(aufgabe => { _ = aufgabe.Exception; });
+                    _ = Task.Run(() => PostfachVon(konto).Abgleichen((long)zielOrdner)).ContinueWith(aufgabe => { _ = aufgabe.Exception; });
                 }
                 return verschoben;
             }
@@ -556,12 +552,9 @@ public sealed partial class Dienst : IDisposable
                     object? papierkorb = Ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND rolle='papierkorb'", ("$k", konto.Id));
                     if (papierkorb is not null)
                     {
-                        // The background task uses its own copies of account id and folder.
-                        string kontoId = konto.Id;
-                        long ordner = (long)papierkorb;
                         // Every account's trash is resynced, not only the accounts the deleted
                         // mails came from.
-                        _ = Task.Run(() => PostfachVon(kontoId).Abgleichen(ordner)).ContinueWith(aufgabe => { _ = aufgabe.Exception; });
+                        _ = Task.Run(() => PostfachVon(konto.Id).Abgleichen((long)papierkorb)).ContinueWith(aufgabe => { _ = aufgabe.Exception; });
                     }
                 }
                 return geloescht;
@@ -718,7 +711,7 @@ public sealed partial class Dienst : IDisposable
                 string? ordner = await host.OrdnerWaehlen();
                 if (ordner is null) return 0;
                 int gesichert = 0;
-                string letzter = "";
+                string erster = "";
                 foreach (int nr in teile)
                 {
                     (string name, MimeEntity teil) = await Anhang(nachricht, nr);
@@ -741,11 +734,11 @@ public sealed partial class Dienst : IDisposable
                     {
                         throw new InvalidOperationException($"Windows lässt LanviNia nicht in diesen Ordner schreiben: {ordner}. Meist ist das der Überwachte Ordnerzugriff von Windows Defender. LanviNia dort zulassen oder einen anderen Ordner wählen.");
                     }
-                    // letzter keeps the first path actually saved. It stays "" when nothing was
+                    // erster keeps the first path actually saved. It stays "" when nothing was
                     // saved.
-                    if (File.Exists(ziel)) { gesichert++; if (letzter == "") letzter = ziel; }
+                    if (File.Exists(ziel)) { gesichert++; if (erster == "") erster = ziel; }
                 }
-                return new { anzahl = gesichert, pfad = letzter };
+                return new { anzahl = gesichert, pfad = erster };
             }
             case "anhangDownload":
             {
@@ -814,14 +807,13 @@ public sealed partial class Dienst : IDisposable
                     if (miniCache.TryGetValue(schluessel, out object? bildwinzig))
                         return bildwinzig;
                 byte[] inhalt;
-                string? datei = (string?)p["pfad"];
-                if (datei is { Length: > 0 })
+                if (pfad is { Length: > 0 })
                 {
                     // Files over 40 << 20 = 41,943,040 bytes (40 MiB) get no preview and are not
                     // cached.
-                    if (!File.Exists(datei) || new FileInfo(datei).Length > 40 << 20)
+                    if (!File.Exists(pfad) || new FileInfo(pfad).Length > 40 << 20)
                         return new { mime = "", daten = "", drehen = 0 };
-                    inhalt = await File.ReadAllBytesAsync(datei);
+                    inhalt = await File.ReadAllBytesAsync(pfad);
                 }
                 else
                 {
@@ -879,13 +871,12 @@ public sealed partial class Dienst : IDisposable
                 }
                 else
                 {
-                    (string anhangName, MimeEntity teil) = await Anhang((long)p["ausMail"]!, (int)p["nr"]!);
-                    name = anhangName;
+                    (name, MimeEntity teil) = await Anhang((long)p["ausMail"]!, (int)p["nr"]!);
                     using MemoryStream ms = new();
                     await AnhangSchreiben(teil, ms);
                     inhalt = ms.ToArray();
                     if (inhalt.Length > 25 << 20)
-                        return new { name, groesse = (long)inhalt.Length, art = "gross", mime = "", daten = "" };
+                        return new { name, groesse = inhalt.Length, art = "gross", mime = "", daten = "" };
                 }
                 (string typ, string mime) = Path.GetExtension(name).TrimStart('.').ToLowerInvariant() switch
                 {
@@ -900,8 +891,8 @@ public sealed partial class Dienst : IDisposable
                     _ => ("andere", ""),
                 };
                 if (typ == "text")
-                    return new { name, groesse = (long)inhalt.Length, art = typ, mime, daten = Encoding.UTF8.GetString(inhalt, 0, Math.Min(inhalt.Length, 200000)) };
-                return new { name, groesse = (long)inhalt.Length, art = typ, mime, daten = typ != "andere" ? Convert.ToBase64String(inhalt) : "" };
+                    return new { name, groesse = inhalt.Length, art = typ, mime, daten = Encoding.UTF8.GetString(inhalt, 0, Math.Min(inhalt.Length, 200000)) };
+                return new { name, groesse = inhalt.Length, art = typ, mime, daten = typ != "andere" ? Convert.ToBase64String(inhalt) : "" };
             }
             case "anhangDateiOeffnen":
             {
@@ -963,7 +954,7 @@ public sealed partial class Dienst : IDisposable
                     Konten.Alle(), Einstellungen, (bool?)p["en"] ?? false);
                 string url = ergebnis.Url + ((bool?)p["teilen"] == true ? "&teilen=1" : "");
                 return new { url, code = ergebnis.Code, bis = ergebnis.Bis.ToString("HH:mm"), qr = Qr(url),
-                             konten = ergebnis.Konten.Select(k => new { adresse = k.Item1, gekoppelt = k.Item2, hinweis = k.Item3 }) };
+                             konten = ergebnis.Konten.Select(k => new { adresse = k.Adresse, gekoppelt = k.Gekoppelt, hinweis = k.Hinweis }) };
             }
             case "erinnerungTonProbe":
             {
@@ -1106,19 +1097,19 @@ public sealed partial class Dienst : IDisposable
                     throw new InvalidOperationException("Bitte den Kontaktimport erneut öffnen.");
                 // A stale or foreign token is refused, so a second import dialog cannot take over
                 // an older preview.
-                if (DateTime.UtcNow > vorschau.Item4 || (string?)p!["token"] != vorschau.Item3)
+                if (DateTime.UtcNow > vorschau.Bis || (string?)p!["token"] != vorschau.Token)
                     throw new InvalidOperationException("Die Importvorschau ist abgelaufen. Bitte erneut öffnen.");
                 string? modus = (string?)p["modus"];
                 if (modus is not ("zusammen" or "ueberspringen"))
                     throw new InvalidOperationException("Bitte die Behandlung doppelter Kontakte auswählen.");
-                Adressbuch.ImportStand stand = Adressbuch.ImportUebernehmen(vorschau.Item1, modus == "zusammen");
+                Adressbuch.ImportStand stand = Adressbuch.ImportUebernehmen(vorschau.Kontakte, modus == "zusammen");
                 // The preview is single-use and cleared after it is taken over.
                 kontaktImport = null;
                 Senden("kontakte", new { });
                 // Duplicates that were not skipped were merged, e.g. 10 duplicates with 4 skipped
                 // gives 6 merged.
                 return new { neu = stand.Neu, ergaenzt = stand.Doppelt - stand.Uebersprungen, uebersprungen = stand.Uebersprungen,
-                             konflikte = stand.Konflikte, format = vorschau.Item2 };
+                             konflikte = stand.Konflikte, format = vorschau.Format };
             }
             case "kontakteExport":
             {
@@ -1231,7 +1222,7 @@ public sealed partial class Dienst : IDisposable
             case "erinnerungen":
             {
                 var stand = await ErinnerungenPruefen();
-                return stand?.Offen.Select(e => (object)new { ids = e.Schluessel, id = e.TerminId, quelle = e.Kalender, farbe = e.Farbe,
+                return stand?.Offen.Select(e => new { ids = e.Schluessel, id = e.TerminId, quelle = e.Kalender, farbe = e.Farbe,
                     titel = e.Titel, ort = e.Ort, beginn = e.Beginn, ende = e.Ende, ganztags = e.Ganztag }) ?? Enumerable.Empty<object>();
             }
             case "erinnerungBeenden":

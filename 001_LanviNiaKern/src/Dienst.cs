@@ -35,7 +35,7 @@ public sealed partial class Dienst : IDisposable
     public event Action<string>? Ereignis;
 
     private readonly IHost host;
-    private (List<Kontakt>, string, string, System.DateTime)? kontaktImport;
+    private (List<Kontakt> Kontakte, string Format, string Token, System.DateTime Bis)? kontaktImport;
     private string? updateDatei;
     private readonly CancellationTokenSource lebenszeit = new();
     private readonly ConcurrentDictionary<string, Postfach> postfaecher = new();
@@ -184,12 +184,12 @@ public sealed partial class Dienst : IDisposable
                 {
                     try { await Lizenz.Nachpruefen(); Senden("lizenz", LizenzInfo()); } catch { }
                 }
-                var takt2 = Takt();
-                if (takt2 <= 0) continue;
+                var takt = Takt();
+                if (takt <= 0) continue;
                 // seitAbruf counts minutes since the last fetch. With the default interval of 10,
                 // every tenth minute fetches. While the licence forbids fetching, the count keeps
                 // rising, so a fetch follows in the first minute after it is allowed again.
-                if (seitAbruf < takt2) continue;
+                if (seitAbruf < takt) continue;
                 if (!Lizenz.Darf()) continue;
                 seitAbruf = 0;
                 foreach (var k in Konten.Alle()) await KontoAbgleichen(k.Id);
@@ -475,7 +475,6 @@ public sealed partial class Dienst : IDisposable
     public void NeueMelden(string konto)
     {
         List<NeueMail> fuerListe;
-        string hinweisKopf;
         // The lock keeps parallel account fetches and Geaendert events from reporting the same
         // mail twice. The host calls run outside the lock.
         lock (meldeSperre)

@@ -6,7 +6,7 @@ namespace LanviNia.Kern;
 /// <summary>Koppelt die Konten mit der Handy-App über den Kontoserver.</summary>
 public static class HandyKopplung
 {
-    public sealed record Ergebnis(string Url, string Code, DateTime Bis, List<(string, bool, string)> Konten);
+    public sealed record Ergebnis(string Url, string Code, DateTime Bis, List<(string Adresse, bool Gekoppelt, string Hinweis)> Konten);
     /// <summary>Meldet die Konten mit Kennwort unter dem Lizenz-Token beim Kontoserver an; die Antwort trägt Code, Ablauf und je Konto das Ergebnis.</summary>
     public static async Task<Ergebnis> Koppeln(string server, string token, List<Konto> konten, Einstellungen einstellungen, bool en)
     {
