@@ -51,25 +51,25 @@ public sealed class Kontakt
     /// ohne Inhalt fort, doppelte Emails, Telefone und Gruppen fort.
     public void Bereinigen()
     {
-        Vorname = aeb(Vorname); Nachname = aeb(Nachname); Anzeige = aeb(Anzeige);
-        Firma = aeb(Firma); Position = aeb(Position); Geburtstag = aeb(Geburtstag);
-        Webseite = aeb(Webseite); Notiz = (Notiz ?? "").Trim();
+        Vorname = Getrimmt(Vorname); Nachname = Getrimmt(Nachname); Anzeige = Getrimmt(Anzeige);
+        Firma = Getrimmt(Firma); Position = Getrimmt(Position); Geburtstag = Getrimmt(Geburtstag);
+        Webseite = Getrimmt(Webseite); Notiz = (Notiz ?? "").Trim();
         // Lower-casing before DistinctBy makes case variants of one address collapse; entries
         // without '@' are dropped.
-        Emails = Emails.Where(e => e != null).Select(e => new Eintrag { Adresse = aeb(e.Adresse).ToLowerInvariant(), Art = Art(e.Art) })
+        Emails = Emails.Where(e => e != null).Select(e => new Eintrag { Adresse = Getrimmt(e.Adresse).ToLowerInvariant(), Art = Art(e.Art) })
             .Where(e => e.Adresse.Contains('@')).DistinctBy(e => e.Adresse).ToList();
-        Telefone = Telefone.Where(t => t != null && aeb(t.Nummer) != "").Select(t => new Telefon { Nummer = aeb(t.Nummer), Art = Art(t.Art, true) })
+        Telefone = Telefone.Where(t => t != null && Getrimmt(t.Nummer) != "").Select(t => new Telefon { Nummer = Getrimmt(t.Nummer), Art = Art(t.Art, true) })
             .DistinctBy(t => Regex.Replace(t.Nummer, @"[^\d+]", "")).ToList();
-        Adressen = Adressen.Where(a => a != null).Select(a => new Anschrift { Strasse = aeb(a.Strasse), Plz = aeb(a.Plz), Ort = aeb(a.Ort), Land = aeb(a.Land), Art = Art(a.Art) })
+        Adressen = Adressen.Where(a => a != null).Select(a => new Anschrift { Strasse = Getrimmt(a.Strasse), Plz = Getrimmt(a.Plz), Ort = Getrimmt(a.Ort), Land = Getrimmt(a.Land), Art = Art(a.Art) })
             .Where(a => !a.Leer).ToList();
         // Case-insensitive, so "Familie" and "familie" merge and the first spelling is kept.
-        Gruppen = Gruppen.Select(aeb).Where(g => g != "").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        Gruppen = Gruppen.Select(Getrimmt).Where(g => g != "").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         // Nur ein echtes data-URI eines Bildes (WebP, JPEG, PNG, GIF) bleibt, sonst ist es keins.
         if (Avatar != null && !Regex.IsMatch(Avatar, @"^data:image/(webp|jpeg|png|gif);base64,[A-Za-z0-9+/=]+$"))
             Avatar = null;
     }
 
-    internal static string aeb(string? s) => (s ?? "").Trim();
+    internal static string Getrimmt(string? s) => (s ?? "").Trim();
 
     /// Ordnet ein Etikett einer festen Art zu: „mobil” (nur bei Telefonen), „arbeit”, „privat”
     /// (auch bei leerem Etikett) oder „sonst”.

@@ -33,22 +33,22 @@ public static class Verfassen
             // Inline data: images in src or background attributes become linked resources
             // referenced by cid:. The \1 makes the closing quote match the opening one.
             b.HtmlBody = Regex.Replace(e.Html, @"(?<attribut>src|background)=([""'])data:(image/[a-z0-9.+-]+);base64,([A-Za-z0-9+/=\s]+)\1",
-                m2 => {
-                    var t = m2.Groups[3].Value;
+                treffer => {
+                    var t = treffer.Groups[3].Value;
                     // Identical base64 payloads share one resource and one Content-Id, so an image
                     // used twice is embedded only once.
                     if (!gesehen.TryGetValue(t, out var id)) {
                         // Nicht lesbare Bilddaten bleiben unverändert stehen.
                         try {
-                            var ct = ContentType.Parse(m2.Groups[2].Value);
+                            var ct = ContentType.Parse(treffer.Groups[2].Value);
                             // Names count up per distinct image. For example, the second image, of
                             // type image/svg+xml, becomes bild2.svg.
                             var img = b.LinkedResources.Add("bild" + (gesehen.Count+1) + "." + ct.MediaSubtype.Replace("jpeg","jpg").Replace("svg+xml","svg"), Convert.FromBase64String(t), ct);
                             img.ContentId = MimeUtils.GenerateMessageId();
                             id = img.ContentId; gesehen[t] = id;
-                        } catch { return m2.Value; }
+                        } catch { return treffer.Value; }
                     }
-                    return $"{m2.Groups["attribut"].Value}={m2.Groups[1].Value}cid:{id}{m2.Groups[1].Value}";
+                    return $"{treffer.Groups["attribut"].Value}={treffer.Groups[1].Value}cid:{id}{treffer.Groups[1].Value}";
                 }, RegexOptions.IgnoreCase);
         }
         foreach (var a in e.Anhaenge)

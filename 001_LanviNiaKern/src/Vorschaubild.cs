@@ -1,5 +1,3 @@
-using System.Net.Http.Headers;
-
 namespace LanviNia.Kern;
 
 /// <summary>
@@ -28,7 +26,7 @@ public static class Vorschaubild
     // Zeiger relativ zum TIFF-Kopf; der zweite IFD (IFD1) trägt das Vorschaubild: 513 ist der JPEG-Anfang, 514 seine Länge.
     static (byte[]? Daten, int Drehung) Tiff(byte[] d, int t, int ende)
     {
-        bool ii = d[t]==(byte)'I';
+        bool ii = d[t]=='I';
         int U16(int n) => ii ? d[t+n]|(d[t+n+1]<<8) : (d[t+n]<<8)|d[t+n+1];
         int U32(int q) => ii ? d[t+q]|(d[t+q+1]<<8)|(d[t+q+2]<<16)|(d[t+q+3]<<24) : (d[t+q]<<24)|(d[t+q+1]<<16)|(d[t+q+2]<<8)|d[t+q+3];
         int b = U32(4), n = U16(b), drehung = 0;
