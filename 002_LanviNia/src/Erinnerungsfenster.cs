@@ -300,12 +300,11 @@ internal sealed class Erinnerungsfenster : Form
                 var m = Menue.Neu(menueFarben);
                 foreach (var (min, de, g) in Zeiten)
                 {
-                    var md = min;
                     m.Items.Add(Menue.Eintrag(en ? "In " + g : "In " + de, (_, _) =>
                     {
-                        spaeter = md;
+                        spaeter = min;
                         Invalidate();
-                    }, md == spaeter));
+                    }, min == spaeter));
                 }
                 // Opens the menu above the choice button, 4 px clear of it. The position is
                 // converted to device pixels for Show.
@@ -361,7 +360,6 @@ internal sealed class Erinnerungsfenster : Form
         // From here on everything is drawn in logical pixels. The pixel-sized fonts scale along
         // with it.
         g.ScaleTransform(S, S);
-        int B = Breite, H = hoehe;
 
         var voll = new System.Drawing.Rectangle(0, 0, Breite, hoehe);
         using (var fl = new LinearGradientBrush(voll, Mischen(hg, System.Drawing.Color.White, 0.05), hg, 90f))
@@ -378,9 +376,9 @@ internal sealed class Erinnerungsfenster : Form
             };
             g.FillPath(glanz, gp);
         }
-        using (var akz = new SolidBrush(akzent)) g.FillRectangle(akz, 0, 0, B, 3);
+        using (var akz = new SolidBrush(akzent)) g.FillRectangle(akz, 0, 0, Breite, 3);
         // Width and height minus one keep the right and bottom border lines inside the window.
-        using (var rahmen = new Pen(akzent)) g.DrawRectangle(rahmen, 0, 0, B - 1, H - 1);
+        using (var rahmen = new Pen(akzent)) g.DrawRectangle(rahmen, 0, 0, Breite - 1, hoehe - 1);
 
         using var form = new StringFormat
         {
@@ -460,9 +458,9 @@ internal sealed class Erinnerungsfenster : Form
         // MaxZeilen.
         if (liste.Count > MaxZeilen)
             g.DrawString(en ? $"+ {liste.Count - MaxZeilen} more" : $"+ {liste.Count - MaxZeilen} weitere", schrift, nebenbei,
-                new System.Drawing.RectangleF(24, H - Fuss - 30, 300, 28), form);
+                new System.Drawing.RectangleF(24, hoehe - Fuss - 30, 300, 28), form);
 
-        using (var strich = new Pen(linie)) g.DrawLine(strich, 12, H - Fuss, Breite - 12, H - Fuss);
+        using (var strich = new Pen(linie)) g.DrawLine(strich, 12, hoehe - Fuss, Breite - 12, hoehe - Fuss);
 
         // First throws if spaeter is not in Zeiten. spaeter is only ever set to 5 or to a value
         // taken from Zeiten.

@@ -69,7 +69,7 @@ internal static class Start
         var wecker = new EventWaitHandle(false, EventResetMode.AutoReset, @"LanviNia-Wecken-" + Environment.UserName + kennung);
         var kanal = @"LanviNia-Dateien-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Environment.UserName + kennung))).Substring(0, 24);
         var dateien = DateiAufrufe.Dateinamen(args);
-        void kt()
+        void Uebergeben()
         {
             try { DateiAufrufe.Senden(kanal, dateien); }
             catch (Exception e) { MessageBox.Show("Die EML-Datei konnte nicht an LanviNia übergeben werden.\n\n" + e.Message, "LanviNia", MessageBoxButtons.OK, MessageBoxIcon.Error); }
@@ -84,11 +84,11 @@ internal static class Start
         {
             // Copies with their own data folder are never replaced. They are only handed the
             // files.
-            if (kennung != "") { kt(); return; }
+            if (kennung != "") { Uebergeben(); return; }
             // Läuft kein älteres Exemplar, die Dateien an das laufende übergeben und es wecken.
             if (!AeltereBeenden(beenden))
             {
-                kt();
+                Uebergeben();
                 bool frei;
                 // If the running copy ends within 8 s, this one takes over. An abandoned mutex is
                 // then owned by this thread.
@@ -98,7 +98,7 @@ internal static class Start
             }
             else
             {
-                try { if (!einmal.WaitOne(10000)) { kt(); return; } }
+                try { if (!einmal.WaitOne(10000)) { Uebergeben(); return; } }
                 catch (AbandonedMutexException) { }
             }
             // The stop event is manual reset and stays set after the older copies exit. Without
