@@ -4,7 +4,7 @@ using MimeKit;
 
 namespace LanviNia.Kern;
 
-/// <summary>Die Helfer, die die Aufträge in Dienst.2.cs beantworten.</summary>
+/// <summary>Die Helfer, die die Aufträge in Dienst.Auftraege.cs beantworten.</summary>
 public sealed partial class Dienst
 {
     /// <summary>Die Optionen jeder Antwort und jeder gespeicherten Datei.</summary>
