@@ -6,8 +6,8 @@ namespace LanviNia.Tests;
 /// <summary>Startet das gebaute LanviNia.exe unter Mono, wie der Startbefehl der README.</summary>
 internal static class Programm
 {
-    // tests/bin/<Konfiguration>/net48 -> 002_LanviNia/bin/<Konfiguration>/net48
-    public static string Exe => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "002_LanviNia", "bin",
+    // tests/bin/<Konfiguration>/net48 -> LanviNia/bin/<Konfiguration>/net48
+    public static string Exe => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "LanviNia", "bin",
         new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net48", "LanviNia.exe"));
 
     public static Process Starten(Dictionary<string, string> umgebung, string argumente = "")
