@@ -207,13 +207,15 @@ public sealed class Postfach : IDisposable
                         // Vor den 30 Minuten, nach denen Server ein IDLE beenden dürfen, neu ansetzen.
                         fertig.CancelAfter(TimeSpan.FromMinutes(9));
                         EventHandler<EventArgs> neu = (_, _) => fertig.Cancel();
-                        eingang.CountChanged += neu;
+                        // Eine Mail, die den Posteingang verließ, senkt den Stand; sonst brächte die nächste neue die Zahl nur auf vorher zurück.
+                        EventHandler<MessageEventArgs> weg = (_, _) => vorher--;
+                        eingang.CountChanged += neu; eingang.MessageExpunged += weg;
                         try
                         {
                             if (c.Capabilities.HasFlag(ImapCapabilities.Idle)) await c.IdleAsync(fertig.Token, ct);
                             else { await Task.Delay(TimeSpan.FromMinutes(2), fertig.Token).ContinueWith(_ => { }); await c.NoOpAsync(ct); }
                         }
-                        finally { eingang.CountChanged -= neu; }
+                        finally { eingang.CountChanged -= neu; eingang.MessageExpunged -= weg; }
                     }
                     if (eingang.Count <= vorher || DarfAbrufen?.Invoke() == false || ablage.Wert("SELECT id FROM ordner WHERE konto=$k AND rolle='posteingang'", ("$k", konto.Id)) is not long ordner) continue;
                     if (VorAutomatischemAbruf != null) await VorAutomatischemAbruf(ct);

@@ -62,9 +62,14 @@ public sealed class MailTests : MailTest
         Assert.Equal("neu0 neu1 neu2 neu3", Gemeldet());
         lock (t.Ereignisse) Assert.Equal(t.Host.Mails.Count, t.Ereignisse.Count(e => e.Contains("\"neueMails\"")));
         Assert.True((bool)await R("ordnerAbgleichen", new { ordner = await OrdnerId("anna", "posteingang") }));
+        // Verließ eine Mail den Posteingang, holt das Warten die nächste neue trotzdem gleich.
+        await R("loeschen", new { ids = (await Ids("anna")).Take(1) });
+        await Senden("neu4");
+        await Bis(async () => Gemeldet().Length > 19);
+        Assert.Equal("neu0 neu1 neu2 neu3 neu4", Gemeldet());
         // Nach der Probezeit holt auch das Warten nichts mehr.
         t.Lizenzdaten("probeStart", "2000-01-01T00:00:00Z");
-        await Senden("neu4");
+        await Senden("neu5");
         await Task.Delay(2000);
         Assert.Equal(5, await Zahl("anna"));
     }
