@@ -108,8 +108,9 @@ public class MailGuardTests
         // Ein anderes Gerät ändert die Liste: die nächste Runde bringt sie und meldet es.
         Fern(name, new[] { "dora@a.test" });
         t.Dienst.Starten();
-        for (var i = 0; i < 50 && !t.Ereignisse.Any(e => e.Contains("vertrauen")); i++) await Task.Delay(100);
-        Assert.Contains("{\"e\":\"vertrauenAbgeglichen\",\"d\":{\"liste\":[\"dora@a.test\"]}}", t.Ereignisse);
+        // Die Runden melden nebenher weiter: die Liste nur unter ihrer Sperre lesen.
+        for (var i = 0; i < 50; i++) { lock (t.Ereignisse) if (t.Ereignisse.Any(e => e.Contains("vertrauen"))) break; await Task.Delay(100); }
+        lock (t.Ereignisse) Assert.Contains("{\"e\":\"vertrauenAbgeglichen\",\"d\":{\"liste\":[\"dora@a.test\"]}}", t.Ereignisse);
         Assert.Equal("{\"serverGetrennt\":true}", await R(t, "vertrauenTrennen"));
         Assert.Contains("\"aktiv\":false", await R(t, "vertrauenStand"));
     }
